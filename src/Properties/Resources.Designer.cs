@@ -2578,6 +2578,12 @@ namespace Seagull.Integrations.Properties {
             }
         }
         
+        public static string Msg_ScheduledEventIntegration_UnknownScheduleMethod {
+            get {
+                return ResourceManager.GetString("Msg_ScheduledEventIntegration_UnknownScheduleMethod", resourceCulture);
+            }
+        }
+        
         public static string Msg_SelectCaseAction_ConditionEvaluationWithNumbers {
             get {
                 return ResourceManager.GetString("Msg_SelectCaseAction_ConditionEvaluationWithNumbers", resourceCulture);

@@ -1,0 +1,11 @@
+namespace Seagull.Integrations
+{
+    /// <summary>
+    /// How a group runs its children.
+    /// </summary>
+    public enum ActionGroupRunMethod
+    {
+        Sequential,
+        Parallel
+    }
+}

@@ -1,0 +1,15 @@
+namespace Seagull.Integrations
+{
+    /// <summary>
+    /// When a deployment runs.
+    /// </summary>
+    public enum DeploymentScheduleMethod
+    {
+        Immediately,
+        RightNow,
+        OnSpecifiedDate,
+        OnSpecifiedDayOfWeek,
+        OnSpecifiedDayOfMonth,
+        OnSpecifiedWeekDayOfMonth
+    }
+}

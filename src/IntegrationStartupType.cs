@@ -1,0 +1,11 @@
+namespace Seagull.Integrations
+{
+    /// <summary>
+    /// Whether an integration starts with the service.
+    /// </summary>
+    public enum IntegrationStartupType
+    {
+        Automatic,
+        Disabled
+    }
+}

@@ -1,0 +1,11 @@
+namespace Seagull.Integrations
+{
+    /// <summary>
+    /// The type a condition compares a variable as.
+    /// </summary>
+    public enum VariableDataType
+    {
+        Text,
+        Decimal
+    }
+}

@@ -1,0 +1,6 @@
+// Namespaces of outside libraries that the library's files import without using a type from them.
+namespace Seagull.Framework { }
+namespace Seagull.Framework.Templates { }
+namespace Seagull.BarTender.Services { }
+namespace Seagull.Data.Core { }
+namespace Seagull.Repository { }
