@@ -69,13 +69,14 @@ namespace Seagull.Integrations.Actions
     }
 
     /// <summary>
-    /// Replaces the condition only for recognized condition elements and always returns false.
+    /// Replaces the condition only for recognized condition elements, and claims the element it read.
     /// </summary>
     protected override bool ReadMore(XmlReader reader)
     {
       if (CaseActionCondition.IsCaseActionConditionXmlElement(reader.Name))
       {
         CaseActionCondition = CaseActionCondition.FromXml(reader);
+        return true;
       }
       return false;
     }

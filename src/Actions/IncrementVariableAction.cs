@@ -41,7 +41,7 @@ namespace Seagull.Integrations.Actions
 
             // The tagged form is used for lookup and error text. The result is stored under the
             // plain name below.
-            string variableNameWithTag = VariableNames.GetVariableWithTags(properties.VariableName);
+            string variableNameWithTag = VariableNames.GetVariableWithTags(properties.VariableName, false);
 
             decimal originalValue;
             try

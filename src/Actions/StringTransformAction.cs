@@ -140,7 +140,7 @@ namespace Seagull.Integrations.Actions
             try
             {
                 RegexMatchEvaluator.InsertText = newText;
-                RegexMatchEvaluator.Type = actionCopy.Type == StringTransformType.InsertBefore ? RegexMatchEvaluator.InsertType.Before : RegexMatchEvaluator.InsertType.After;
+                RegexMatchEvaluator.Type = actionCopy.Type == StringTransformType.InsertBefore ? RegexMatchEvaluator.InsertType.InsertBefore : RegexMatchEvaluator.InsertType.InsertAfter;
 
                 MatchEvaluator evaluator = new MatchEvaluator(RegexMatchEvaluator.Insert);
                 var regex = new Regex(searchText, RegexOptions.Multiline);

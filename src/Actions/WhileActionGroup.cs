@@ -26,9 +26,9 @@ namespace Seagull.Integrations.Actions
         protected override void OnValidate()
         {
             base.OnValidate();
-            // This is only a warning, so validation still passes when RunUntilCondition is
+            // This is only a warning, so validation still passes when a run condition is
             // combined with a Count of zero.
-            if (RunType == LoopRunType.RunUntilCondition && Count == 0)
+            if ((RunType == ActionRunType.UseSingleLineCondition || RunType == ActionRunType.UseMultiLineCondition) && Count == 0)
                 WriteMessage(null, ActionMessageLevel.Warning, Resources.Msg_WhileActionGroup_RunForever, DisplayName);
         }
 
