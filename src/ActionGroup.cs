@@ -500,7 +500,7 @@ namespace Seagull.Integrations
         public DynamicConcurrentDictionary IntegrationLogFieldsDictionary
         {
             get => (_integrationlogFieldsDictionary);
-            set => (_integrationlogFieldsDictionary = value);
+            set => _integrationlogFieldsDictionary = value;
         }
 
         [XmlIgnore]
@@ -806,7 +806,7 @@ namespace Seagull.Integrations
 
         protected override ActionContext OnRun(ActionContext actionGroupContext, IntegrationAction actionCopy)
         {
-            ActionResponse response;
+            ActionGroupResponse response;
             var actionGroupCopy = actionCopy as ActionGroup;
 
             if (actionGroupCopy == null)

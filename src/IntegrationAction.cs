@@ -920,7 +920,7 @@ namespace Seagull.Integrations
             //      (a) parentActionGroup is synchronous, so previsou actions already completed
             //      (b) we are called by parent to find the output variable list
 
-            if (currentAction != null && parentActionGroup.RunMethod != ActionGroupRunMethodType.Sequence)
+            if (currentAction != null && parentActionGroup.RunMethod != ActionGroupRunMethod.Sequential)
             {
                 // In a group that does not run in sequence, siblings may run at the same time.
                 // Only the group's own outputs are visible.
@@ -1011,7 +1011,7 @@ namespace Seagull.Integrations
 			// Get the Integration level scope variable
 			if(integration != null)
 			{
-				foreach(VariableInfo userVariableInfo in integration.GetBuiltInVariableInfoList(includeIntegrationFileVariables:false))
+				foreach(VariableInfo userVariableInfo in integration.GetBuiltInVariableInfoList(includeRuntimeVariables: true))
 				{
 					variableDictionary.Add(userVariableInfo.VariableName, userVariableInfo.SampleValue);
 				}
@@ -1055,7 +1055,7 @@ namespace Seagull.Integrations
 
 			if (integration != null)
 			{
-				variableInfo = FindVariableInList(integration.GetBuiltInVariableInfoList(), variableName)
+				variableInfo = FindVariableInList(integration.GetBuiltInVariableInfoList(true), variableName)
 					?? FindVariableInList(integration.GetCustomVariableInfoList(), variableName);
 
 				if (variableInfo != null)
@@ -1204,7 +1204,7 @@ namespace Seagull.Integrations
 			{
 				// Only DxPersistent expressions that are not empty are checked. A parse failure is
 				// reported with the action name and the expression.
-				if (ConditionExpression != null && ConditionExpression.Language == ConditionExpressionLanguageType.DxPersistent && !ConditionExpression.IsEmptyCriteria())
+				if (ConditionExpression != null && ConditionExpression.Language == ActionConditionLanguage.DxPersistent && !ConditionExpression.IsEmptyCriteria())
 				{
 					try
 					{
@@ -1334,7 +1334,7 @@ namespace Seagull.Integrations
 				ForEachParentOnTree(parent => parent.IncreaseWarningCountSinceStart());
 			}
 
-			WriteLogMessage(messageLevel, messageNumber, actionContext, message, args);
+			WriteLogMessage((Seagull.Framework.Logging.LogLevel)messageLevel, messageNumber, actionContext, message, args);
 			WriteActionMessage(messageLevel, message, args);
 			ForEachParentOnTree(parent => parent.WriteActionMessage(messageLevel, message, args));
 		}
@@ -2143,7 +2143,7 @@ namespace Seagull.Integrations
 
 		private bool RunActionConditionExpression(ActionConditionExpression expression, ActionContext actionContext)
 		{
-			if (expression.Language == ConditionExpressionLanguageType.DxPersistent)
+			if (expression.Language == ActionConditionLanguage.DxPersistent)
 			{
 				// An empty criteria string counts as true. An unparseable one counts as false at
 				// run time, although OnValidate rejects it earlier.

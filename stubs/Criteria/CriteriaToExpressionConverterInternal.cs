@@ -13,6 +13,8 @@ using DevExpress.Data.Filtering;
 
 namespace DevExpress.Data.Linq.Helpers
 {
+    using Expression = System.Linq.Expressions.Expression;
+
     public class CriteriaToExpressionConverterInternal
     {
         private static readonly Type[] NumericRanks =

@@ -102,6 +102,28 @@ namespace Seagull.Framework.Utility
             return match.Success ? match.Groups[1].Value : string.Empty;
         }
 
+        /// <summary>
+        /// The printer's make and model as CUPS knows it; empty when there is no such printer.
+        /// </summary>
+        public static string GetPrinterModel(string printerName)
+        {
+            if (string.IsNullOrEmpty(printerName))
+                return string.Empty;
+            var match = Regex.Match(RunLpstat("-l -p " + printerName) ?? string.Empty, @"(?:Description|Interface):\s*(.+)");
+            return match.Success ? match.Groups[1].Value.Trim() : string.Empty;
+        }
+
+        /// <summary>
+        /// The printer's device URI; empty when there is no such printer.
+        /// </summary>
+        public static string GetPrinterPort(string printerName)
+        {
+            if (string.IsNullOrEmpty(printerName))
+                return string.Empty;
+            var match = Regex.Match(RunLpstat("-v " + printerName) ?? string.Empty, @"device for \S+:\s*(\S+)");
+            return match.Success ? match.Groups[1].Value : string.Empty;
+        }
+
         internal static string RunLpstat(string arguments)
         {
             try
