@@ -62,7 +62,7 @@ namespace Seagull.Integrations
         [XmlElement("Variables")]
         public VariableDictionary VariablesDictionary { get; set; }
 
-        public object Variables => VariablesDictionary;
+        public dynamic Variables => VariablesDictionary;
 
         [XmlElement("Result")]
         public ActionResult Result { get; set; }

@@ -64,7 +64,7 @@ namespace Seagull.Integrations
             catch (Exception ex)
             {
                 string reason = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
-                throw new IntegrationFileException(string.Format(Resources.Msg_DeploymentFile_UnableToLoadFile, path, reason), ex);
+                throw new IntegrationFileException(string.Format(Resources.Msg_IntegrationFile_UnableToLoadFile, path, reason), ex);
             }
 
             integrationFile.Path = System.IO.Path.GetFullPath(path);
