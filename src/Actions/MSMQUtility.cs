@@ -41,16 +41,28 @@ namespace Seagull.Integrations.Actions
         static private void WaitAsyncResult(IAsyncResult asyncResult, CancellationToken cancelToken)
         {
             // Returns on either cancellation or completion. Cancellation wins even if the
-            // operation has also finished.
-            WaitHandle.WaitAny(new[] { cancelToken.WaitHandle, asyncResult.AsyncWaitHandle });
+            // operation has also finished. Mono crashes in WaitAny on the receive's wait handle,
+            // so the handle is waited on alone, in short steps.
+            while (!asyncResult.AsyncWaitHandle.WaitOne(100) && !cancelToken.IsCancellationRequested) { }
             cancelToken.ThrowIfCancellationRequested();
         }
 
-        static private Message ReceiveNonTransactionalMessage(MessageQueue messageQueue, CancellationToken cancelToken)
+        static private Message ReceiveNonTransactionalMessage(MessageQueue messageQueue, string path, CancellationToken cancelToken)
         {
-            IAsyncResult receiveAsyncResult = messageQueue.BeginReceive();
-            WaitAsyncResult(receiveAsyncResult,cancelToken);
-            return messageQueue.EndReceive(receiveAsyncResult);
+            // Mono's receive creates a missing queue and ends at once, with no message, on an
+            // empty one: the queue must exist, and the receive is tried again until a message
+            // comes.
+            while (MessageQueue.Exists(path))
+            {
+                IAsyncResult receiveAsyncResult = messageQueue.BeginReceive();
+                WaitAsyncResult(receiveAsyncResult,cancelToken);
+                Message message = messageQueue.EndReceive(receiveAsyncResult);
+                if (message != null)
+                    return message;
+                cancelToken.WaitHandle.WaitOne(500);
+                cancelToken.ThrowIfCancellationRequested();
+            }
+            return null;
         }
 
         static private Message ReceiveTransactionalMessage(MessageQueue messageQueue, CancellationToken cancelToken)
@@ -178,9 +190,8 @@ namespace Seagull.Integrations.Actions
         internal static MessageQueue OpenMessageQueue(string path, bool sharedModeDenyReceive = false)
         {
             MessageQueue messageQueue;
-            bool enableCache = false;
-            // The connection cache is disabled, so every call opens a new queue handle.
-            messageQueue = new MessageQueue(path, sharedModeDenyReceive, enableCache);
+            // The connection cache is off (the default), so every call opens a new queue handle.
+            messageQueue = new MessageQueue(path) { DenySharedReceive = sharedModeDenyReceive };
 
             return messageQueue;
         }
@@ -229,7 +240,7 @@ namespace Seagull.Integrations.Actions
             if (transactional)
                 return ReceiveTransactionalMessage(messageQueue, cancelToken);
             else
-                return ReceiveNonTransactionalMessage(messageQueue, cancelToken);
+                return ReceiveNonTransactionalMessage(messageQueue, path, cancelToken);
         }
         
         internal static Message ReceiveMessageIfReadable(MessageQueue messageQueue, string path, CancellationToken cancelToken, bool transactional)
@@ -334,7 +345,7 @@ namespace Seagull.Integrations.Actions
         {
             try
             {
-                if (queueMessageFormat == QueueMessageFormat.Xml)
+                if (queueMessageFormat == QueueMessageFormat.XML)
                     message.Formatter = new System.Messaging.XmlMessageFormatter(new string[] { "System.String" });
                 else
                     message.Formatter = new PlainTextFormatter(actionTextEncoding.ToSystemTextEncoding());

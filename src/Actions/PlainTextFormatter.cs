@@ -24,7 +24,9 @@ namespace Seagull.Integrations.Actions
         
         public object Read(Message message)
         {
-            StreamReader sr = new StreamReader(message.BodyStream);
+            // A received body stream may stand at its end.
+            message.BodyStream.Position = 0;
+            StreamReader sr = new StreamReader(message.BodyStream, this._encoding);
             try
             {
                 return sr.ReadToEnd();

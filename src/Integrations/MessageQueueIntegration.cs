@@ -130,7 +130,7 @@ namespace Seagull.Integrations.Integrations
       try
       {
         // Get variables
-        properties.ContentData.SaveToVariables(actionContext.Variables, actionContext.Variables.Substitute(body) ?? "", actionContext.Variables, "EventData");
+        properties.ContentData.SaveToVariables(actionContext.Variables.Substitute(body) ?? "", actionContext.Variables, "EventData");
       }
       catch (Exception exc)
       {

@@ -6,3 +6,4 @@ namespace Seagull.BarTender.Services { }
 namespace Seagull.Data.Core { }
 namespace Seagull.Repository { }
 namespace DevExpress.Data.Expression { }
+namespace Seagull.BtSystem.Support.Actions { }
