@@ -34,6 +34,14 @@ namespace Seagull.Integrations
             _sampleValue = sampleValue.ToNonSerializableStringObject();
         }
 
+        /// <summary>
+        /// A variable with no sample value.
+        /// </summary>
+        public VariableInfo(string variableName, Type variableType)
+            : this(variableName, variableType, (Func<object>)null)
+        {
+        }
+
         public VariableInfo(string variableName, Type variableType, Func<object> sampleValueProvider)
         {
             VariableName = variableName;

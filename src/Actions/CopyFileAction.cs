@@ -187,7 +187,7 @@ namespace Seagull.Integrations.Actions
                     // file does not use up a serial number.
                     if (p.OverwriteFileOperation == OverwriteFileOperation.Serialize && filePathRenameRecord != null && filePathRenameRecord.IsRenamed)
                     {
-                        actionContext.FileRenameIndexCache.IncrementFileRenameIndexCache(filePathRenameRecord);
+                        FileUtility.IncrementFileRenameIndexCache(actionContext.FileRenameIndexCache, filePathRenameRecord);
                     }
                 }
                 catch (RepositoryException)

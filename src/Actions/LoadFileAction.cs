@@ -353,7 +353,7 @@ namespace Seagull.Integrations.Actions
             if (action.WaitForFileAction.Status == IntegrationActionStatus.RanToCompletion)
             {
                 // Overwrite file path by path from wait for file action
-                action.File.Path = action.WaitForFileAction.Result.Variables["FileName"];
+                action.File.Path = action.WaitForFileAction.Result.Variables[action.WaitForFileAction.OutputVariableName];
                 // This target takes its path from the wait's "FileName" variable and its file
                 // system from File. The unresolved-variable and file-name checks in
                 // GetAndValidateSourceFileName are not applied to it.
@@ -438,7 +438,7 @@ namespace Seagull.Integrations.Actions
             if (fileContent is string)
             {
                 // ContentData decides how the text is stored under FileContentsVariableName.
-                action.ContentData.SaveToVariables(actionContext.Variables, (string)fileContent, action.FileContentsVariableName);
+                action.ContentData.SaveToVariables((string)fileContent, actionContext.Variables, action.FileContentsVariableName);
                 if (!string.IsNullOrWhiteSpace(action.FileContentsVariableName))
                 {
                     // The bytes are derived from the stored variable, not from fileContent, so

@@ -73,9 +73,9 @@ namespace Seagull.Integrations.Actions
             // There is no path to determine, so we return as is
             if (!SaveFileUtility.IsLocalFileSystem(file)) { return file.Path; }
             
-            // Any backslash counts as a folder path, so a relative "reports\out.csv" is returned
+            // Any separator (\\ or /) counts as a folder path, so a relative "reports\out.csv" is returned
             // unchanged. Only a bare name like "out.csv" is placed in an Export folder.
-            if(file.Path.IndexOf( "\\" ) != -1)
+            if(file.Path.IndexOfAny(new[] { '\\', '/' }) != -1)
             {
                 // We got a folder like path
                 // so we return as is, no checks 
@@ -583,8 +583,8 @@ namespace Seagull.Integrations.Actions
             }
             // The final path is always stored on the variables and the response; the named
             // variable is set only when a name is given.
-            actionContext.Variables.SavedFilePath = saveAction.File.Path;
-            actionContext.Response.Result.Properties.SavedFilePath = saveAction.File.Path;
+            actionContext.Variables[VariableNames.SavedFilePath] = saveAction.File.Path;
+            actionContext.Response.Result.Properties[VariableNames.SavedFilePath] = saveAction.File.Path;
             WriteMessage(actionContext, ActionMessageLevel.Info, Resources.Msg_SaveFileAction_Save, saveAction.DisplayName, saveAction.File.Path);
             return base.OnRun(actionContext, actionProperties);
         }

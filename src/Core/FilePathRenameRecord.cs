@@ -6,10 +6,10 @@ namespace Seagull.Integrations.Core
     /// </summary>
     public class FilePathRenameRecord
     {
-        public FilePathRenameRecord(string oldName, string newName, object newFilePathToken = null, int serialNumber = 0)
+        public FilePathRenameRecord(string oldFilePath, string newFilePath, object newFilePathToken = null, int serialNumber = 0)
         {
-            this.OldName = oldName;
-            this.NewName = newName;
+            this.OldName = oldFilePath;
+            this.NewName = newFilePath;
             this.NewFilePathToken = newFilePathToken;
             this.SerialNumber = serialNumber;
         }

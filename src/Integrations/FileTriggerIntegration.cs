@@ -1533,9 +1533,9 @@ namespace Seagull.Integrations.Integrations
             filePathRenameRecord = null;
             string fileName = Path.GetFileName(oldEventFileTargetPath);
 
-            //newExtension == null || "" means not changing file extension
+            //newExtension == null || "" means dropping the file extension
             newExtension = newExtension == null ? string.Empty : newExtension;
-            string newFile = Path.Combine(newFolder.Path, System.IO.Path.ChangeExtension(fileName, newExtension));
+            string newFile = Path.Combine(newFolder.Path, System.IO.Path.ChangeExtension(fileName, newExtension.Length == 0 ? null : newExtension));
 
             newFileTarget = ConvertToFileTarget(newFile, newFolder.FileSystem, cancellable, true);
 
@@ -1549,7 +1549,7 @@ namespace Seagull.Integrations.Integrations
                 }
             }
 
-            if (collisionOperation == FileOperation.Overwrite)
+            if (collisionOperation == FileOperation.Replace)
             {
                 //覆盖
                 DeleteFileNoException(newFileTarget);
@@ -1559,7 +1559,7 @@ namespace Seagull.Integrations.Integrations
                 }
             }
 
-            int iIndex1 = newFile.LastIndexOf("." + newExtension);
+            int iIndex1 = newExtension.Length == 0 ? newFile.Length : newFile.LastIndexOf("." + newExtension);
 
             //Unique file name requirement
             if (collisionOperation == FileOperation.Timestamp)

@@ -167,13 +167,13 @@ namespace Seagull.Integrations.Utilities
         }
 
         /// <summary>
-        /// Failed and Overwrite keep the path as given and reserve nothing. Other policies first
+        /// Failed and Replace keep the path as given and reserve nothing. Other policies first
         /// try the original path. Serialize skips that attempt once the cache holds an index for
         /// the path, so later saves go straight to suffixed names.
         /// </summary>
         public static FilePathRenameRecord GetOverwriteDestinationFileName(FileTarget destinationFile, OverwriteFileOperation overwriteFileOperation, CancellationToken cancelToken, Cache<string, int> fileRenameIndexCache)
         {
-            if (overwriteFileOperation == OverwriteFileOperation.Failed || overwriteFileOperation == OverwriteFileOperation.Overwrite)
+            if (overwriteFileOperation == OverwriteFileOperation.Failed || overwriteFileOperation == OverwriteFileOperation.Replace)
             {
                 var newName = destinationFile.Path;
 
@@ -254,7 +254,7 @@ namespace Seagull.Integrations.Utilities
                     Path = directory
                 };
 
-                var files = FileDetectionUtility.GetFileList(folderInfo: folder.Folder, includeFilePattern: filePattern, recursive: false, hierarchy: null, cancelToken: cancelToken, namingConventionKeyedValues: null);
+                var files = FileDetectionUtility.GetFileList(folder.Folder, filePattern, false, null, cancelToken);
 
                 files.ForEach(delegate(string candidateName)
                 {
