@@ -73,7 +73,7 @@ namespace Seagull.Integrations.Actions
             // There is no path to determine, so we return as is
             if (!SaveFileUtility.IsLocalFileSystem(file)) { return file.Path; }
             
-            // Any separator (\\ or /) counts as a folder path, so a relative "reports\out.csv" is returned
+            // Any separator, \ or /, counts as a folder path, so a relative "reports\out.csv" is returned
             // unchanged. Only a bare name like "out.csv" is placed in an Export folder.
             if(file.Path.IndexOfAny(new[] { '\\', '/' }) != -1)
             {
