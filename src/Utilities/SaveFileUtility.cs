@@ -49,13 +49,15 @@ namespace Seagull.Integrations.Utilities
         /// </summary>
         public static void ValidateParentFolderWritable(FileTarget fileTarget, CancellationToken cancelToken)
         {
-            FileUtility.CreateParentDirectory(fileTarget);
-            ValidateWritable(new FolderTarget
+            var folder = new FolderTarget
             {
                 Path = Seagull.Repository.Path.GetParentDirectory(fileTarget.File.FullName),
                 FileSystem = fileTarget.FileSystem,
                 CancelToken = cancelToken
-            }, cancelToken);
+            };
+            if (!folder.Exists())
+                folder.Folder.Create();
+            ValidateWritable(folder, cancelToken);
         }
     }
 }
