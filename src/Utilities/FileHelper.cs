@@ -54,3 +54,6 @@ namespace Seagull.Integrations.Utilities
         }
     }
 }
+
+// Imported by FileUtility; nothing in it is used.
+namespace Seagull.Integrations.Actions.Support { }

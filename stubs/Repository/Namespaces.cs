@@ -1,0 +1,2 @@
+// Namespaces of outside libraries that the file jobs import without using a type from them.
+namespace Seagull.Framework.Diagnostics.TraceSwitch { }
