@@ -346,7 +346,7 @@ namespace Seagull.Integrations.Utilities
 
             lock (fileRenameIndexCache)
             {
-                var item = fileRenameIndexCache.Get(fileRenameRecord.OldName);
+                var item = fileRenameIndexCache.GetOrNull(fileRenameRecord.OldName);
                 if (item != null)
                 {
                     var index = (int)item;
