@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Seagull.Framework;
 using Seagull.Framework.Collections;
-using Seagull.Framework.IO;
 using Seagull.Framework.Logging;
 using System.Xml;
 using System.Xml.Serialization;

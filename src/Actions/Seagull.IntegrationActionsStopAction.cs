@@ -1,17 +1,11 @@
 using System;
 using System.Linq;
 using Seagull.Framework;
-using Seagull.Framework.PropertiesCheck;
-using Seagull.Services.Print.Utility;
-using Seagull.Data.Integration;
 using System.ComponentModel;
-using Seagull.Repository.Job;
 using System.Net.Mail;
 using Seagull.Integrations.Integrations;
 using Seagull.Framework.Exceptions;
-using System.Management.Automation;
 using Seagull.Integrations.Properties;
-using System.Management.Automation.Runspaces;
 using System.Xml.Serialization;
 
 namespace Seagull.Integrations.Actions

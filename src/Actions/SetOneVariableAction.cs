@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Seagull.Framework.Integration;
 using Seagull.Integrations.Properties;
 using System.ComponentModel;
 using System.Collections.Generic;
