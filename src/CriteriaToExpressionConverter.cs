@@ -83,7 +83,8 @@ namespace Seagull.Integrations
                 // If conversion fails, the value keeps its own type. Expression.Constant then
                 // throws when that type does not fit clrType, and it also throws for a null value
                 // when clrType is a value type.
-                object value = this.SubstituteToObjectValue(originalText, originalText);
+                // [name] and [%name%] both name the variable.
+                object value = this.SubstituteToObjectValue(VariableNames.GetVariableWithTags(StringUtility.RemoveEnclosingChars(originalText, '%'), false), originalText);
 
                 // convert the value to the custom variable data type
                 value = this.ConvertToTargetType(value,clrType);
