@@ -89,5 +89,79 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(1, run("item3", new CaseActionConditionInBetween { StartRange = "item2", EndRange = "item10" }).Variables["between"]);
             Assert.Null(run("5.0", new CaseActionConditionEquals { Value = "x" }).Variables["equals"]);
         }
+
+        [Fact]
+        public void Loops()
+        {
+            Func<string, string, string, bool, ActionContext> forLoop = (start, end, step, up) => Run(Group(new ActionGroup(), Set("count", 0), Set("end", "10"),
+                Group(new ForLoopActionGroup { StartValue = start, EndValue = end, IterationValue = step, IsIncrement = up },
+                    Increment("count"), Set("sawHalf", 1, "[index] = 1.5"), Set("sawSeven", 1, "[index] = 7"))));
+            var ctx = forLoop("1", "%end%", "3", true);
+            Assert.Equal(new object[] { 4m, 10m, 1 }, new[] { ctx.Variables["count"], ctx.Variables["index"], ctx.Variables["sawSeven"] });
+            ctx = forLoop("10", "1", "3", false);
+            Assert.Equal(new object[] { 4m, 1m, 1 }, new[] { ctx.Variables["count"], ctx.Variables["index"], ctx.Variables["sawSeven"] });
+            ctx = forLoop("1", "2", "0.5", true);
+            Assert.Equal(new object[] { 3m, 1 }, new[] { ctx.Variables["count"], ctx.Variables["sawHalf"] });
+
+            ctx = Run(Group(new ActionGroup(), Set("i", 0),
+                Group(When(new WhileActionGroup(), "[i] < 3"), Increment("i"))));
+            Assert.Equal(3m, ctx.Variables["i"]);
+        }
+
+        [Fact]
+        public void GoTo()
+        {
+            var ctx = Run(Group(new ActionGroup(), new GotoAction { TargetActionName = "Set c" }, Set("b", 1), Set("c", 1)));
+            Assert.Equal(new object[] { null, 1 }, new[] { ctx.Variables["b"], ctx.Variables["c"] });
+
+            Func<GotoActionMode, ActionContext> loop = mode => Run(Group(new ActionGroup(), Set("count", 0),
+                Group(new ForLoopActionGroup { EndValue = "3" }, Increment("count"), new GotoAction { Mode = mode }, Set("after", 1))));
+            ctx = loop(GotoActionMode.Break);
+            Assert.Equal(new object[] { 1m, null }, new[] { ctx.Variables["count"], ctx.Variables["after"] });
+            ctx = loop(GotoActionMode.Continue);
+            Assert.Equal(new object[] { 3m, null }, new[] { ctx.Variables["count"], ctx.Variables["after"] });
+
+            // Case 1 moves the value on and re-enters the Select Case at Case 2.
+            ctx = Run(Group(new ActionGroup(), Set("v", "1"),
+                Group(new SelectCaseAction { ConditionVariableName = "%v%" },
+                    Case(new CaseActionConditionEquals { Value = "1" }, Set("one", 1), new GotoAction { Mode = GotoActionMode.SpecifySelectCase, TargetSelectCaseCondition = "Case 2" }),
+                    Case(new CaseActionConditionEquals { Value = "2" }, Set("two", 1)))));
+            Assert.Equal(new object[] { 1, 1 }, new[] { ctx.Variables["one"], ctx.Variables["two"] });
+        }
+
+        [Fact]
+        public void DelayAndStop()
+        {
+            var watch = Stopwatch.StartNew();
+            var group = Group(new ActionGroup(), new DelayAction { DelayMilliseconds = 200 }, Set("x", "quiet"), new StopAction(), Set("after", 1));
+            var ctx = Run(group);
+            Assert.True(watch.ElapsedMilliseconds >= 200);
+            Assert.Equal(new object[] { "quiet", null }, new[] { ctx.Variables["x"], ctx.Variables["after"] });
+            Assert.Equal(IntegrationActionStatus.RanToCompletion, group.Status);
+
+            group = Group(new ActionGroup(), Set("x", "bad"), new StopAction { ReportError = true, ErrorMessage = "stopped: %x%" }, Set("after", 1));
+            Run(group);
+            Assert.Equal(IntegrationActionStatus.Faulted, group.Status);
+            Assert.Contains("stopped: bad", group.LastErrorMessage);
+        }
+
+        [Fact]
+        public void Variables()
+        {
+            var setMany = new SetVariablesAction();
+            setMany.Variables["a"] = "1";
+            setMany.Variables["Counter"] = "5";
+            var increment = Increment("Counter");
+            var ctx = Run(Group(new ActionGroup(), setMany, Set("b", 2), increment,
+                new DecrementVariableAction { VariableName = "a", ValueForCalculation = 3 }));
+            Assert.Equal(new object[] { -2m, 2, 6m }, new[] { ctx.Variables["a"], ctx.Variables["b"], ctx.Variables["Counter"] });
+            Assert.Equal(6m, (decimal)increment.Response.Result.Properties["Counter"]);
+            Assert.Equal("5", (string)setMany.Response.Result.Properties["Counter"]);
+
+            var group = Group(new ActionGroup(), Set("c", "abc"), Increment("c"));
+            Run(group);
+            Assert.Equal(IntegrationActionStatus.Faulted, group.Status);
+            Assert.Contains("%c%", group.LastErrorMessage);
+        }
     }
 }
