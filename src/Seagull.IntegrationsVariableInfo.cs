@@ -26,17 +26,20 @@ namespace Seagull.Integrations
             _sampleValueProvider = variableInfo._sampleValueProvider;
         }
 
-        public VariableInfo(string variableName, Type variableType)
-            : this(variableName, variableType, (Func<object>)null)
-        {
-        }
-
         public VariableInfo(string variableName, Type variableType, object sampleValue)
         {
             VariableName = variableName;
             // SerializableString is reported as string.
             VariableType = variableType == typeof(SerializableString) ? typeof(string) : variableType;
             _sampleValue = sampleValue.ToNonSerializableStringObject();
+        }
+
+        /// <summary>
+        /// A variable with no sample value.
+        /// </summary>
+        public VariableInfo(string variableName, Type variableType)
+            : this(variableName, variableType, (Func<object>)null)
+        {
         }
 
         public VariableInfo(string variableName, Type variableType, Func<object> sampleValueProvider)

@@ -9,7 +9,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using Seagull.Framework;
 using Seagull.Framework.Collections;
 using Seagull.Framework.Extensions;
-using Seagull.Framework.IO;
 using Seagull.Framework.Serialization;
 using Seagull.Framework.Utility;
 using Seagull.Integrations.Properties;
