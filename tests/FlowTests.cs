@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using Seagull.Integrations.Actions;
 using Xunit;
 
@@ -162,6 +163,40 @@ namespace Seagull.Integrations.Tests
             Run(group);
             Assert.Equal(IntegrationActionStatus.Faulted, group.Status);
             Assert.Contains("%c%", group.LastErrorMessage);
+        }
+
+        [Fact]
+        public void LogMessage()
+        {
+            var message = new MessageAction { Level = ActionMessageLevel.Warning, Message = DataTarget.CreateDataTarget("count is %x%"), MinimumMessageLevel = ActionMessageLevel.Warning, MessagingEnabled = true };
+            Run(Group(new ActionGroup(), Set("x", 5), message));
+            Assert.Equal("count is 5", (string)message.Response.Result.Properties.Message);
+            Assert.Equal(ActionMessageLevel.Warning, (ActionMessageLevel)message.Response.Result.Properties.Level);
+            Assert.Contains(message.MessageCollection.ToList(), m => m.Text == "count is 5" && m.Level == ActionMessageLevel.Warning);
+        }
+
+        [Theory]
+        [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Literal, "%v%", "X", 1, "abc abc", "aXc abc")]
+        [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Wildcards, "a?c", "X", 0, "abc a*c", "X X")]
+        [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Wildcards, "a\\*c$", "X", 0, "a*c\r\na*cb", "X\r\na*cb")]
+        [InlineData(StringTransformType.Delete, StringTransformSearchSyntax.Wildcards, "b*c", "", 0, "abbbcd", "ad")]
+        [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.RegularExpression, "(\\d+)", "<$1>", 0, "a1b22", "a<1>b<22>")]
+        [InlineData(StringTransformType.InsertBefore, StringTransformSearchSyntax.RegularExpression, "\\d", "#", 2, "a1b22", "a#1b#22")]
+        [InlineData(StringTransformType.InsertAfter, StringTransformSearchSyntax.Literal, "b", "#", 0, "abcb", "ab#cb#")]
+        [InlineData(StringTransformType.InsertBefore, StringTransformSearchSyntax.Literal, "b", "#", 0, "abc", "a#bc")]
+        [InlineData(StringTransformType.DeleteEverythingBefore, StringTransformSearchSyntax.Literal, "c", "", 0, "abcabc", "cabc")]
+        [InlineData(StringTransformType.DeleteEverythingAfter, StringTransformSearchSyntax.RegularExpression, "b.", "", 0, "abcabc", "abc")]
+        [InlineData(StringTransformType.Prepend, StringTransformSearchSyntax.Wildcards, "", "\\x3E ", 0, "abc", "> abc")]
+        [InlineData(StringTransformType.Append, StringTransformSearchSyntax.Wildcards, "", "!", 0, "abc", "abc!")]
+        public void SearchAndReplace(StringTransformType type, StringTransformSearchSyntax syntax, string search, string newText, int max, string source, string expected)
+        {
+            var transform = new StringTransformAction
+            {
+                Source = DataTarget.CreateDataTarget(source.Replace("\\r\\n", "\r\n")), Type = type, SearchSyntax = syntax,
+                SearchText = search, NewText = newText, MaxOccurrences = max, OutputVariableName = "out"
+            };
+            var ctx = Run(Group(new ActionGroup(), Set("v", "b"), transform));
+            Assert.Equal(expected.Replace("\\r\\n", "\r\n"), ctx.Variables["out"]);
         }
     }
 }
