@@ -1,12 +1,10 @@
 using System;
-using System.Transactions;
 using System.Xml.Serialization;
 using Seagull.Framework;
 using Seagull.Framework.Serialization;
 using Seagull.Framework.Utility;
 using Seagull.Integrations.Properties;
 using Seagull.Repository.FileTargets;
-using Seagull.Services.Integration.ProcessManagement.Core;
 
 namespace Seagull.Integrations.Actions
 {
