@@ -26,12 +26,12 @@ namespace Seagull.Integrations.Actions
         /// <summary>
         /// This will be invoked if SDK failed to deployment the file.
         /// </summary>
-        public event Action<IntegrationAction, Exception, int> OnDeploymentFailedEvent;
+        public event Action<IntegrationAction, Exception, int> OnDeploymentFailedEvent = delegate { };
 
         /// <summary>
         /// This will be invoked on deployment action progress status change
         /// </summary>
-        public event Action<IntegrationAction, string> OnDeploymentStatusChangedEvent;
+        public event Action<IntegrationAction, string> OnDeploymentStatusChangedEvent = delegate { };
 
         #endregion Events
 
@@ -240,8 +240,6 @@ namespace Seagull.Integrations.Actions
         /// </summary>
         protected override ActionContext OnRun(ActionContext actionContext, IntegrationAction actionProperties)
         {
-            // Both events are invoked without a null check, so they need subscribers before the
-            // action runs.
             Seagull.Services.Integration.Management.IntegrationFile deployedIntegrationFile = null;
             DeployMethod dm = DeployMethod.DeployOnDemand;
 
@@ -300,9 +298,8 @@ namespace Seagull.Integrations.Actions
         /// </summary>
         private void RetryDeploymentInCaseOfFailure(ActionContext actionContext)
         {
-            // A default token is never cancelled, so its handle is never signaled. Each WaitAny
-            // below simply waits out its timeout.
-            CancellationToken ct = default(CancellationToken);
+            // Cancelling the action signals the handle, which ends the waits below.
+            CancellationToken ct = CancelToken;
             // Seconds are converted to milliseconds: 30 becomes 30000.
             int timeBetweenRetries = TimeBetweenRetries * 1000;
             Seagull.Services.Integration.Management.IntegrationFile result = null;
@@ -315,7 +312,7 @@ namespace Seagull.Integrations.Actions
                 if (RetryWhenServiceStarts)
                 {
                     // When the service is not alive, IsAlive is polled once a second with no upper
-                    // limit. The loop ends only when the service answers.
+                    // limit. The loop ends only when the service answers or the action is cancelled.
                     isAlive = integrationService.IsAlive();
                     if (!isAlive)
                     {

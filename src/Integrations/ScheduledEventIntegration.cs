@@ -144,8 +144,8 @@ namespace Seagull.Integrations.Integrations
         /// <returns>If the a given date and time in the week based on another given date and time.</returns>
         private static bool SameWeek(DateTime value, DateTime check)
         {
-            return value.Year == check.Year && value.Month == check.Month
-                && GetWeekOfMonth(value) == GetWeekOfMonth(check);
+            // Weeks run Sunday to Saturday, also across the end of a month.
+            return value.Date.AddDays(-(int)value.DayOfWeek) == check.Date.AddDays(-(int)check.DayOfWeek);
         }
 
         /// <summary>
@@ -371,16 +371,22 @@ namespace Seagull.Integrations.Integrations
                                 ? dayArray
                                 : dayArray.Where(d => d >= (int)lastRun.DayOfWeek).OrderBy(d => d).ToArray();
 
-                            foreach (var d in runningDayArray)
+                            // The last week can end before a chosen weekday. With Last, that weekday is
+                            // then taken from the week before, which comes earlier, so it is tried first.
+                            var lastWeek = w == WeeksInMonth(i, m) && weeksOfTheMonth.HasFlag(WeeksOfTheMonth.Last);
+                            foreach (var d in runningDayArray.OrderBy(d => lastWeek && !CreateDateTime(i, m, w, d, startTime).HasValue ? 0 : 1))
                             {
                                 var runningDate = CreateDateTime(i, m, w, d, startTime);
+                                if (!runningDate.HasValue && lastWeek)
+                                    runningDate = CreateDateTime(i, m, w - 1, d, startTime);
+
                                 // This week has no such weekday inside the month, so the weekday
                                 // is skipped.
                                 if (!runningDate.HasValue)
                                 {
                                     if (actionContext != null)
                                     {
-                                        var weekName = CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(daysOfTheWeek.ToDayOfWeek());
+                                        var weekName = CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(((DaysOfTheWeek)(1 << d)).ToDayOfWeek());
                                         var monthName = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(m);
                                         this.WriteMessage(
                                             actionContext,
