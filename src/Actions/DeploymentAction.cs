@@ -264,11 +264,11 @@ namespace Seagull.Integrations.Actions
 
                 // The timestamp is taken just before the call, so it marks the start of the
                 // attempt.
-                Variables.DeploymentTimeStamp = DateTime.Now;
+                actionContext.Variables.DeploymentTimeStamp = DateTime.Now;
 
                 deployedIntegrationFile = integrationService.DeployIntegrationFileFromContent(DeploySettings, out dm);
 
-                Variables.DeployedIntegrationFile = deployedIntegrationFile;
+                actionContext.Variables.DeployedIntegrationFile = deployedIntegrationFile;
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -349,11 +349,11 @@ namespace Seagull.Integrations.Actions
                                                                 Path.GetFileName(SourcePath), Server, retryCount);
                             OnDeploymentStatusChangedEvent(this, retryStatus);
 
-                            Variables.DeploymentTimeStamp = DateTime.Now;
+                            actionContext.Variables.DeploymentTimeStamp = DateTime.Now;
                             result = integrationService.DeployIntegrationFileFromContent(deploySettings, out dm);
 
                             // The variable is overwritten by every attempt, including with null.
-                            Variables.DeployedIntegrationFile = result;
+                            actionContext.Variables.DeployedIntegrationFile = result;
                             if (result != null)
                             {
                                 break;
