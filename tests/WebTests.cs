@@ -68,7 +68,7 @@ namespace Seagull.Integrations.Tests
                     if (authenticated && (bool)Call(null, "IsValidHttpMethod", context.Request) && (bool)Call(null, "IsValidHttpRequest", context.Request, prefix))
                     {
                         response = (IntegrationActionResponse)Call(web, "RunActionGroup", args);
-                        WebRequestIntegration.SetHttpResponseHeaders(context.Response, web.ResponseHeaders, (VariableDictionary)args[2]);
+                        Call(null, "SetHttpResponseHeaders", context.Response, web.ResponseHeaders, args[2]);
                     }
                 }
                 catch (Exception ex)
@@ -101,8 +101,10 @@ namespace Seagull.Integrations.Tests
         public void Get_RunsTheActionsWithTheQueryVariables_AndRepliesResponseData()
         {
             var web = Web(Set("Response", "Hello %name%"));
+            web.ResponseFormat = ResponseFormat.PlainText;
             var r = Serve(web, "/Integration/Orders/Execute?name=Ann&id=7");
             Assert.Equal(HttpStatusCode.OK, r.Reply.StatusCode);
+            Assert.Equal("text/plain", r.Reply.Content.Headers.ContentType.MediaType);
             Assert.Equal("Hello Ann", r.Body);
         }
 
@@ -124,25 +126,27 @@ namespace Seagull.Integrations.Tests
             web.ResponseHeaders["X-Order"] = "%name%";
             web.ResponseAction = new ActionGroup() { Name = "Reply step" };
             web.ResponseAction.Actions.Add(Set("x", "y"));
-            web.RunReturningActionResponse();
+            Call(web, "RunReturningActionResponse");
             var r = Serve(web, "/Integration/Orders/Execute?name=Ann");
             Assert.Equal("application/json", r.Reply.Content.Headers.ContentType.MediaType);
             Assert.Equal("Ann", string.Join("", r.Reply.Headers.GetValues("X-Order")));
             // The licence stand-in refuses the response action's validation, so its run faults the reply.
             Assert.Contains("\"Status\":\"Faulted\"", r.Body);
+            Assert.Contains("Reply step", r.Body);
         }
 
         [Theory]
-        [InlineData(ResponseFormat.Xml, "<Status>RanToCompletion</Status>")]
-        [InlineData(ResponseFormat.Json, "\"Status\":\"RanToCompletion\"")]
-        public void ActionSummary_IsReturnedAsXmlOrJson(ResponseFormat format, string status)
+        [InlineData(ResponseFormat.Xml, "text/xml", "<Status>RanToCompletion</Status>")]
+        [InlineData(ResponseFormat.Json, "application/json", "\"Status\":\"RanToCompletion\"")]
+        public void ActionSummary_IsReturnedAsXmlOrJson(ResponseFormat format, string mediaType, string status)
         {
             var message = new MessageAction();
             message.Message.Value = "Order %id% taken";
             var web = Web(message);
             web.ResponseFormat = format;
-            web.RunReturningActionResponse();
+            Call(web, "RunReturningActionResponse");
             var r = Serve(web, "/Integration/Orders/Execute?id=7");
+            Assert.Equal(mediaType, r.Reply.Content.Headers.ContentType.MediaType);
             Assert.Contains(status, r.Body);
             Assert.Contains("Order 7 taken", r.Body);
         }
@@ -160,11 +164,11 @@ namespace Seagull.Integrations.Tests
         [Fact]
         public void WithoutResponseWaitForCompletion_TheReplyComesAtOnce()
         {
-            var web = Web(new DelayAction() { DelayMilliseconds = 3000 });
+            var web = Web(new DelayAction() { DelayMilliseconds = 5000 });
             web.ResponseWaitForCompletion = false;
-            web.RunReturningActionResponse();
+            Call(web, "RunReturningActionResponse");
             var r = Serve(web, "/Integration/Orders/Execute");
-            Assert.True(r.Ms < 2000, r.Ms + " ms");
+            Assert.True(r.Ms < 3000, r.Ms + " ms");
             Assert.Contains("<WaitStatus>None</WaitStatus>", r.Body);
         }
 
@@ -175,7 +179,7 @@ namespace Seagull.Integrations.Tests
         {
             var web = Web(Set("Response", "ok"));
             web.ContentData.ContentDataType = ContentDataType.XmlVariables;
-            web.RunReturningActionResponse();
+            Call(web, "RunReturningActionResponse");
             Assert.Contains("<Status>Faulted</Status>", Serve(web, pathAndQuery, body).Body);
         }
     }

@@ -700,8 +700,8 @@ namespace Seagull.Integrations.Integrations
 
                 contextVariableDictionary = actionContext.Variables;
                 WriteEventMessage(actionContext, Resources.Msg_IntegrationEvent, this.DisplayName);
-                actionGroup.Run(actionGroupWaitResponse, actionContext, runAsync: false,
-                    creationOptions: TaskCreationOptions.LongRunning | TaskCreationOptions.AttachedToParent);
+                actionGroup.Run(actionGroupWaitResponse, actionContext, validate: false,
+                    taskCreationOptions: TaskCreationOptions.LongRunning | TaskCreationOptions.AttachedToParent);
 
                 bool expectingActionGroupResponse = false;
                 if (state.Properties.SendResponseToClient)
