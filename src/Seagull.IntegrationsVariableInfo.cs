@@ -26,11 +26,6 @@ namespace Seagull.Integrations
             _sampleValueProvider = variableInfo._sampleValueProvider;
         }
 
-        public VariableInfo(string variableName, Type variableType)
-            : this(variableName, variableType, (Func<object>)null)
-        {
-        }
-
         public VariableInfo(string variableName, Type variableType, object sampleValue)
         {
             VariableName = variableName;

@@ -140,15 +140,13 @@ namespace Seagull.Integrations.Tests
         [InlineData(ResponseFormat.Json, "application/json", "\"Status\":\"RanToCompletion\"")]
         public void ActionSummary_IsReturnedAsXmlOrJson(ResponseFormat format, string mediaType, string status)
         {
-            var message = new MessageAction();
-            message.Message.Value = "Order %id% taken";
-            var web = Web(message);
+            var web = Web(new DelayAction() { Name = "Pause", DelayMilliseconds = 1 });
             web.ResponseFormat = format;
             Call(web, "RunReturningActionResponse");
-            var r = Serve(web, "/Integration/Orders/Execute?id=7");
+            var r = Serve(web, "/Integration/Orders/Execute");
             Assert.Equal(mediaType, r.Reply.Content.Headers.ContentType.MediaType);
             Assert.Contains(status, r.Body);
-            Assert.Contains("Order 7 taken", r.Body);
+            Assert.Contains("waited 1 milliseconds", r.Body);
         }
 
         [Fact]
