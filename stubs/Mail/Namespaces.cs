@@ -1,0 +1,5 @@
+// Namespaces of outside libraries that the e-mail files import without using a type from them.
+namespace Seagull.Framework.Net.Mail { }
+namespace Seagull.Performance.APM { }
+namespace Seagull.Performance.IPC { }
+namespace Seagull.Services.Services { }
