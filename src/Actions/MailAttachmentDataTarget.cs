@@ -189,7 +189,7 @@ namespace Seagull.Integrations.Actions
             var dataTarget = mailAttachmentDataTarget.Source;
             if (dataTarget.DataSystem is FileDataSystem)
             {
-                var extension = Path.GetExtension((dataTarget.DataSystem as FileDataSystem).File.Path);
+                var extension = System.IO.Path.GetExtension((dataTarget.DataSystem as FileDataSystem).File.Path);
 
                 if (extension.Equals(".Pdf", StringComparison.InvariantCultureIgnoreCase))
                 {

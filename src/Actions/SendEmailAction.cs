@@ -206,12 +206,12 @@ namespace Seagull.Integrations.Actions
       {
         ValidateAddresses(properties.From, "From", properties.DisplayName);
         // From must yield exactly one address. Zero and more than one are rejected separately.
-        if (EmailAddress.ExtractAddresses(From).Count == 0)
+        if (EmailAddress.ExtractAddresses(properties.From).Count == 0)
         {
           throw new InvalidIntegrationActionException(Resources.Msg_SendEmailAction_FromAddressEmpty,
                                                       properties.DisplayName);
         }
-        if (EmailAddress.ExtractAddresses(From).Count > 1)
+        if (EmailAddress.ExtractAddresses(properties.From).Count > 1)
         {
           throw new InvalidIntegrationActionException(Resources.Msg_SendEmailAction_MoreThanOneFromAddress,
                                                       properties.DisplayName);

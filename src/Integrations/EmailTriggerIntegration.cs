@@ -356,7 +356,7 @@ namespace Seagull.Integrations.Integrations
                 variableInfoList.Add(new VariableInfo("EmailContentDescription", typeof(string), "Description"));
                 variableInfoList.Add(new VariableInfo("EmailContentLocation", typeof(string), "http://www.sample.com/images/ietflogo.gif"));
                 variableInfoList.Add(new VariableInfo("EmailContentType", typeof(string), string.Empty));
-                variableInfoList.Add(new VariableInfo("EmailImportance", typeof(MailPriority)));
+                variableInfoList.Add(new VariableInfo("EmailImportance", typeof(System.Net.Mail.MailPriority)));
                 variableInfoList.Add(new VariableInfo("EmailDateReceived", typeof(string), DateTime.Now.ToShortDateString()));
                 variableInfoList.Add(new VariableInfo("EmailDateSent", typeof(string), DateTime.Now.ToShortDateString()));
                 variableInfoList.Add(new VariableInfo("EmailMimeVersion", typeof(string), "1.0"));
