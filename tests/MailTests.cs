@@ -1,11 +1,16 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Mail;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using OpenPop.Mime;
 using OpenPop.Pop3;
 using Seagull.Integrations.Actions;
+using Seagull.Integrations.Integrations;
 using Seagull.Repository.FileTargets;
 using Xunit;
 
@@ -64,6 +69,135 @@ namespace Seagull.Integrations.Tests
             var folder = Path.Combine(Path.GetTempPath(), "mailtests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        static object Call(object target, string name, params object[] args)
+        {
+            var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .Single(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(target, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        /// <summary>
+        /// One poll of the trigger: the steps of OnRun and ProcessTrigger past KeepRunning, which
+        /// the licence check refuses.
+        /// </summary>
+        static void Poll(EmailTriggerIntegration trigger, ActionContext context)
+        {
+            Call(trigger, "OnRunValidate", context, trigger, CancellationToken.None);
+            Call(trigger, "ConnectAndRetrieveMessages", new object[] { null });
+            var matched = Call(Call(trigger, "get_EmailMessages"), "GetMatchedMessages", trigger.Subject, trigger.SubjectFilterType == FilterType.RegularExpression);
+            foreach (TriggerMailMessage message in (IEnumerable)Call(trigger, "RemoveDeletedMessages", matched))
+            {
+                if (trigger.EmailDetectionAction == EmailArrivalAction.ForwardAndDelete)
+                    Call(trigger, "ForwardEmail", message, new MailAddressCollection { trigger.ForwardTo }, trigger.MailSetup.Smtp.EmailAddressFrom, context);
+                var parts = trigger.ContentSource == MailContentSource.Attachments ? message.MimeMessage.FindAllAttachments() : new List<MessagePart> { null };
+                foreach (var attachment in parts)
+                {
+                    Call(trigger, "SetEmailTriggerVariables", context, message.EmailBody, message.Header);
+                    if (attachment == null)
+                    {
+                        Call(trigger, "SetEventDataVariables", context, message.EmailBody);
+                        Call(trigger, "SaveDataToFile", trigger.BodyFileEncoding.ToSystemTextEncoding().GetBytes(message.EmailBody), trigger.BodyFile, context);
+                    }
+                    else
+                    {
+                        Call(trigger, "SetEventDataVariables", context, attachment, trigger.AttachmentInputEncoding.ToSystemTextEncoding());
+                        Call(trigger, "SetAttachmentVariables", context, attachment);
+                        var file = Call(trigger, "GetFilePathAttachment", trigger.AttachmentFolder, attachment.FileName, CancellationToken.None);
+                        Call(trigger, "SaveDataToFile", attachment.Body, file, context);
+                    }
+                    Call(trigger, "FireActions", context);
+                }
+                Call(trigger, "DeleteTriggerMessage", message);
+            }
+            Call(trigger, "QuitPop3Connection");
+            Call(trigger, "DisconnectTcpStream");
+        }
+
+        static void Send(string subject, string body, params string[] attachments)
+        {
+            var message = new MailMessage("sender@example.com", Address, subject, body);
+            foreach (var name in attachments)
+                message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(name + " content")), name, "text/plain"));
+            new SmtpClient(Env("SEAGULL_SMTP_HOST"), int.Parse(Env("SEAGULL_SMTP_PORT"))).Send(message);
+        }
+
+        /// <summary>
+        /// Records what each run of the trigger's actions sees.
+        /// </summary>
+        public class RecordAction : IntegrationAction
+        {
+            public static readonly List<string> Seen = new List<string>();
+
+            protected override ActionContext OnRun(ActionContext actionContext, IntegrationAction actionCopy)
+            {
+                Seen.Add(actionContext.Variables["EventData"].ToString().Trim() + "|" + actionContext.Variables["EmailSubject"]);
+                return base.OnRun(actionContext, actionCopy);
+            }
+        }
+
+        [Fact]
+        public void Trigger_BodyRunsActionsForMatchingMailAndLeavesTheRest()
+        {
+            var folder = TempFolder();
+            Send("ORDER 1", "héllo body");
+            Send("Other", "x");
+            RecordAction.Seen.Clear();
+            var trigger = new EmailTriggerIntegration { Subject = "order*", MailSetup = Setup(), BodyFile = new FileTarget { Path = Path.Combine(folder, "body.txt") } };
+            trigger.Actions.Add(new RecordAction());
+            var context = new ActionContext();
+            Poll(trigger, context);
+
+            Assert.Equal(new[] { "héllo body|ORDER 1" }, RecordAction.Seen);
+            Assert.Equal("sender@example.com", (string)context.Variables["EmailFrom"]);
+            Assert.Equal("héllo body", File.ReadAllText(Path.Combine(folder, "body.txt")).Trim());
+            Assert.Equal("Other", Mailbox().Single().Headers.Subject);
+        }
+
+        [Fact]
+        public void Trigger_AttachmentsRunActionsPerAttachmentThenForwardAndDelete()
+        {
+            var folder = TempFolder();
+            Send("Att 7", "body", "a.txt", "b.txt");
+            RecordAction.Seen.Clear();
+            var trigger = new EmailTriggerIntegration
+            {
+                Subject = @"^Att \d+$", SubjectFilterType = FilterType.RegularExpression, MailSetup = Setup(),
+                ContentSource = MailContentSource.Attachments, AttachmentFolder = new FolderTarget { Path = folder },
+                EmailDetectionAction = EmailArrivalAction.ForwardAndDelete, ForwardTo = "fwd@example.com"
+            };
+            trigger.Actions.Add(new RecordAction());
+            Poll(trigger, new ActionContext());
+
+            Assert.Equal(new[] { "a.txt content|Att 7", "b.txt content|Att 7" }, RecordAction.Seen);
+            Assert.Equal("b.txt content", File.ReadAllText(Path.Combine(folder, "b.txt")));
+            var forwarded = Mailbox().Single();
+            Assert.Equal("fwd@example.com", forwarded.Headers.To.Single().Address);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, forwarded.FindAllAttachments().Select(part => part.FileName));
+        }
+
+        [Fact]
+        public void Trigger_ConnectionTestsSendFindAndDeleteTheTestMessage()
+        {
+            var trigger = new EmailTriggerIntegration { MailSetup = Setup() };
+            trigger.TestConnectPop3Server(CancellationToken.None);
+            trigger.TestSendMessage("Connection test 1", CancellationToken.None);
+            var found = trigger.TestCheckSentTestMessage("Connection test 1", CancellationToken.None, 10000);
+            Assert.Equal(Address, found.Header.To.Single().Address);
+            Assert.Empty(Mailbox());
+        }
+
+        [Fact]
+        public void Trigger_WrongPasswordIsReportedAsAuthenticationFailure()
+        {
+            Send("ORDER 2", "x");
+            var trigger = new EmailTriggerIntegration { MailSetup = Setup("wrong") };
+            var error = Assert.ThrowsAny<Exception>(() => Call(trigger, "ConnectAndRetrieveMessages", new object[] { null }));
+            Assert.Equal("Pop3AuthenticationFailed", error.GetType().GetProperty("ErrorCode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(error).ToString());
+            Assert.Contains("Authentication failed", error.Message);
+            Assert.Single(Mailbox());
         }
 
         [Fact]

@@ -1155,6 +1155,8 @@ namespace Seagull.Integrations.Integrations
             MailMessage message = new MailMessage();
             EmailAddress.SetFromAddress(message, sender, true);
             message.Subject = testSubject;
+            // Mono's SmtpClient fails on a null Body, which .NET reads as empty.
+            message.Body = string.Empty;
             message.BodyEncoding = Encoding.UTF8;
 
             MailAddress testReceiver = new MailAddress(mailSetup.Pop3.EmailAddress);

@@ -53,7 +53,7 @@ namespace OpenPop.Mime
         /// </summary>
         public MailMessage ToMailMessage()
         {
-            var mail = new MailMessage();
+            var mail = new MailMessage { Body = string.Empty };
             if (Headers.From != null && Headers.From.HasValidMailAddress)
                 mail.From = Headers.From.MailAddress;
             if (Headers.Sender != null && Headers.Sender.HasValidMailAddress)
