@@ -119,6 +119,7 @@ namespace Seagull.Integrations.Tests
         static void Send(string subject, string body, params string[] attachments)
         {
             var message = new MailMessage("sender@example.com", Address, subject, body);
+            message.CC.Add("cc@example.com");
             foreach (var name in attachments)
                 message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(name + " content")), name, "text/plain"));
             new SmtpClient(Env("SEAGULL_SMTP_HOST"), int.Parse(Env("SEAGULL_SMTP_PORT"))).Send(message);
@@ -175,6 +176,7 @@ namespace Seagull.Integrations.Tests
             Assert.Equal("b.txt content", File.ReadAllText(Path.Combine(folder, "b.txt")));
             var forwarded = Mailbox().Single();
             Assert.Equal("fwd@example.com", forwarded.Headers.To.Single().Address);
+            Assert.Empty(forwarded.Headers.Cc);
             Assert.Equal(new[] { "a.txt", "b.txt" }, forwarded.FindAllAttachments().Select(part => part.FileName));
         }
 
@@ -220,11 +222,9 @@ namespace Seagull.Integrations.Tests
             action.Attachments.Add(new MailAttachmentDataTarget { Name = "data.txt", Source = DataTarget.CreateDataTarget("data %Num%") });
             action.Attachments.Add(new MailAttachmentFolderTarget { Name = "folder", Folder = new FolderTarget { Path = attachmentFolder } });
             var view = new MailAlternateBody { ContentType = MailContentType.TextHtml, Source = DataTarget.CreateDataTarget("<img src=\"cid:logo\">") };
-            view.LinkedResources.Add(new MailLinkedResource
-            {
-                ContentType = MailContentType.ImageGif, ContentId = "logo", ContentLinkUri = "cid:logo",
-                Source = new DataTarget { DataSystem = new FileDataSystem(Path.Combine(folder, "logo.gif"), ActionTextEncoding.Binary) }
-            });
+            var resource = new MailLinkedResource { ContentType = MailContentType.ImageGif, ContentId = "logo", ContentLinkUri = "cid:logo" };
+            resource.Source.Path = Path.Combine(folder, "logo.gif");
+            view.LinkedResources.Add(resource);
             action.AlternateViews.Add(view);
 
             var context = new ActionContext();

@@ -52,10 +52,11 @@ namespace Seagull.Integrations.Actions
 
         public void InitializeProperties_MailLinkedResource()
         {
-            // By default the source is a file, sent as plain text.
+            // By default the source is a file, read as bytes: ToLinkedResource sends ValueBytes,
+            // which a file gives only in Binary mode.
             Source = new DataTarget()
                 {
-                    DataSystem = new FileDataSystem()
+                    DataSystem = new FileDataSystem() { Encoding = ActionTextEncoding.Binary }
                 };
             ContentType = MailContentType.TextPlain;
             ContentLinkUri = String.Empty;

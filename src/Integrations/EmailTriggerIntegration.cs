@@ -259,7 +259,7 @@ namespace Seagull.Integrations.Integrations
                         throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpUsername, DisplayName);
 
                     if (!MailSetup.Smtp.UsePop3Setting && string.IsNullOrEmpty(MailSetup.Smtp.Password.Value))
-                        throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpUsername, DisplayName);
+                        throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpPassword, DisplayName);
                 }
             }
 
@@ -403,6 +403,8 @@ namespace Seagull.Integrations.Integrations
 
             MailMessage message = received.MimeMessage.ToMailMessage();
             message.To.Clear();
+            message.CC.Clear();
+            message.Bcc.Clear();
             foreach (MailAddress item in addresses)
                 message.To.Add(item);
 
