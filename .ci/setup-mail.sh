@@ -6,8 +6,10 @@ export SEAGULL_SMTP_HOST=127.0.0.1 SEAGULL_SMTP_PORT="${SEAGULL_SMTP_PORT:-2525}
 export SEAGULL_MAIL_USER=seagull SEAGULL_MAIL_PASSWORD=secret SEAGULL_MAIL_ADDRESS=seagull@example.com
 (
   set -e
-  command -v dovecot >/dev/null && /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null ||
+  if ! command -v dovecot >/dev/null || ! /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null; then
+    apt-get update -qq >/dev/null
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-pop3d python3-aiosmtpd >/dev/null 2>&1
+  fi
   d="$SEAGULL_MAIL_DIR"; src="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)/tests/data/mail"
   mkdir -p "$d"/run "$d"/state "$d"/Maildir/{new,cur,tmp}
   sed -e "s|@DIR@|$d|g" -e "s|@PORT@|$SEAGULL_POP3_PORT|g" "$src/dovecot.conf" > "$d/dovecot.conf"
