@@ -1533,14 +1533,14 @@ namespace Seagull.Integrations.Integrations
             filePathRenameRecord = null;
             string fileName = Path.GetFileName(oldEventFileTargetPath);
 
-            //newExtension == null || "" means not changing file extension
+            //newExtension == null || "" means dropping the file extension
             newExtension = newExtension == null ? string.Empty : newExtension;
-            string newFile = Path.Combine(newFolder.Path, System.IO.Path.ChangeExtension(fileName, newExtension));
+            string newFile = Path.Combine(newFolder.Path, System.IO.Path.ChangeExtension(fileName, newExtension.Length == 0 ? null : newExtension));
 
             newFileTarget = ConvertToFileTarget(newFile, newFolder.FileSystem, cancellable, true);
 
             CancellationToken cancelToken = cancellable ? CancelToken : CancellationToken.None;
-            if (collisionOperation != FileOperation.Serialize || fileRenameIndexCache.Get(newFile) == null)
+            if (collisionOperation != FileOperation.Serialize || fileRenameIndexCache.GetOrNull(newFile) == null)
             {
                 //不冲突
                 if ((allowedNewFileTarget != null && FileTarget.IsSamePath(allowedNewFileTarget, newFileTarget))|| !newFileTarget.File.ExistsOrReserved(CancelToken))
@@ -1549,7 +1549,7 @@ namespace Seagull.Integrations.Integrations
                 }
             }
 
-            if (collisionOperation == FileOperation.Overwrite)
+            if (collisionOperation == FileOperation.Replace)
             {
                 //覆盖
                 DeleteFileNoException(newFileTarget);
@@ -1559,7 +1559,7 @@ namespace Seagull.Integrations.Integrations
                 }
             }
 
-            int iIndex1 = newFile.LastIndexOf("." + newExtension);
+            int iIndex1 = newExtension.Length == 0 ? newFile.Length : newFile.LastIndexOf("." + newExtension);
 
             //Unique file name requirement
             if (collisionOperation == FileOperation.Timestamp)
@@ -1577,7 +1577,7 @@ namespace Seagull.Integrations.Integrations
             }
 
             //存在则获取RenameIndex
-            int renameIndex = (int?)fileRenameIndexCache.Get(newFile) ?? 1; //Default to be 1
+            int renameIndex = (int?)fileRenameIndexCache.GetOrNull(newFile) ?? 1; //Default to be 1
 
             //Unique file name requirement
             while (true)
