@@ -110,7 +110,7 @@ namespace Seagull.Integrations.Actions
             }
         }
 
-        protected override Seagull.Framework.Integration.ActionContext OnRun(Seagull.Framework.Integration.ActionContext actionContext, IntegrationAction actionCopy)
+        protected override ActionContext OnRun(ActionContext actionContext, IntegrationAction actionCopy)
         {
             TransformTextToRecordSetAction prop = actionCopy as TransformTextToRecordSetAction;
             string filePathName = string.Empty;

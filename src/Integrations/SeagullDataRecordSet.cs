@@ -213,10 +213,10 @@ namespace Seagull.Integrations.Integrations
 
             if (DetectionMethod is FieldIncreasingDbDetectionMethod)
             {
-                // For example, a DefaultLastValue of 42 yields "(field > 42)", selecting only rows
-                // added after the last one seen.
+                // For example, a DefaultLastValue of 42 yields "(field >= 42)": the threshold is
+                // already one past the last row seen, so only rows added after it are selected.
                 var lastRowID = (DetectionMethod as FieldIncreasingDbDetectionMethod).DefaultLastValue.ToString();
-                queryData = new QueryData("(", ")", realFieldName, "", DbOperator.GreaterThan, operatorToNext);
+                queryData = new QueryData("(", ")", realFieldName, "", DbOperator.GreaterThanOrEqualTo, operatorToNext);
                 queryData.SetCriteria(lastRowID);
             }
             else if (DetectionMethod is FieldTimestampDbDetectionMethod)
@@ -224,7 +224,7 @@ namespace Seagull.Integrations.Integrations
                 // The timestamp is sent with a space separator and milliseconds, unlike the
                 // T-separated format used for reading.
                 var lastDateTime = ((DetectionMethod as FieldTimestampDbDetectionMethod).DefaultLastValue).ToString("yyyy-MM-dd HH:mm:ss.fff");
-                queryData = new QueryData("(", ")", realFieldName, "", DbOperator.GreaterThan, operatorToNext);
+                queryData = new QueryData("(", ")", realFieldName, "", DbOperator.GreaterThanOrEqualTo, operatorToNext);
                 queryData.SetCriteria(lastDateTime);
             }
             else if (DetectionMethod is FieldValueChangeDbDetectionMethod)
@@ -386,7 +386,7 @@ namespace Seagull.Integrations.Integrations
 
                 // Schema column i corresponds to _fields[i], so the schema needs at least as many
                 // columns as there are fields.
-                dbRecordSet.Tables[0].Columns[i].ColumnName = _fields[i].DisplayNameWithoutBrackets;
+                dbRecordSet.Tables[0].Columns[i].ColumnName = columnName.DisplayNameWithoutBrackets;
             }
 
             if (DetectionMethod != null && dbRecordSet != null && dbRecordSet.Tables.Count > 0 && dbRecordSet.Tables[0].Rows.Count > 0)
@@ -599,10 +599,10 @@ namespace Seagull.Integrations.Integrations
                         {
                             dbCmd = dbConnection.CreateCommand();
 
-                            if (hasIdentityField)
+                            if (hasIdentityField && !(dbConnection is MySQLCDataDbConnection))
                             {
                                 // IDENTITY_INSERT lets the source identity values be inserted as
-                                // they are.
+                                // they are. MySQL takes them as they are without it.
                                 dbCmd.CommandText = string.Format("SET IDENTITY_INSERT {0} ON;INSERT INTO {0} ({1}) VALUES ({2})",
                                     destField.TableQuotedAndEscaped, fieldList, GetParameterList(realFieldNames));
                             }

@@ -14,8 +14,10 @@ using Seagull.Data.Databases;
 using Seagull.Data.TextFileClient;
 using Seagull.Data.XmlSerialization;
 
-namespace Seagull.Data.Core.DataAccess
+namespace Seagull.Data.Core
 {
+    using Seagull.Data.Core.DataAccess;
+
     public static class DatabaseInterfaceFactory
     {
         public static DatabaseInterface CreateDatabaseInterface(DatabaseConnectionData connectionData, RecordSetData recordSetData)
@@ -129,6 +131,10 @@ namespace Seagull.Data.Core.DataAccess
         internal abstract DatabaseRecordSet Read(SelectCommandData selectCommand, out DatabaseErrorCode errorCode, out string errorMessage);
     }
 
+}
+
+namespace Seagull.Data.Core.DataAccess
+{
     /// <summary>MySQL and MariaDB through MySqlConnector.</summary>
     public class MySqlDatabaseInterface : DatabaseInterface
     {
