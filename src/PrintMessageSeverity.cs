@@ -1,11 +1,8 @@
-using System;
-
 namespace Seagull.Integrations
 {
     /// <summary>
-    /// A scheduler severity with no match here (Debug, None) keeps the default, Information.
+    /// The severity of a print job message.
     /// </summary>
-    [Serializable]
     public enum PrintMessageSeverity
     {
         Information,
