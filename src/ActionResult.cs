@@ -21,7 +21,7 @@ namespace Seagull.Integrations
         [XmlElement("Properties")]
         public VariableDictionary PropertiesDictionary { get; set; }
 
-        public object Properties => PropertiesDictionary;
+        public dynamic Properties => PropertiesDictionary;
 
         [XmlArrayItem("PrintJobMessages")]
         [XmlArray("PrintJobMessages")]

@@ -995,9 +995,9 @@ namespace Seagull.Integrations
 
                     // Mantis #37501 - data file The '.' character, hexadecimal value 0x00, cannot be included in a name. 
 
-                    Byte[] newContent = Encoding.Convert(sr.CurrentEncoding, writer.Settings.Encoding, RemoveNullBytes(bytes));
+                    Byte[] newContent = Encoding.Convert(sr.CurrentEncoding, writer.Settings.Encoding, bytes);
 
-                    data = writer.Settings.Encoding.GetString(newContent);
+                    data = writer.Settings.Encoding.GetString(newContent).Replace("\0", String.Empty);
                     char[] skipControlChars = { '\r', '\n', '\t' };
                     Boolean parseAsHexadecimalEscapeSequence = true;
                     data = Seagull.Framework.Utility.CharacterAssistantConverter.EscapeControlChars(data, skipControlChars, parseAsHexadecimalEscapeSequence);

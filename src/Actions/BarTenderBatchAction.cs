@@ -276,7 +276,7 @@ namespace Seagull.Integrations.Actions
 							{
 								var schedulerException = res.Exception as Seagull.Services.PrintScheduler.ActionException;
 
-								messageString = schedulerException.ErrorCode.ToString() + " : " + schedulerException.Message;
+								messageString = schedulerException != null ? schedulerException.ErrorCode.ToString() + " : " + schedulerException.Message : res.Exception.Message;
 							}
 
 							throw new ActionException(Properties.Resources.Msg_Action_GeneralFailure, DisplayName, messageString);

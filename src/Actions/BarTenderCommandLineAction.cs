@@ -51,6 +51,7 @@ namespace Seagull.Integrations.Actions
             TypeName = MakeActionTypeName(Name);
 
             DatabaseFile = new FileTarget();
+            DatabaseFileEncoding = ActionTextEncoding.WindowsDefault;
             // Must equal the [DefaultValue] on the property, because XmlSerializer omits a value
             // equal to the attribute default. A saved "Response" is not written, so on load it
             // comes back as whatever this line assigns.
@@ -427,7 +428,7 @@ namespace Seagull.Integrations.Actions
                                     printResults.Exception
                                     as Seagull.Services.PrintScheduler.ActionException;
                             errorMessage =
-                                ex.ErrorCode + " : " + ex.Message;
+                                ex != null ? ex.ErrorCode + " : " + ex.Message : printResults.Exception.Message;
                         }
                         throw
                             new ActionException(
@@ -648,7 +649,7 @@ namespace Seagull.Integrations.Actions
                 // place.
                 var
                     filePath =
-                        Path.GetTempFileName();
+                        IO.Path.GetTempFileName();
                 using ( var
                             fileStream =
                                 new FileStream(

@@ -14,10 +14,11 @@ using Seagull.Integrations.Properties;
 using Path = Seagull.Repository.Path;
 using BtXmlAction = Seagull.Services.PrintScheduler.BtXmlAction;
 using BtXmlResult = Seagull.Services.PrintScheduler.BtXmlResult;
-using ActionMessage = Seagull.Services.PrintScheduler.ActionMessage;
 
 namespace Seagull.Integrations.Actions
 {
+    using ActionMessage = Seagull.Services.PrintScheduler.ActionMessage;
+
     [Serializable()]
     [System.Xml.Serialization.XmlRoot("PrintAction")]
     public class PrintAction : PrintActionBase

@@ -192,7 +192,7 @@ namespace Seagull.Integrations.Actions
             bool evaluateHandleExceptions = this is PrintAction;
             string printActionLogicErrorMessage = null;
 
-            foreach (ActionMessage actionMessage in btXmlResults.Messages)
+            foreach (Seagull.Services.PrintScheduler.ActionMessage actionMessage in btXmlResults.Messages)
             {
                 // Add this message to the workflow result.
                 PrintMessage message = PrintAction.FromServiceMessage(actionMessage);

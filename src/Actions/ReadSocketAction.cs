@@ -656,24 +656,4 @@ namespace Seagull.Integrations.Actions
 		}
 		#endregion Validation
 	}
-
-	[Serializable]
-	public class QueryPromptData
-	{
-		[DefaultValue("")]
-		[XmlAttribute]
-		public string Name { get; set; }
-
-		[DefaultValue("")]
-		[XmlAttribute]
-		public string Value { get; set; }
-
-		[XmlAttribute]
-		[DefaultValue("")]
-		public string UserPrompt { get; set; }
-
-		[XmlAttribute]
-		[DefaultValue("")]
-		public string DefaultReply { get; set; }
-	}
 }
