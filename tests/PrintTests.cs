@@ -53,9 +53,14 @@ namespace Seagull.Integrations.Tests
         {
             var action = new PrintAction { Document = "label.btw", Printer = "Zebra", CopiesPerSerialNumber = "2", SerialNumbers = "3", JobName = "%Job%" };
             action.RecordSets.Add(new RecordSetData { FileName = Path.Combine(_dir, "data.csv") });
+            action.RecordSets.Add(new RecordSetData { Type = RecordSetType.VariableName, DataSourceVariableName = "Rows" });
             action.NamedDataSources.Add("Lot", "A\u0001B");
+            var rows = new DbRecordSet();
+            rows.Tables.Add().Columns.Add("Part");
+            rows.Tables[0].Rows.Add("Bolt");
             var context = NewContext(_dir);
             context.Variables["Job"] = "Ship";
+            context.Variables["Rows"] = rows;
 
             Run(action, context);
 
@@ -67,6 +72,7 @@ namespace Seagull.Integrations.Tests
             var setup = print.Element("PrintSetup");
             Assert.Equal(new[] { "3", "2", "Zebra" }, new[] { "NumberSerializedLabels", "IdenticalCopiesOfLabel", "Printer" }.Select(n => (string)setup.Element(n)));
             Assert.Equal(Path.Combine(_dir, "data.csv"), (string)print.Element("RecordSet").Element("FileName"));
+            Assert.Contains("Bolt", (string)print.Elements("RecordSet").Last().Element("TextData"));
             Assert.Equal("A<#0x01>B", (string)print.Element("NamedSubString").Element("Value"));
         }
 
