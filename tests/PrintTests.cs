@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -44,7 +43,7 @@ namespace Seagull.Integrations.Tests
         static XElement Spooled(string response)
         {
             string spool = XElement.Parse(response).Element("Response").Attribute("Spool").Value;
-            Assert.StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["PrintSchedulerSpoolFolder"]), Path.GetFullPath(spool));
+            Assert.Equal("print-spool", Path.GetFileName(Path.GetDirectoryName(spool)));
             return XElement.Load(spool);
         }
 

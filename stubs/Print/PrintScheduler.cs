@@ -186,7 +186,7 @@ namespace Seagull.Services.PrintScheduler
                 }
 
                 token.ThrowIfCancellationRequested();
-                string spoolFolder = ConfigurationManager.AppSettings[SpoolFolderKey];
+                string spoolFolder = ReadSpoolFolderSetting();
                 if (string.IsNullOrWhiteSpace(spoolFolder))
                 {
                     spoolFolder = Path.Combine(Path.GetTempPath(), "PrintSchedulerSpool");
@@ -204,6 +204,17 @@ namespace Seagull.Services.PrintScheduler
                 result.Status = ActionStatus.Canceled;
             }
             return result;
+        }
+
+        /// <summary>
+        /// The setting is read from the configuration file on each job. Mono's shared
+        /// ConfigurationManager cache can come up empty when several threads load it at once.
+        /// </summary>
+        static string ReadSpoolFolderSetting()
+        {
+            var file = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            var setting = ConfigurationManager.OpenMappedExeConfiguration(file, ConfigurationUserLevel.None).AppSettings.Settings[SpoolFolderKey];
+            return setting == null ? null : setting.Value;
         }
 
         static BtXmlResult Fail(BtXmlResult result, ActionStatus status, Exception exception, string category, int id)
