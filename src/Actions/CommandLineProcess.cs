@@ -568,8 +568,9 @@ namespace Seagull.Integrations.Actions
         {
             IntPtr token = IntPtr.Zero;
 
-            // Verify the sessions
-            List<int> sessions = GetActiveSessions();
+            // Verify the sessions. Without the Windows session API there is no session to find.
+            List<int> sessions;
+            try { sessions = GetActiveSessions(); } catch (DllNotFoundException) { return IntPtr.Zero; }
             // No active session means no interactive token, so Launch uses another start path.
             if (sessions.Count < 1) return IntPtr.Zero;
 
