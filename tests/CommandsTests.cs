@@ -96,5 +96,44 @@ namespace Seagull.Integrations.Tests
             slow.ExecuteTimeout = 1500;
             Assert.IsType<TimeoutException>(Run(slow, out vars));
         }
+
+        private static IntegrationCommandScriptAction Script(string script)
+        {
+            var action = new IntegrationCommandScriptAction { MessagingEnabled = true, MinimumMessageLevel = ActionMessageLevel.Info };
+            action.Script.Value = script;
+            return action;
+        }
+
+        [Fact]
+        public void Script_SetEchoWaitRun()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var script = Script("%SET% greeting = hello world\n%ECHO% %greeting%!\n%WAIT% 10\n%RUN% echo %greeting% > " + file + "\n%END%\n%ECHO% not run");
+            dynamic vars;
+            Assert.Null(Run(script, out vars));
+            Assert.Equal("hello world", (string)vars["greeting"]);
+            Assert.Equal("hello world\n", File.ReadAllText(file));
+            var texts = script.MessageCollection.ToList().Select(m => m.Text).ToList();
+            Assert.Contains("hello world!", texts);
+            Assert.DoesNotContain("not run", texts);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void Script_BadLinesAreReported()
+        {
+            dynamic vars;
+            foreach (string line in new[] { "echo plain", "%SET% novalue", "%WAIT% soon", "%RUN% exit 3", "%NOPE% x" })
+                Assert.IsAssignableFrom<ActionException>(Run(Script(line), out vars));
+        }
+
+        [Fact]
+        public void Script_BtwRunsNestedCommandLinePrint_UpToTheLicenceRefusal()
+        {
+            dynamic vars;
+            var error = Run(Script("%BTW% /AF=\"label.btw\" /P /D\n%END%\nName,Qty\nBolt,5"), out vars);
+            Assert.IsType<InvalidIntegrationActionException>(error);
+            Assert.Contains("requires", error.Message);
+        }
     }
 }
