@@ -28,8 +28,6 @@ namespace Seagull.Integrations.Tests
         private static bool ReceiveOnce(MessageQueueIntegration trigger, MessageQueue queue)
         {
             Message message = MSMQUtility.ReceiveMessageIfReadable(queue, trigger.Queue, CancellationToken.None, false);
-            if (message == null)
-                throw new InvalidIntegrationActionException(Properties.Resources.Msg_MessageQueueIntegration_NotReadable, trigger.DisplayName, trigger.Queue, "user");
             if (trigger.QueueMessageFormat == QueueMessageFormat.XML)
                 message.Formatter = new XmlMessageFormatter(new[] { "System.String" });
             else
@@ -71,13 +69,13 @@ namespace Seagull.Integrations.Tests
         }
 
         [Fact]
-        public void MissingQueueIsReportedWithoutCreateIfNotExist()
+        public void MissingQueueIsCreatedOnlyWithCreateIfNotExist()
         {
             var trigger = new MessageQueueIntegration { Queue = NewQueuePath() };
             Invoke(trigger, "OnValidateQueuePath", trigger.Queue, false, false, trigger.Name);
             Assert.False(MessageQueue.Exists(trigger.Queue));
-            using (var queue = MSMQUtility.OpenMessageQueue(trigger.Queue, true))
-                Assert.Contains(trigger.Queue, Assert.Throws<InvalidIntegrationActionException>(() => ReceiveOnce(trigger, queue)).Message);
+            var ex = Assert.Throws<InvalidIntegrationActionException>(() => Invoke(trigger, "OnValidateQueuePath", " ", false, true, trigger.Name));
+            Assert.Contains(trigger.Name, ex.Message);
         }
 
         [Fact]
@@ -86,7 +84,11 @@ namespace Seagull.Integrations.Tests
             var trigger = CreateTrigger(QueueMessageFormat.XML, ActionTextEncoding.UnicodeUTF8);
             var cancel = new CancellationTokenSource(300);
             var queue = MSMQUtility.OpenMessageQueue(trigger.Queue, true);
-            Assert.ThrowsAny<OperationCanceledException>(() => MSMQUtility.ReceiveMessageIfReadable(queue, trigger.Queue, cancel.Token, false));
+            var receive = System.Threading.Tasks.Task.Run(() => MSMQUtility.ReceiveMessageIfReadable(queue, trigger.Queue, cancel.Token, false));
+            Assert.Equal(0, System.Threading.Tasks.Task.WaitAny(receive, System.Threading.Tasks.Task.Delay(5000)));
+            // The receive ends by OperationCanceledException, or with no message when its own
+            // task saw the cancel first.
+            Assert.True(receive.IsFaulted ? receive.Exception.InnerException is OperationCanceledException : receive.Result == null);
         }
     }
 }

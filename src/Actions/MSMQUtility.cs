@@ -47,22 +47,20 @@ namespace Seagull.Integrations.Actions
             cancelToken.ThrowIfCancellationRequested();
         }
 
-        static private Message ReceiveNonTransactionalMessage(MessageQueue messageQueue, string path, CancellationToken cancelToken)
+        static private Message ReceiveNonTransactionalMessage(MessageQueue messageQueue, CancellationToken cancelToken)
         {
-            // Mono's receive creates a missing queue and ends at once, with no message, on an
-            // empty one: the queue must exist, and the receive is tried again until a message
-            // comes.
-            while (MessageQueue.Exists(path))
+            while (true)
             {
                 IAsyncResult receiveAsyncResult = messageQueue.BeginReceive();
                 WaitAsyncResult(receiveAsyncResult,cancelToken);
                 Message message = messageQueue.EndReceive(receiveAsyncResult);
+                // Mono ends a receive at once, with no message, on an empty queue: it is tried
+                // again until a message comes.
                 if (message != null)
                     return message;
                 cancelToken.WaitHandle.WaitOne(500);
                 cancelToken.ThrowIfCancellationRequested();
             }
-            return null;
         }
 
         static private Message ReceiveTransactionalMessage(MessageQueue messageQueue, CancellationToken cancelToken)
@@ -240,7 +238,7 @@ namespace Seagull.Integrations.Actions
             if (transactional)
                 return ReceiveTransactionalMessage(messageQueue, cancelToken);
             else
-                return ReceiveNonTransactionalMessage(messageQueue, path, cancelToken);
+                return ReceiveNonTransactionalMessage(messageQueue, cancelToken);
         }
         
         internal static Message ReceiveMessageIfReadable(MessageQueue messageQueue, string path, CancellationToken cancelToken, bool transactional)
