@@ -1540,7 +1540,7 @@ namespace Seagull.Integrations.Integrations
             newFileTarget = ConvertToFileTarget(newFile, newFolder.FileSystem, cancellable, true);
 
             CancellationToken cancelToken = cancellable ? CancelToken : CancellationToken.None;
-            if (collisionOperation != FileOperation.Serialize || fileRenameIndexCache.GetOrNull(newFile) == null)
+            if (collisionOperation != FileOperation.Serialize || fileRenameIndexCache.Get(newFile) == null)
             {
                 //不冲突
                 if ((allowedNewFileTarget != null && FileTarget.IsSamePath(allowedNewFileTarget, newFileTarget))|| !newFileTarget.File.ExistsOrReserved(CancelToken))
@@ -1577,7 +1577,7 @@ namespace Seagull.Integrations.Integrations
             }
 
             //存在则获取RenameIndex
-            int renameIndex = (int?)fileRenameIndexCache.GetOrNull(newFile) ?? 1; //Default to be 1
+            int renameIndex = (int?)fileRenameIndexCache.Get(newFile) ?? 1; //Default to be 1
 
             //Unique file name requirement
             while (true)

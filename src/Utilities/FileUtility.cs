@@ -182,7 +182,7 @@ namespace Seagull.Integrations.Utilities
             else
             {
                 // test virgin release
-                if (overwriteFileOperation != OverwriteFileOperation.Serialize || fileRenameIndexCache.GetOrNull(destinationFile.Path) == null)
+                if (overwriteFileOperation != OverwriteFileOperation.Serialize || fileRenameIndexCache.Get(destinationFile.Path) == null)
                 {
                     var virginFileToken = ResourceTokenManager.Instance.AcquireToken(destinationFile.Path, "FilePathResourceType: {C4AB9432-299F-4235-BB1B-EF5C0C6D6460}");
 
@@ -243,7 +243,7 @@ namespace Seagull.Integrations.Utilities
             // Stays 0 when the cache already has an index, because the scan is skipped.
             int largestIndexInFolder = 0;
 
-            if (fileRenameIndexCache.GetOrNull(file.Path) == null)
+            if (fileRenameIndexCache.Get(file.Path) == null)
             {
                 // capture highest index number for this file in the folder
                 var filePattern = new Regex(string.Format(@"{0}\((?<serialNo>\d+)\){1}$", Regex.Escape(fileNameWithoutExtension), Regex.Escape(extension)));
@@ -285,7 +285,7 @@ namespace Seagull.Integrations.Utilities
                 var newFileName = string.Empty;
 
                 // The cached index wins. Otherwise the scanned next index is used, never below 1.
-                var suffixIndex = fileRenameIndexCache.GetOrNull(file.Path) != null ? (int)fileRenameIndexCache.GetOrNull(file.Path) : (largestIndexInFolder > 1 ? largestIndexInFolder : 1);
+                var suffixIndex = fileRenameIndexCache.Get(file.Path) != null ? (int)fileRenameIndexCache.Get(file.Path) : (largestIndexInFolder > 1 ? largestIndexInFolder : 1);
 
                 // Each name that is already reserved or exists on disk moves on to the next index.
                 // The loop ends only when a name is both reserved here and absent.
@@ -346,7 +346,7 @@ namespace Seagull.Integrations.Utilities
 
             lock (fileRenameIndexCache)
             {
-                var item = fileRenameIndexCache.GetOrNull(fileRenameRecord.OldName);
+                var item = fileRenameIndexCache.Get(fileRenameRecord.OldName);
                 if (item != null)
                 {
                     var index = (int)item;

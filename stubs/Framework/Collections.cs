@@ -21,14 +21,14 @@ namespace Seagull.Framework.Collections
         }
 
         /// <summary>
-        /// The cached value, or the type's default when the key is not cached.
+        /// The cached value, or null when the key is not cached.
         /// </summary>
-        public TValue Get(TKey key)
+        public object Get(TKey key)
         {
             lock (_values)
             {
                 TValue value;
-                return _values.TryGetValue(key, out value) ? value : default(TValue);
+                return _values.TryGetValue(key, out value) ? (object)value : null;
             }
         }
 

@@ -109,8 +109,8 @@ namespace Seagull.Framework.Utility
         {
             if (string.IsNullOrEmpty(printerName))
                 return string.Empty;
-            var match = Regex.Match(RunLpstat("-l -p " + printerName) ?? string.Empty, @"(?:Description|Interface):\s*(.+)");
-            return match.Success ? match.Groups[1].Value.Trim() : string.Empty;
+            var match = Regex.Match(RunCups("lpoptions", "-p " + printerName) ?? string.Empty, @"printer-make-and-model='([^']*)'");
+            return match.Success ? match.Groups[1].Value : string.Empty;
         }
 
         /// <summary>
@@ -126,9 +126,14 @@ namespace Seagull.Framework.Utility
 
         internal static string RunLpstat(string arguments)
         {
+            return RunCups("lpstat", arguments);
+        }
+
+        private static string RunCups(string command, string arguments)
+        {
             try
             {
-                var startInfo = new ProcessStartInfo("lpstat", arguments)
+                var startInfo = new ProcessStartInfo(command, arguments)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
