@@ -649,7 +649,7 @@ namespace Seagull.Integrations.Actions
                 // place.
                 var
                     filePath =
-                        IO.Path.GetTempFileName();
+                        System.IO.Path.GetTempFileName();
                 using ( var
                             fileStream =
                                 new FileStream(

@@ -62,7 +62,7 @@ namespace Seagull.Integrations.Actions
 		public SocketProtocol Protocol { get; set; }
 
 		[XmlAttribute]
-		[DefaultValue(5170)]
+		[DefaultValue(1024)]
 		public int Port { get; set; }
 
 		[XmlElement("TriggerEvent.CharacterNumber", typeof(CharacterNumberStreamDataEvent))]

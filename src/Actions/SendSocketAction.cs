@@ -130,7 +130,7 @@ namespace Seagull.Integrations.Actions
 			System.Text.Encoding encoding = this.Encoding.ToSystemTextEncoding();
 
 			// Get output as string value bytes
-			byte[] bytes = Source.ToStringValueBytes(encoding, variables, ValueSource.KeyFileAndValue, cancelToken);
+			byte[] bytes = Source.ToStringValueBytes(encoding, variables, 2, cancelToken);
 
 			// Get output as raw value bytes
 			return bytes ?? Source.ToValueBytes(variables, cancelToken);

@@ -70,7 +70,7 @@ namespace Seagull.Integrations.Actions
         }
 
         private bool _isConnectionFromStreamCache = true;
-        private static System.IO.Ports.SerialPort GetInBoundSerialPortConnection(Seagull.BarTender.Print.ActionContext actionContext)
+        private static System.IO.Ports.SerialPort GetInBoundSerialPortConnection(ActionContext actionContext)
         {
             object outboundConnection = null;
             // A missing entry or a non-serial value yields null, which the caller reports as an

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Text;
 using System.Xml.Serialization;
 using Seagull.Integrations.Integrations;
+using Seagull.Integrations.IO;
 
 namespace Seagull.Integrations.Actions
 {
