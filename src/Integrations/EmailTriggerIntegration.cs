@@ -259,7 +259,7 @@ namespace Seagull.Integrations.Integrations
                         throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpUsername, DisplayName);
 
                     if (!MailSetup.Smtp.UsePop3Setting && string.IsNullOrEmpty(MailSetup.Smtp.Password.Value))
-                        throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpUsername, DisplayName);
+                        throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyString_SmtpPassword, DisplayName);
                 }
             }
 
@@ -356,7 +356,7 @@ namespace Seagull.Integrations.Integrations
                 variableInfoList.Add(new VariableInfo("EmailContentDescription", typeof(string), "Description"));
                 variableInfoList.Add(new VariableInfo("EmailContentLocation", typeof(string), "http://www.sample.com/images/ietflogo.gif"));
                 variableInfoList.Add(new VariableInfo("EmailContentType", typeof(string), string.Empty));
-                variableInfoList.Add(new VariableInfo("EmailImportance", typeof(MailPriority)));
+                variableInfoList.Add(new VariableInfo("EmailImportance", typeof(System.Net.Mail.MailPriority)));
                 variableInfoList.Add(new VariableInfo("EmailDateReceived", typeof(string), DateTime.Now.ToShortDateString()));
                 variableInfoList.Add(new VariableInfo("EmailDateSent", typeof(string), DateTime.Now.ToShortDateString()));
                 variableInfoList.Add(new VariableInfo("EmailMimeVersion", typeof(string), "1.0"));
@@ -403,6 +403,8 @@ namespace Seagull.Integrations.Integrations
 
             MailMessage message = received.MimeMessage.ToMailMessage();
             message.To.Clear();
+            message.CC.Clear();
+            message.Bcc.Clear();
             foreach (MailAddress item in addresses)
                 message.To.Add(item);
 
@@ -1155,6 +1157,8 @@ namespace Seagull.Integrations.Integrations
             MailMessage message = new MailMessage();
             EmailAddress.SetFromAddress(message, sender, true);
             message.Subject = testSubject;
+            // Mono's SmtpClient fails on a null Body, which .NET reads as empty.
+            message.Body = string.Empty;
             message.BodyEncoding = Encoding.UTF8;
 
             MailAddress testReceiver = new MailAddress(mailSetup.Pop3.EmailAddress);
