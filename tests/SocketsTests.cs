@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Seagull.Framework.Serialization;
+using Seagull.Integrations.Actions;
+using Seagull.Integrations.Integrations;
+using Xunit;
+
+namespace Seagull.Integrations.Tests
+{
+    /// <summary>
+    /// Socket jobs against peers on 127.0.0.1; serial jobs on the socat pty pair of
+    /// .ci/setup-sockets.sh (SERIAL_TEST_PORT is the port, SERIAL_TEST_DEVICE the other end).
+    /// Actions run with validate: false, the serial trigger through its loop's steps.
+    /// </summary>
+    public class SocketsTests
+    {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static ActionContext Run(IntegrationAction action, ActionContext ctx = null)
+        {
+            ctx = ctx ?? new ActionContext();
+            action.Run(ctx, false);
+            try { action.Wait(); } catch (AggregateException) { }
+            return ctx;
+        }
+
+        private static string Messages(IntegrationAction action) => action.LastErrorMessage;
+
+        private static byte[] ReadToEnd(Socket socket)
+        {
+            var data = new MemoryStream();
+            var buffer = new byte[1024];
+            socket.ReceiveTimeout = 5000;
+            int n;
+            while ((n = socket.Receive(buffer)) > 0)
+                data.Write(buffer, 0, n);
+            return data.ToArray();
+        }
+
+        private static SendSocketAction Send(int port, DataTarget source) =>
+            new SendSocketAction { HostName = "127.0.0.1", Port = port, Source = source, KeepAlive = false };
+
+        [Fact]
+        public void SendSocket_Tcp_SendsTextInItsEncodingAndBytes()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var ctx = new ActionContext();
+            ctx.Variables["Name"] = "wörld";
+
+            var text = Send(port, new DataTarget { Value = "hello %Name%" });
+            text.Encoding = ActionTextEncoding.UnicodeUTF8;
+            Run(text, ctx);
+            using (var peer = listener.AcceptSocket())
+                Assert.Equal("hello wörld", Encoding.UTF8.GetString(ReadToEnd(peer)));
+
+            var binary = Send(port, new DataTarget { ValueBytes = new byte[] { 0, 1, 255 } });
+            binary.Encoding = ActionTextEncoding.Binary;
+            Run(binary, ctx);
+            using (var peer = listener.AcceptSocket())
+                Assert.Equal(new byte[] { 0, 1, 255 }, ReadToEnd(peer));
+            listener.Stop();
+            Assert.Equal(IntegrationActionStatus.RanToCompletion, binary.Status);
+        }
+
+        [Fact]
+        public void SendSocket_KeepAlive_SecondSendReusesThePooledSocket()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var group = new ActionGroup();
+            foreach (var text in new[] { "one;", "two" })
+            {
+                var send = Send(port, new DataTarget { Value = text });
+                send.KeepAlive = true;
+                group.Add(send);
+            }
+            Run(group);
+            using (var peer = listener.AcceptSocket())
+                Assert.Equal("one;two", Encoding.UTF8.GetString(ReadToEnd(peer)));
+            Assert.False(listener.Pending());
+            listener.Stop();
+        }
+
+        [Fact]
+        public void SendSocket_Udp_SendsDatagram()
+        {
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var action = Send(((IPEndPoint)peer.Client.LocalEndPoint).Port, new DataTarget { Value = "datagram" });
+                action.Protocol = SocketProtocol.Udp;
+                Run(action);
+                peer.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                Assert.Equal("datagram", Encoding.UTF8.GetString(peer.Receive(ref from)));
+            }
+        }
+
+        [Fact]
+        public void SendSocket_RefusedConnection_IsReported()
+        {
+            int port = FreePort();
+            var action = Send(port, new DataTarget { Value = "x" });
+            Run(action);
+            Assert.Equal(IntegrationActionStatus.Faulted, action.Status);
+            Assert.Contains("127.0.0.1:" + port, Messages(action));
+        }
+
+        /// <summary>Runs the read action on a free port, connects a peer, reads the welcome and sends the data.</summary>
+        private static (ReadSocketAction action, ActionContext ctx, string received) ReadSocket(StreamDataEvent trigger, string response, Action<Socket> send)
+        {
+            var action = new ReadSocketAction { HostIPAddress = "127.0.0.1", Port = FreePort(), TriggerEvent = trigger, ReadTimeout = 3000 };
+            action.WelcomeMessage = (SerializableString)"welcome";
+            action.ResponseMessage = (SerializableString)response;
+            var ctx = new ActionContext();
+            action.Run(ctx, false);
+            var peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            for (int i = 0; !peer.Connected; i++)
+            {
+                try { peer.Connect(IPAddress.Loopback, action.Port); }
+                catch (SocketException) when (i < 100) { Thread.Sleep(50); }
+            }
+            using (peer)
+            {
+                send(peer);
+                string received = Encoding.UTF8.GetString(ReadToEnd(peer));
+                try { action.Wait(); } catch (AggregateException) { }
+                return (action, ctx, received);
+            }
+        }
+
+        public static TheoryData<StreamDataEvent, string> TriggerEvents => new TheoryData<StreamDataEvent, string>
+        {
+            { new CharacterNumberStreamDataEvent(5), "abcde" },
+            { new CharacterSequenceStreamDataEvent("\r\n"), "ab\r\n" },
+            { new IdleStreamDataEvent(300), "abcdefg" },
+        };
+
+        [Theory]
+        [MemberData(nameof(TriggerEvents))]
+        public void ReadSocket_ReadsUntilTriggerEvent_StoresText_SendsWelcomeAndResponse(StreamDataEvent trigger, string expected)
+        {
+            var (action, ctx, received) = ReadSocket(trigger, "got it", peer =>
+            {
+                peer.Send(Encoding.UTF8.GetBytes("ab"));
+                Thread.Sleep(100);
+                peer.Send(Encoding.UTF8.GetBytes(expected.Substring(2)));
+            });
+            Assert.Equal(IntegrationActionStatus.RanToCompletion, action.Status);
+            Assert.Equal(expected, (string)ctx.Variables["EventData"]);
+            Assert.Equal("welcomegot it", received);
+        }
+
+        [Fact]
+        public void ReadSocket_Disconnect_EndsTheRead()
+        {
+            var (action, ctx, received) = ReadSocket(new DisconnectedStreamDataEvent(), "", peer =>
+            {
+                peer.Send(Encoding.UTF8.GetBytes("all of it"));
+                peer.Shutdown(SocketShutdown.Send);
+            });
+            Assert.Equal(IntegrationActionStatus.RanToCompletion, action.Status);
+            Assert.Equal("all of it", (string)ctx.Variables["EventData"]);
+            Assert.Equal("welcome", received);
+        }
+
+        [Fact]
+        public void ReadSocket_NoDataWithinReadTimeout_IsReported()
+        {
+            var (action, ctx, received) = ReadSocket(new CharacterNumberStreamDataEvent(5), "", peer => peer.Send(Encoding.UTF8.GetBytes("ab")));
+            Assert.Equal(IntegrationActionStatus.Faulted, action.Status);
+            Assert.Contains("3000", Messages(action));
+        }
+
+        [Fact]
+        public void ReadSocket_ConfiguredPort5170_SurvivesTheXmlCopy()
+        {
+            var copy = IntegrationAction.FromXML<ReadSocketAction>(new ReadSocketAction { Port = 5170 }.ToXML());
+            Assert.Equal(5170, copy.Port);
+        }
+    }
+}
