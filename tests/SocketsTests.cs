@@ -194,5 +194,92 @@ namespace Seagull.Integrations.Tests
             var copy = IntegrationAction.FromXML<ReadSocketAction>(new ReadSocketAction { Port = 5170 }.ToXML());
             Assert.Equal(5170, copy.Port);
         }
+
+        private static readonly string SerialPort = Environment.GetEnvironmentVariable("SERIAL_TEST_PORT");
+
+        /// <summary>Opens the device end of the pty pair; reads time out after 5 s.</summary>
+        private static FileStream Device() => new FileStream(Environment.GetEnvironmentVariable("SERIAL_TEST_DEVICE"), FileMode.Open, FileAccess.ReadWrite);
+
+        private static string ReadDevice(FileStream device, int count)
+        {
+            var read = Task.Run(() =>
+            {
+                var buffer = new byte[count];
+                for (int n = 0; n < count;)
+                    n += device.Read(buffer, n, count - n);
+                return Encoding.UTF8.GetString(buffer);
+            });
+            Assert.True(read.Wait(5000), "no data at the device end");
+            return read.Result;
+        }
+
+        private static void WriteDevice(FileStream device, string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            device.Write(bytes, 0, bytes.Length);
+            device.Flush();
+        }
+
+        private static SerialInterfacePort PortSettings() => new SerialInterfacePort { PortName = SerialPort };
+
+        [Fact]
+        public void WriteSerialPort_TextAndBytesReachTheDevice()
+        {
+            Assert.NotNull(SerialPort);
+            using (var device = Device())
+            {
+                var text = new WriteSerialPortAction { Port = PortSettings(), Message = new DataTarget { Value = "hi %Name%" } };
+                var ctx = new ActionContext();
+                ctx.Variables["Name"] = "there";
+                Run(text, ctx);
+                Assert.Equal("hi there", ReadDevice(device, 8));
+
+                var binary = new WriteSerialPortAction { Port = PortSettings(), Encoding = ActionTextEncoding.Binary, Message = new DataTarget { ValueBytes = Encoding.UTF8.GetBytes("AB") } };
+                Run(binary);
+                Assert.Equal("AB", ReadDevice(device, 2));
+                Assert.Equal(IntegrationActionStatus.RanToCompletion, binary.Status);
+            }
+        }
+
+        [Fact]
+        public void ReadSerialPort_ReadsUntilTheTriggerEvent()
+        {
+            Assert.NotNull(SerialPort);
+            using (var device = Device())
+            {
+                var action = new ReadSerialPortAction { Port = PortSettings(), TriggerEvent = new CharacterSequenceStreamDataEvent(";") };
+                var ctx = new ActionContext();
+                action.Run(ctx, false);
+                Thread.Sleep(300);
+                WriteDevice(device, "12;34");
+                action.Wait();
+                Assert.Equal("12;", (string)ctx.Variables["EventData"]);
+            }
+        }
+
+        [Fact]
+        public void SerialPortTrigger_DataRunsTheActions_WhichAnswerOnTheInboundPort()
+        {
+            Assert.NotNull(SerialPort);
+            var trigger = new SerialPortIntegration { Port = PortSettings(), TriggerEvent = new CharacterNumberStreamDataEvent(3) };
+            trigger.Actions.Add(new WriteSerialPortAction { UseInboundCounnection = true, Message = new DataTarget { Value = "ack %EventData%" } });
+            var step = typeof(SerialPortIntegration).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance);
+            var connection = step.First(m => m.Name == "OpenInboundConnection").Invoke(trigger, new object[] { trigger });
+            try
+            {
+                using (var device = Device())
+                {
+                    WriteDevice(device, "xyz");
+                    var ctx = new ActionContext();
+                    step.First(m => m.Name == "ProcessSerialPortEvent").Invoke(trigger, new object[] { ctx, trigger, connection });
+                    Assert.Equal("ack xyz", ReadDevice(device, 7));
+                    Assert.Equal(1, trigger.SuccessTriggerCount);
+                }
+            }
+            finally
+            {
+                ((Seagull.Integrations.IO.SerialPortConnection)connection).SerialPort.Close();
+            }
+        }
     }
 }
