@@ -8,6 +8,9 @@ using System.Xml.Serialization;
 using Seagull.Integrations.Integrations;
 using Xunit;
 
+// Test classes run one after another: Mono's JIT has crashed the test host when they ran in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Seagull.Integrations.Tests
 {
     /// <summary>
@@ -92,11 +95,12 @@ namespace Seagull.Integrations.Tests
         [Fact]
         public void FailingActionFailsItsGroupAndCancelEndsAWait()
         {
-            var group = new ActionGroup();
+            var group = new ActionGroup { MessagingEnabled = true };
             group.Add(new CountingAction { Name = Unique("X"), FailTimes = 1 });
             group.Run(new ActionContext(), validate: false);
             Assert.Equal(WaitStatus.Faulted, group.Wait());
             Assert.Contains("fails", group.Response.LastErrorMessage);
+            Assert.Single(group.Response.Messages, m => m.Level == ActionMessageLevel.Error);
 
             var slow = new ActionGroup();
             slow.Add(new CountingAction { Name = Unique("S"), WaitMilliseconds = 30000 });
@@ -149,18 +153,20 @@ namespace Seagull.Integrations.Tests
         {
             var group = new ActionGroup { Name = "Outer", RunMethod = ActionGroupRunMethod.Parallel, LoopIterations = 3, MessagingEnabled = true, MinimumMessageLevel = ActionMessageLevel.Warning };
             group.Add(new CountingAction { Name = Unique("R"), FailTimes = 99, IgnoreErrors = true });
+            group.Add(new Actions.MessageAction { Message = new DataTarget { Value = "logged" } });
             group.Private_VariableDictionary["Greeting"] = "Hi <there> & \u0001";
 
             string xml = group.ToXML();
             var copy = IntegrationAction.FromXML<ActionGroup>(xml);
             Assert.Equal(xml, copy.ToXML());
             Assert.Equal("Hi <there> & \u0001", copy.Private_VariableDictionary["Greeting"]);
-            Assert.Same(copy, copy.Single().Parent);
+            Assert.Same(copy, copy.First().Parent);
 
             copy.LoopIterations = 1;
             RunGroup(copy);
             var response = ActionResponse.FromXML<ActionGroupResponse>(copy.Response.ToXml());
             Assert.Equal(IntegrationActionStatus.RanToCompletion, response.ActionStatus);
+            Assert.Equal(copy.Response.ToXml(), response.ToXml());
             Assert.Contains(response.Messages, m => m.Level == ActionMessageLevel.Warning);
         }
 
