@@ -1322,7 +1322,6 @@ namespace Seagull.Integrations
 				LastErrorMessage = formattedMsg;
 				ForEachParentOnTree(parent =>
 				{
-					parent.WriteActionMessage(messageLevel, message, args);
 					parent.LastErrorMessage = formattedMsg;
 					parent.IncreaseErrorCountSinceStart();
 				});

@@ -150,12 +150,16 @@ namespace Seagull.Integrations.Tests
         [Fact]
         public void FieldValueChanged_FiresRowsWithTheValue_AndSetsNewValue()
         {
-            Sql("CREATE TABLE {0} (id INT PRIMARY KEY, state VARCHAR(20)); INSERT INTO {0} VALUES (1, 'it''s new'), (2, 'old'), (3, 'it''s new')");
-            var trigger = Trigger(new FieldValueChangeDbDetectionMethod { FieldName = "state", Value = "it's new", UpdateFieldAfterProcessing = true, NewValue = "done" });
+            Sql("CREATE TABLE {0} (id INT PRIMARY KEY, state VARCHAR(20), ts DATETIME); INSERT INTO {0} VALUES (1, 'it''s new', '2025-03-01 08:00:00'), (2, 'old', '2025-03-02 08:00:00'), (3, 'it''s new', '2025-03-01 08:00:00')");
+            var trigger = Trigger(new FieldValueChangeDbDetectionMethod { FieldName = "state", Value = "it's new", UpdateFieldAfterProcessing = true, NewValue = "done" }, "SELECT id, state FROM {0}");
 
             Assert.Equal("id,state\n1,it's new\n3,it's new\n", Poll(trigger));
             Assert.Equal(2, Sql("SELECT COUNT(*) FROM {0} WHERE state = 'done'"));
             Assert.Null(Poll(trigger));
+
+            // A date value matches the column's dates, whatever their text form.
+            var dates = Trigger(new FieldValueChangeDbDetectionMethod { FieldName = "ts", Value = "2025-03-01 08:00:00" }, "SELECT id, ts FROM {0}");
+            Assert.StartsWith("id,ts\n1,", Poll(dates));
         }
 
         [Fact]

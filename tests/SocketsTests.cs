@@ -185,7 +185,7 @@ namespace Seagull.Integrations.Tests
         {
             var (action, ctx, received) = ReadSocket(new CharacterNumberStreamDataEvent(5), "", peer => peer.Send(Encoding.UTF8.GetBytes("ab")));
             Assert.Equal(IntegrationActionStatus.Faulted, action.Status);
-            Assert.Contains("3000", Messages(action));
+            Assert.Contains("No data was received from 127.0.0.1:", Messages(action));
         }
 
         [Fact]
@@ -261,7 +261,7 @@ namespace Seagull.Integrations.Tests
         public void SerialPortTrigger_DataRunsTheActions_WhichAnswerOnTheInboundPort()
         {
             Assert.NotNull(SerialPort);
-            var trigger = new SerialPortIntegration { Port = PortSettings(), TriggerEvent = new CharacterNumberStreamDataEvent(3) };
+            var trigger = new SerialPortIntegration { Port = PortSettings(), TriggerEvent = new CharacterSequenceStreamDataEvent(";") };
             trigger.Actions.Add(new WriteSerialPortAction { UseInboundCounnection = true, Message = new DataTarget { Value = "ack %EventData%" } });
             var step = typeof(SerialPortIntegration).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance);
             var connection = step.First(m => m.Name == "OpenInboundConnection").Invoke(trigger, new object[] { trigger });
@@ -269,11 +269,14 @@ namespace Seagull.Integrations.Tests
             {
                 using (var device = Device())
                 {
-                    WriteDevice(device, "xyz");
-                    var ctx = new ActionContext();
-                    step.First(m => m.Name == "ProcessSerialPortEvent").Invoke(trigger, new object[] { ctx, trigger, connection });
-                    Assert.Equal("ack xyz", ReadDevice(device, 7));
-                    Assert.Equal(1, trigger.SuccessTriggerCount);
+                    // Data that arrives with an event stays buffered for the next one.
+                    WriteDevice(device, "xyz;uv;");
+                    foreach (var expected in new[] { "ack xyz;", "ack uv;" })
+                    {
+                        step.First(m => m.Name == "ProcessSerialPortEvent").Invoke(trigger, new object[] { new ActionContext(), trigger, connection });
+                        Assert.Equal(expected, ReadDevice(device, expected.Length));
+                    }
+                    Assert.Equal(2, trigger.SuccessTriggerCount);
                 }
             }
             finally

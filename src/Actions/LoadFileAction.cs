@@ -416,7 +416,7 @@ namespace Seagull.Integrations.Actions
                 {
                     // This is repeated in ReadFileContents, which also catches a file removed
                     // between the two checks.
-                    throw new InvalidIntegrationActionException(Resources.Msg_LoadFileAction_FileCannotAccess, DisplayName, _path);
+                    throw new InvalidIntegrationActionException(Resources.Msg_LoadFileAction_FileCannotAccess, _path);
                 }
             }
             catch (System.IO.PathTooLongException)

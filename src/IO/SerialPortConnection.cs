@@ -20,6 +20,7 @@ namespace Seagull.Integrations.IO
         protected StreamDataEvent _streamDataEvent;
         private Thread _listener;
         private volatile bool _listening;
+        private bool _initialized;
 
         public SerialPort SerialPort { get { return _connectedSerialPort; } }
 
@@ -63,8 +64,13 @@ namespace Seagull.Integrations.IO
         {
             if (_listening)
                 return;
-            _streamDataEvent.Decoder = _connectedSerialPort.Encoding.GetDecoder();
-            _streamDataEvent.Initialize();
+            // Initialised once: data left after an event stays buffered across a stop and restart.
+            if (!_initialized)
+            {
+                _streamDataEvent.Decoder = _connectedSerialPort.Encoding.GetDecoder();
+                _streamDataEvent.Initialize();
+                _initialized = true;
+            }
             _listening = true;
             var port = _connectedSerialPort;
             var streamDataEvent = _streamDataEvent;

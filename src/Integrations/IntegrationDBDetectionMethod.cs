@@ -48,15 +48,15 @@ namespace Seagull.Integrations.Integrations
         }
 
         /// <summary>
-        /// A row matches only when its text equals Value exactly, using an ordinal, case-sensitive
-        /// comparison.
+        /// A row matches when its text equals Value exactly, using an ordinal, case-sensitive
+        /// comparison, or when both are dates and the dates are equal.
         /// </summary>
         public override bool IsMatchRow(string fieldValue)
         {
             DateTime timestamp, fieldTimestamp;
             if (DateTime.TryParse(Value, out timestamp) && DateTime.TryParse(fieldValue, out fieldTimestamp))
             {
-                return fieldValue == Value;
+                return fieldTimestamp == timestamp;
             }
 
             return fieldValue == Value;

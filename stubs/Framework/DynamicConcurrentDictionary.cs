@@ -19,7 +19,7 @@ namespace Seagull.Framework.Collections
     public class DynamicConcurrentDictionary : DynamicObject, IXmlSerializable
     {
         private static readonly Regex _variableReference = new Regex(@"%([^%\r\n]+)%", RegexOptions.Compiled);
-        private readonly string _itemXmlTagName = "Variable";
+        private string _itemXmlTagName = "Variable";
 
         public DynamicConcurrentDictionary()
         {
@@ -282,6 +282,8 @@ namespace Seagull.Framework.Collections
             reader.ReadStartElement();
             while (reader.MoveToContent() == XmlNodeType.Element)
             {
+                // A dictionary made by the serializer takes its item element name from the XML.
+                _itemXmlTagName = reader.LocalName;
                 string name = reader.GetAttribute("Name");
                 string typeName = reader.GetAttribute("Type");
                 object value;
@@ -295,7 +297,8 @@ namespace Seagull.Framework.Collections
                 }
                 else if (typeof(IConvertible).IsAssignableFrom(type))
                 {
-                    value = Convert.ChangeType(reader.ReadElementContentAsString(), type, CultureInfo.InvariantCulture);
+                    string text = reader.ReadElementContentAsString();
+                    value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
                 }
                 else if (reader.IsEmptyElement)
                 {
