@@ -195,6 +195,78 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(5170, copy.Port);
         }
 
+        private static object Step(SocketIntegration trigger, string name, params object[] args)
+        {
+            try { return typeof(SocketIntegration).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trigger, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        /// <summary>Reads until what was read ends with the text; returns all that was read.</summary>
+        private static string ReadUntil(Socket socket, string end)
+        {
+            string text = "";
+            var buffer = new byte[1024];
+            socket.ReceiveTimeout = 5000;
+            int n;
+            while (!text.EndsWith(end) && (n = socket.Receive(buffer)) > 0)
+                text += Encoding.UTF8.GetString(buffer, 0, n);
+            return text;
+        }
+
+        /// <summary>
+        /// The steps of the socket trigger's loop past KeepRunning: listen, accept, then one step
+        /// per event. Each answer waits for the client's next data, read by the actions.
+        /// </summary>
+        [Fact]
+        public void SocketTrigger_TwoMessagesInOnePacket_EachRunsTheActions_WhichAnswerOnTheConnection()
+        {
+            var trigger = new SocketIntegration { Port = FreePort(), TriggerEvent = new CharacterSequenceStreamDataEvent(";"), ResponseMessage = (SerializableString)"done %EventData%|" };
+            trigger.Actions.Add(new SendSocketAction { SendToInboundConnection = true, Source = new DataTarget { Value = "%EventData%%SocketClientIPAddress%:%SocketPort%|" } });
+            trigger.Actions.Add(new ReadSocketAction { ReadFromInboundConnection = true, TriggerEvent = new CharacterSequenceStreamDataEvent("."), ReadTimeout = 5000, DataContentVariable = "Next" });
+            trigger.Actions.Add(new SendSocketAction { SendToInboundConnection = true, Source = new DataTarget { Value = "%Next%|" } });
+            var ctx = new ActionContext();
+            var listener = (TcpListener)Step(trigger, "StartListening", ctx, trigger);
+            using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                client.Connect(IPAddress.Loopback, trigger.Port);
+                var connection = Step(trigger, "AcceptConnection", ctx, trigger, listener);
+                var events = Task.Run(() => Enumerable.Range(0, 3).Select(i => (bool)Step(trigger, "ProcessSocketEvent", ctx, trigger, connection)).ToArray());
+                string from = client.LocalEndPoint.ToString();
+                client.Send(Encoding.UTF8.GetBytes("one;two;"));
+                Assert.Equal($"one;{from}|", ReadUntil(client, "|"));
+                client.Send(Encoding.UTF8.GetBytes("a."));
+                Assert.Equal($"a.|done one;|two;{from}|", ReadUntil(client, $"two;{from}|"));
+                client.Send(Encoding.UTF8.GetBytes("b."));
+                Assert.Equal("b.|done two;|", ReadUntil(client, "done two;|"));
+                client.Shutdown(SocketShutdown.Send);
+                Assert.True(events.Wait(5000));
+                Assert.Equal(new[] { true, true, false }, events.Result);
+            }
+            listener.Stop();
+            Assert.Equal(2, trigger.SuccessTriggerCount);
+        }
+
+        [Fact]
+        public void SocketTrigger_ClientPastTheMaximum_AndAnInvalidPort_AreReported()
+        {
+            var trigger = new SocketIntegration { Port = FreePort(), MaxConnections = 1, MessagingEnabled = true, MinimumMessageLevel = ActionMessageLevel.Warning };
+            var listener = (TcpListener)Step(trigger, "StartListening", new ActionContext(), trigger);
+            using (var first = new TcpClient("127.0.0.1", trigger.Port))
+            using (var second = new TcpClient())
+            {
+                Assert.NotNull(Step(trigger, "AcceptConnection", new ActionContext(), trigger, listener));
+                second.Connect(IPAddress.Loopback, trigger.Port);
+                Assert.Null(Step(trigger, "AcceptConnection", new ActionContext(), trigger, listener));
+                Assert.Equal(0, second.GetStream().Read(new byte[1], 0, 1));
+                string refused = string.Format(Properties.Resources.Msg_SocketIntegration_ExceedMaxConnections, trigger.DisplayName, 1, second.Client.LocalEndPoint);
+                Assert.Contains(trigger.MessageCollection.ToList(), m => m.Text == refused);
+            }
+            listener.Stop();
+            trigger.Port = 70000;
+            var ex = Assert.Throws<InvalidIntegrationActionException>(() => Step(trigger, "ValidateSettings"));
+            Assert.Equal(string.Format(Properties.Resources.Msg_SocketIntegration_InvalidPort, trigger.DisplayName, 70000, 1, 65535), ex.Message);
+        }
+
         private static readonly string SerialPort = Environment.GetEnvironmentVariable("SERIAL_TEST_PORT");
 
         /// <summary>Opens the device end of the pty pair; reads time out after 5 s.</summary>

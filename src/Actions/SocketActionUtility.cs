@@ -52,7 +52,8 @@ namespace Seagull.Integrations.Actions
 
         /// <summary>
         /// Reads into the trigger event until it is met and returns the text it took, in the
-        /// encoding. A read timeout above 0 limits the wait for each piece of data.
+        /// encoding. A read timeout above 0 limits the wait for each piece of data. An event is
+        /// initialised on its first read only, so data read past one event stays for the next.
         /// </summary>
         public static byte[] ReceiveMessage(Socket socket, StreamDataEvent streamDataEvent, Encoding encoding, int readTimeout, bool readFromInbound,
             CancellationToken cancelToken, Action<ActionMessageLevel, string, object[]> write, string remoteEndPoint)
@@ -60,8 +61,11 @@ namespace Seagull.Integrations.Actions
             bool isTcp = socket.ProtocolType == ProtocolType.Tcp;
             bool connected = true;
             var buffer = new byte[isTcp ? 64 * 1024 : 65536];
-            streamDataEvent.Decoder = encoding.GetDecoder();
-            streamDataEvent.Initialize();
+            if (streamDataEvent.Decoder == null)
+            {
+                streamDataEvent.Decoder = encoding.GetDecoder();
+                streamDataEvent.Initialize();
+            }
             DateTime lastData = DateTime.UtcNow;
 
             while (!streamDataEvent.ProcessData(connected))
