@@ -74,8 +74,14 @@ namespace Seagull.Integrations.Tests
             Run(binary, ctx);
             using (var peer = listener.AcceptSocket())
                 Assert.Equal(new byte[] { 0, 1, 255 }, ReadToEnd(peer));
-            listener.Stop();
             Assert.Equal(IntegrationActionStatus.RanToCompletion, binary.Status);
+
+            var empty = Send(port, new DataTarget { Value = "" });
+            empty.MessagingEnabled = true;
+            empty.MinimumMessageLevel = ActionMessageLevel.Warning;
+            Run(empty, ctx);
+            listener.Stop();
+            Assert.Contains(empty.MessageCollection.ToList(), m => m.Text == $"TCP: no data was sent to 127.0.0.1:{port}.");
         }
 
         [Fact]
