@@ -98,6 +98,7 @@ namespace Seagull.Integrations.Integrations
         private class InboundConnection
         {
             public Socket Socket;
+            public IPEndPoint Client;
             public string Name;
             public StreamDataEvent TriggerEvent;
         }
@@ -189,7 +190,7 @@ namespace Seagull.Integrations.Integrations
             }
             Interlocked.Increment(ref _connectionCount);
             WriteMessage(actionContext, ActionMessageLevel.Info, Resources.Msg_SocketIntegration_AcceptedConnection, name);
-            return new InboundConnection { Socket = socket, Name = name, TriggerEvent = (StreamDataEvent)properties.TriggerEvent.Clone() };
+            return new InboundConnection { Socket = socket, Client = client, Name = name, TriggerEvent = (StreamDataEvent)properties.TriggerEvent.Clone() };
         }
 
         /// <summary>
@@ -244,9 +245,8 @@ namespace Seagull.Integrations.Integrations
             var variables = (VariableDictionary)eventContext.Variables;
             SocketActionUtility.ParseReceivedData(properties.ContentData, bytes, eventContext, connection.Name, encoding, VariableNames.SocketContents);
             variables[VariableNames.SocketContentsBytes] = bytes;
-            var client = (IPEndPoint)connection.Socket.RemoteEndPoint;
-            variables[VariableNames.SocketClientIPAddress] = client.Address.ToString();
-            variables[VariableNames.SocketPort] = client.Port.ToString();
+            variables[VariableNames.SocketClientIPAddress] = connection.Client.Address.ToString();
+            variables[VariableNames.SocketPort] = connection.Client.Port.ToString();
             eventContext.Connections["Integration Connection"] = connection.Socket;
 
             bool success = false;
