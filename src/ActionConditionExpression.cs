@@ -44,7 +44,7 @@ namespace Seagull.Integrations
             // Exact duplicate pairs are dropped and entries are sorted by key, so equal sets give
             // equal strings; a key listed with two types keeps both. The output looks like
             // "(key1:Type1),(key2:Type2)".
-            var collection = variableDataTypeEnumerable.Distinct().OrderBy(pair => pair.Key).ThenBy(pair => new NaturalStringComparer());
+            var collection = variableDataTypeEnumerable.Distinct().OrderBy(pair => pair.Key).ThenBy(pair => pair.Value);
             StringBuilder sb = new StringBuilder();
             foreach (KeyValuePair<string, VariableDataType> keyValuePair in collection)
             {
