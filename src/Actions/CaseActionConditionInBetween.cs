@@ -69,7 +69,7 @@ namespace Seagull.Integrations.Actions
             rangeMin = StartRange;
             rangeMax = EndRange;
 
-            if( CaseActionCondition.Compare( rangeMin, rangeMax, tryNumberComparer ) > 0)
+            if( rangeMin != null && rangeMax != null && CaseActionCondition.Compare( rangeMin, rangeMax, tryNumberComparer ) > 0)
             {
                 rangeMin = EndRange;
                 rangeMax = StartRange;
