@@ -234,7 +234,7 @@ namespace Seagull.Integrations.Actions
             // explicit credentials, then a plain start.
             if (interactiveToken != IntPtr.Zero)
                 ProcessWaitHandle = _process.StartProcessOnDesktopSession(interactiveToken, commandLine);
-            else if (credentials.IsValid())
+            else if (credentials != null && credentials.IsValid())
                 ProcessWaitHandle = _process.StartProcessAsUser(
                     credentials.UserName, credentials.Domain, credentials.Password.Value, commandLine);
             else
