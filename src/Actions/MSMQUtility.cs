@@ -314,8 +314,8 @@ namespace Seagull.Integrations.Actions
                     {
                         // Throws InvalidOperationException while no acknowledgement with this
                         // correlation id is present.
-                        adminMessageQueue.ReceiveByCorrelationId(messageId);
-                        return true;
+                        using (Message ackMessage = adminMessageQueue.ReceiveByCorrelationId(messageId))
+                            return ackMessage.Acknowledgment == Acknowledgment.ReachQueue;
                     }
                     catch (InvalidOperationException) { }
                     cancelToken.WaitHandle.WaitOne(300);
