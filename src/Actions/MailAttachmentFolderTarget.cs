@@ -107,7 +107,7 @@ namespace Seagull.Integrations.Actions
         {
             base.Validate(alwaysValidate, actionName);
 
-            if (string.IsNullOrWhiteSpace(Folder.Folder.FullName))
+            if (string.IsNullOrWhiteSpace(Folder.Path))
                 throw new InvalidIntegrationActionException(Resources.Msg_SendEmailAction_MailAttachmentFolderTarget_FolderPathIsEmpty, actionName, Name);
             // While the path still has unresolved variables, the folder check is skipped unless
             // alwaysValidate forces it.
