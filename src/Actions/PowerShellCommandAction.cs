@@ -378,9 +378,15 @@ namespace Seagull.Integrations.Actions
                     // cancellation or a Stopped pipeline.
                     ThrowIfCanceled();
 
-                    // Disposal runs only in synchronous mode. In asynchronous mode the pipeline
-                    // and runspace are left running when this method returns.
+                    // Disposal runs here in synchronous mode. In asynchronous mode the pipeline
+                    // and runspace are released once the pipeline reaches a final state.
                     DisposePowerShell(runSpace, pipeline, onOutputDataReady, onErrorDataReady, onStateChanged, pipelineFinished);
+                }
+                else
+                {
+                    ThreadPool.RegisterWaitForSingleObject(pipelineFinished,
+                        (state, timedOut) => DisposePowerShell(runSpace, pipeline, onOutputDataReady, onErrorDataReady, onStateChanged, pipelineFinished),
+                        null, System.Threading.Timeout.Infinite, true);
                 }
             }
             catch
