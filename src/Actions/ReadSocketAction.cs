@@ -39,7 +39,7 @@ namespace Seagull.Integrations.Actions
 			Name = Resources.DefaultValue_ReadSocketDataAction_Name;
 			TypeName = MakeActionTypeName(Name);
 			Protocol = SocketProtocol.Tcp;
-			Port = 1024;
+			Port = 5170;
 			TriggerEvent = new DisconnectedStreamDataEvent();
 			ReadTimeout = 0;
 			WriteTimeout = 0;
@@ -62,7 +62,7 @@ namespace Seagull.Integrations.Actions
 		public SocketProtocol Protocol { get; set; }
 
 		[XmlAttribute]
-		[DefaultValue(1024)]
+		[DefaultValue(5170)]
 		public int Port { get; set; }
 
 		[XmlElement("TriggerEvent.CharacterNumber", typeof(CharacterNumberStreamDataEvent))]
@@ -308,12 +308,12 @@ namespace Seagull.Integrations.Actions
 					else
 					{
 						// response is to be send to a separate connection
-						string responseEndPoint = responseAddress + ":" + ResponsePort;
+						string responseEndPoint = responseAddress + ":" + socketAction.ResponsePort;
 						// The separate socket uses the same protocol as the listener and is closed
 						// right after the single send. If it cannot be created, the action fails.
 						var responseSocket = SocketUtility.CreateConnectionSocket(
 							ipAddress: responseAddress,
-							port: ResponsePort,
+							port: socketAction.ResponsePort,
 							protocol: socketAction.Protocol == SocketProtocol.Tcp ? ProtocolType.Tcp : ProtocolType.Udp,
 							castAddress: null, // no multi-cast
 							castPort: 0,
