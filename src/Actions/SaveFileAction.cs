@@ -544,8 +544,8 @@ namespace Seagull.Integrations.Actions
                     if (saveAction.SaveMode == FileActionSaveMethod.SerializedSuffix)
                     {
                         /* With a serialized suffix, a locked file is not retried under the same name,
-                         * so we do not wait for the timeout here. */
-                        break;
+                         * so we do not wait for the timeout here and report the lock at once. */
+                        throw;
                     }
                     else if (lockedFileWatch.ElapsedMilliseconds > saveAction.LockedFileTimeout)
                     {
@@ -560,8 +560,8 @@ namespace Seagull.Integrations.Actions
                     continue;
                 }
 
-                // Also reached when a serialized-suffix write hit a lock, so the steps below still
-                // run and report the path.
+                // Reached only after a write that did not hit a lock, so the steps below report
+                // the path.
                 break;
             }
             #endregion
