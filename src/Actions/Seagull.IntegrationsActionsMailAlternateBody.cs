@@ -59,7 +59,9 @@ namespace Seagull.Integrations.Actions
 
         internal AlternateView ToAlternateView()
         {
-            var alternateView = AlternateView.CreateAlternateViewFromString(Source.Value, ContentType.ToSystemContentType(Source));
+            var systemContentType = new System.Net.Mime.ContentType(ContentType.ToSystemContentType(Source).ToString());
+            systemContentType.CharSet = ContentEncoding.ToSystemTextEncoding().WebName;
+            var alternateView = AlternateView.CreateAlternateViewFromString(Source.Value, systemContentType);
             // The charset is replaced after creation, so the declared charset always follows
             // ContentEncoding.
             alternateView.ContentType.CharSet = ContentEncoding.ToSystemTextEncoding().WebName;
