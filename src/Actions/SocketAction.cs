@@ -198,6 +198,7 @@ namespace Seagull.Integrations.Actions
 
             // 실행한다.
             Socket socket = null;
+            var succeeded = false;
             try
             {
                 // 실행 전
@@ -218,6 +219,7 @@ namespace Seagull.Integrations.Actions
 
                 // 실행
                 OnRunSocketOperations(socket, outputEndPointString, actionContext, suppliedActionProperties);
+                succeeded = true;
             }
             catch (Exception ex)
             {
@@ -234,13 +236,13 @@ namespace Seagull.Integrations.Actions
             {
                 // 실행 후
                 var useKeepAlive = suppliedActionProperties.KeepAlive || suppliedActionProperties.UseInboundConnection();
-                // UDP sockets, keep-alive sockets and inbound sockets stay open. Only outbound
-                // ones go back to the pool, because the inbound socket is owned by the
-                // "Integration Connection" entry.
-                if ((suppliedActionProperties.Protocol == SocketProtocol.Udp) || useKeepAlive)
+                // UDP sockets and keep-alive sockets stay open after a successful run, and inbound
+                // sockets always do. Only outbound ones go back to the pool, because the inbound
+                // socket is owned by the "Integration Connection" entry.
+                if (((suppliedActionProperties.Protocol == SocketProtocol.Udp) || useKeepAlive)
+                    && (succeeded || suppliedActionProperties.UseInboundConnection()))
                 {
-                    // socket can still be null here if acquiring it threw, and that null is what
-                    // gets stored.
+                    // An outbound socket that reaches here was acquired and used without error.
                     if (!suppliedActionProperties.UseInboundConnection())
                     // (*1) 가져온 커넥션 소켓을 풀(Pool)에 돌려놓는다.
                         actionContext.Connections.SetSocketConnection(hostName, suppliedActionProperties.Port, suppliedActionProperties.Protocol, socket);
