@@ -855,6 +855,10 @@ namespace Seagull.Integrations.Actions
                         matchState = MatchState.Failed; // target string done but don't yet have end-of-string or end-of-line match
                     }
                 }
+                else
+                {
+                    token.SearchText = asterisksSearchText;
+                }
             }
             else if((token.SearchText.Length >= 2) && token.SearchText[0] == '\r' && token.SearchText[1] == '\n')
             {
