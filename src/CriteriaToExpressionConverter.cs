@@ -297,6 +297,7 @@ namespace Seagull.Integrations
                 {
                     // couldn't find the variable.  Just an warning and then use it as the variable name
                     _action.WriteMessage(_actionContext, ActionMessageLevel.Warning, Properties.Resources.Msg_Condition_FoundUndefinedVariable, _action.DisplayName, matches.Groups[0], originalOperandValueText);
+                    updatedText.Append(matches.Groups[0].Value);
                 }
                 // The search resumes after the token, so inserted values are never rescanned.
                 matches = regexTool.Match(text,textStartIndex);
