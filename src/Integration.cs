@@ -607,6 +607,7 @@ namespace Seagull.Integrations
       // An empty _eventGUID means no event GUID has been preset, so a new one is used without
       // being stored.
       Guid eventGUID = _eventGUID == Guid.Empty ? Guid.NewGuid() : _eventGUID;
+      _eventGUID = Guid.Empty;
       string eventGUIDString = eventGUID.ToString();
       SetLogField("IntegrationEventGUID", () => eventGUIDString);
       Actions.SetLogField("IntegrationEventGUID", () => eventGUIDString);
