@@ -289,9 +289,9 @@ namespace Seagull.Integrations.Integrations
             }
             set
             {
-                // The comparison ignores case, so a value that differs only in letter case is not
-                // stored and the cached fields are kept.
-                if (string.Compare(value, _connectionInfo, true) != 0)
+                // The comparison is case-sensitive, so a value that differs only in letter case is
+                // stored and the cached fields are reset.
+                if (string.CompareOrdinal(value, _connectionInfo) != 0)
                 {
                     // only reset when there is a real change
                     _connectionInfo = value;
