@@ -842,6 +842,8 @@ namespace Seagull.Integrations.Integrations
                     KeepPop3Connection(KeepConnectionInterval, completedEvent);
                 }, CancelToken);
 
+                try
+                {
                 if (ContentSource == MailContentSource.Attachments)
                 {
                     List<MessagePart> attachments = message.MimeMessage.FindAllAttachments();
@@ -921,6 +923,15 @@ namespace Seagull.Integrations.Integrations
                 // not checked and processing continues.
                 WaitTplTask(task, ConversationTimeout);
                 DeleteTriggerMessage(message);
+                }
+                finally
+                {
+                    completedEvent.Set();
+                    try { task.Wait(ConversationTimeout); }
+                    catch (AggregateException) { }
+                    if (task.IsCompleted)
+                        completedEvent.Dispose();
+                }
             }
         }
 
