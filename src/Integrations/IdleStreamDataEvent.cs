@@ -62,10 +62,11 @@ namespace Seagull.Integrations.Integrations
             // Each chunk restarts a one-shot countdown; a period of -1 disables repeats. For
             // example, with IdleUntil 500 ms, chunks arriving at 0 and 300 ms fire the callback at
             // 800 ms.
+            TimeSpan dueTime = IdleUntil == TimeSpan.MaxValue ? TimeSpan.FromMilliseconds(-1) : IdleUntil;
             if (_timer == null)
-                _timer = new Timer(timerCallback, null, IdleUntil, TimeSpan.FromMilliseconds(-1));
+                _timer = new Timer(timerCallback, null, dueTime, TimeSpan.FromMilliseconds(-1));
             else
-                _timer.Change(IdleUntil, TimeSpan.FromMilliseconds(-1));
+                _timer.Change(dueTime, TimeSpan.FromMilliseconds(-1));
 
             // Locked because ProcessData drains the same buffer, possibly from another thread.
             lock (StringBuffer)
@@ -75,8 +76,8 @@ namespace Seagull.Integrations.Integrations
         private void timerCallback(object _)
         {
             // Runs on a thread-pool thread once the idle period passes.
-            this.DataArrivedEvent.Set();
             this.ConditionMet = true;
+            this.DataArrivedEvent.Set();
         }
 
         internal override bool ProcessData(bool bIsConnected)
