@@ -133,6 +133,11 @@ namespace Seagull.Integrations.Integrations
             }
             catch
             {
+                var timer = _scanFolderAvailabilityCheckTimer;
+                if (timer != null)
+                {
+                    timer.Enabled = true;
+                }
             }
             finally
             {
