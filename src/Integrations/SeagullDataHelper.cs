@@ -70,8 +70,8 @@ namespace Seagull.Integrations.Integrations
               WriteMessage(ActionMessageLevel.Trace, "Executing SQL command:'{0}'", dbCommand.CommandText);
             int result = -1;
             // With a token, opening and executing run on a pool thread through BeginInvoke while
-            // this thread waits for completion or cancellation. On cancellation it throws
-            // OperationCanceledException before EndInvoke is reached.
+            // this thread waits for completion or cancellation. On cancellation it cancels the
+            // command, waits for the pool thread to finish, then throws OperationCanceledException.
             if (cancelToken.HasValue)
             {
               if (asyncFunctionDelegate == null)
@@ -89,6 +89,11 @@ namespace Seagull.Integrations.Integrations
               AsyncFunctionDelegate del = (AsyncFunctionDelegate)asyncFunctionDelegate;
               IAsyncResult asyncResult = del.BeginInvoke(null, null);
               WaitHandle.WaitAny(new WaitHandle[] { asyncResult.AsyncWaitHandle, cancelToken.Value.WaitHandle });
+              if (cancelToken.Value.IsCancellationRequested && !asyncResult.IsCompleted)
+              {
+                try { dbCommand.Cancel(); } catch { }
+                try { del.EndInvoke(asyncResult); } catch { }
+              }
               //exit this function if we get cancelled
               cancelToken.Value.ThrowIfCancellationRequested();
               object asyncValue = del.EndInvoke(asyncResult);
@@ -257,7 +262,7 @@ namespace Seagull.Integrations.Integrations
       foreach (DatabaseConnectionData dbConnection in databaseSetupData.DatabaseConnections)
       {
         DatabaseInterface dbInterface = DatabaseInterfaceFactory.CreateDatabaseInterface(dbConnection, new SelectCommandData());
-        if (!string.IsNullOrWhiteSpace(dbInterface.FileName))
+        if (dbInterface != null && !string.IsNullOrWhiteSpace(dbInterface.FileName))
         {
           if (!Path.IsPathRooted(dbInterface.FileName))
           {
