@@ -105,7 +105,7 @@ namespace Seagull.Integrations.Integrations
             PropertyInfo[] properties = obj.GetType().GetProperties();
             foreach (PropertyInfo prop in properties)
             {
-                if (prop.PropertyType == typeof(string))
+                if (prop.PropertyType == typeof(string) && prop.GetValue( obj, null ) != null)
                 {
                     string propVal = prop.GetValue( obj, null ) as string;
                     propVal = propVal.Replace("\\", "\\\\");
