@@ -50,12 +50,13 @@ namespace Seagull.Integrations
                         key = string.Empty;
                     }
 
+                    bool isEmptyField = reader.IsEmptyElement;
                     reader.ReadStartElement();
-                    string value = reader.ReadContentAsString();
+                    string value = isEmptyField ? string.Empty : reader.ReadContentAsString();
 
                     if (value != null)
                     {
-                        if (!reader.IsEmptyElement)
+                        if (!isEmptyField)
                         {
                             reader.ReadEndElement();
                         }
