@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Seagull.Integrations.Actions;
@@ -61,6 +62,7 @@ namespace Seagull.Integrations.Tests
                 Set("logic", 1, "Not ([t] = 'x') And ([n] = 'x' Or [n] = '2.5')"),
                 Set("functions", 1, "Contains([s], 'lo W') And StartsWith([s], 'Hel') And Not EndsWith([s], 'Hel') And Contains([n], '.5')"),
                 falseCondition,
+                Set("undefinedKept", 1, "Not ([t] = 'item%nope%10')"),
                 Set("malformed", 1, "[t] = = 'item10'")));
             Assert.Equal(1, ctx.Variables["natural"]);
             Assert.Equal(1, ctx.Variables["decimal"]);
@@ -70,7 +72,9 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(1, ctx.Variables["functions"]);
             Assert.Null(ctx.Variables["false"]);
             Assert.False(falseCondition.Response.ConditionExpressionResult);
+            Assert.Equal(1, ctx.Variables["undefinedKept"]);
             Assert.Null(ctx.Variables["malformed"]);
+            Assert.Equal("(n:Text),(n:Decimal)", ActionConditionExpression.ToVariableDataTypeString(new[] { new KeyValuePair<string, VariableDataType>("n", VariableDataType.Text), new KeyValuePair<string, VariableDataType>("n", VariableDataType.Decimal) }));
         }
 
         [Fact]
@@ -180,6 +184,7 @@ namespace Seagull.Integrations.Tests
         [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Wildcards, "a?c", "X", 0, "abc a*c", "X X")]
         [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Wildcards, "a\\*c$", "X", 0, "a*c\r\na*cb", "X\r\na*cb")]
         [InlineData(StringTransformType.Delete, StringTransformSearchSyntax.Wildcards, "b*c", "", 0, "abbbcd", "ad")]
+        [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.Wildcards, "c*", "X", 0, "abc\r\nd", "abX\r\nd")]
         [InlineData(StringTransformType.Replace, StringTransformSearchSyntax.RegularExpression, "(\\d+)", "<$1>", 0, "a1b22", "a<1>b<22>")]
         [InlineData(StringTransformType.InsertBefore, StringTransformSearchSyntax.RegularExpression, "\\d", "#", 2, "a1b22", "a#1b#22")]
         [InlineData(StringTransformType.InsertAfter, StringTransformSearchSyntax.Literal, "b", "#", 0, "abcb", "ab#cb#")]

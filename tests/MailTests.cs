@@ -214,14 +214,14 @@ namespace Seagull.Integrations.Tests
 
             var action = new SendEmailAction
             {
-                To = "%Rcpt%", From = "%Sender%", CC = "cc@example.com", BCC = "bcc@example.com",
+                To = "%Rcpt%", From = "%Sender%", CC = "cc@example.com", BCC = "bcc@example.com, archive@example.museum",
                 Subject = "Order %Num%", MailMessageFormat = BtSystem.Support.Mail.MailMessageFormat.Auto,
                 Body = DataTarget.CreateDataTarget("<html><body><b>Order %Num%</b></body></html>"),
                 MailSetup = Setup()
             };
             action.Attachments.Add(new MailAttachmentDataTarget { Name = "data.txt", Source = DataTarget.CreateDataTarget("data %Num%") });
             action.Attachments.Add(new MailAttachmentFolderTarget { Name = "folder", Folder = new FolderTarget { Path = attachmentFolder } });
-            var view = new MailAlternateBody { ContentType = MailContentType.TextHtml, Source = DataTarget.CreateDataTarget("<img src=\"cid:logo\">") };
+            var view = new MailAlternateBody { ContentType = MailContentType.TextHtml, Source = DataTarget.CreateDataTarget("<img src=\"cid:logo\"> café") };
             var resource = new MailLinkedResource { ContentType = MailContentType.ImageGif, ContentId = "logo", ContentLinkUri = "cid:logo" };
             resource.Source.Path = Path.Combine(folder, "logo.gif");
             view.LinkedResources.Add(resource);
@@ -241,9 +241,10 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(Address, message.Headers.To.Single().Address);
             Assert.Equal("cc@example.com", message.Headers.Cc.Single().Address);
             Assert.Contains("bcc@example.com", Encoding.ASCII.GetString(message.RawMessage));
+            Assert.Contains("archive@example.museum", Encoding.ASCII.GetString(message.RawMessage));
             var texts = Leaves(message.MessagePart).Where(part => part.IsText).Select(part => part.GetBodyAsText()).ToList();
             Assert.Contains(texts, text => text.Contains("<b>Order 42</b>"));
-            Assert.Contains(texts, text => text.Contains("cid:logo"));
+            Assert.Contains(texts, text => text.Contains("cid:logo") && text.Contains("café"));
             var attachments = message.FindAllAttachments().ToDictionary(part => part.FileName ?? part.ContentId, part => part.Body);
             Assert.Equal("data 42", Encoding.Default.GetString(attachments["data.txt"]));
             Assert.Equal("folder file", Encoding.UTF8.GetString(attachments["b.txt"]));

@@ -106,6 +106,7 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(HttpStatusCode.OK, r.Reply.StatusCode);
             Assert.Equal("text/plain", r.Reply.Content.Headers.ContentType.MediaType);
             Assert.Equal("Hello Ann", r.Body);
+            Assert.Equal("Hello Ann,Bo", Serve(web, "/Integration/Orders/Execute?name=Ann&name=Bo").Body);
         }
 
         [Theory]
@@ -123,9 +124,12 @@ namespace Seagull.Integrations.Tests
         {
             var web = Web(Set("Response", "ok"));
             web.ResponseFormat = ResponseFormat.Json;
+            web.ResponseHeaders["X-Empty"] = "";
             web.ResponseHeaders["X-Order"] = "%name%";
             web.ResponseAction = new ActionGroup() { Name = "Reply step" };
             web.ResponseAction.Actions.Add(Set("x", "y"));
+            web = IntegrationAction.FromXML<WebRequestIntegration>(web.ToXML().Replace("<Field Name=\"X-Empty\"></Field>", "<Field Name=\"X-Empty\" />"));
+            Assert.Equal("", web.ResponseHeaders["X-Empty"]);
             Call(web, "RunReturningActionResponse");
             var r = Serve(web, "/Integration/Orders/Execute?name=Ann");
             Assert.Equal("application/json", r.Reply.Content.Headers.ContentType.MediaType);
