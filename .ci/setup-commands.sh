@@ -1,5 +1,5 @@
 #!/bin/bash
-# Commands area (issue 13): real PowerShell for the System.Management.Automation stand-in,
+# Commands area: real PowerShell for the System.Management.Automation stand-in,
 # and the cmd.exe stand-in script (stubs/Win32/cmd.exe) on PATH for CommandLineProcess.
 _cmd_root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 chmod +x "$_cmd_root/stubs/Win32/cmd.exe"

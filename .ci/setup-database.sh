@@ -1,5 +1,5 @@
 #!/bin/bash
-# Database area (issue 8): a private MariaDB server on 127.0.0.1 with a test database and user,
+# Database area: a private MariaDB server on 127.0.0.1 with a test database and user,
 # and a writable folder for the integrations' property files. Sourced by .ci/run: no exit, quiet.
 export SEAGULL_DB_HOST=127.0.0.1 SEAGULL_DB_PORT=33306 SEAGULL_DB_NAME=seagull_test SEAGULL_DB_USER=seagull SEAGULL_DB_PASSWORD=seagull
 _sgdb_dir=/var/tmp/seagull-mariadb
