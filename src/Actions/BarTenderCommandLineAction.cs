@@ -379,8 +379,6 @@ namespace Seagull.Integrations.Actions
                 }
 
                 // Wait for the print job to complete.
-                var
-                    newResult = actionContext;
                 printTask.Wait( CancelToken );
                 // Checked after Wait so a cancel during the wait surfaces before any result is
                 // read.
@@ -392,19 +390,19 @@ namespace Seagull.Integrations.Actions
                 // Status and response are recorded before the switch below. They stay in the
                 // context even when the job failed or was canceled and an exception follows.
                 SetResultStatus(
-                    newResult,
+                    actionContext,
                     GetPrintActionResultFromStatus(printResults.Status)
                     );
                 AddResultCommandResponse(
-                    newResult,
+                    actionContext,
                     printResults.XmlResponse,
                     actionProperties_BarTender.CommandResponseVariable);
                 // Replaced with a new empty list on every waited run.
-                newResult.Variables["PrintJobMessages"] = new List<PrintMessage>();
+                actionContext.Variables["PrintJobMessages"] = new List<PrintMessage>();
                 var
                     resultMessage =
                         ResultMessageHandling(
-                            newResult,
+                            actionContext,
                             printResults,
                             String.Format( Properties.Resources.Msg_BarTenderCommandLineAction_PrintScheduler_Exception, commandLine, printServerAddress ) );
                 switch ( printResults.Status )

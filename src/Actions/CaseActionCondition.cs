@@ -129,25 +129,25 @@ namespace Seagull.Integrations.Actions
                 return true;
             }
 
-            CaseActionCondition conditionInBetween;
-            CaseActionCondition conditionNotInBetween;
+            CaseActionCondition otherCondition;
+            CaseActionCondition rangeCondition;
 
-            // When there is a range it ends up in conditionNotInBetween, and the other condition's
+            // When there is a range it ends up in rangeCondition, and the other condition's
             // operands are tested against it.
             if (condition1 is CaseActionConditionInBetween)
             {
-                conditionInBetween = condition2;
-                conditionNotInBetween = condition1;
+                otherCondition = condition2;
+                rangeCondition = condition1;
             }
             else
             {
-                conditionInBetween = condition1;
-                conditionNotInBetween = condition2;
+                otherCondition = condition1;
+                rangeCondition = condition2;
             }
 
-            foreach (string operand in conditionInBetween.GetOperands())
+            foreach (string operand in otherCondition.GetOperands())
             {
-                if (conditionNotInBetween.Evaluate(operand, tryNumberComparer))
+                if (rangeCondition.Evaluate(operand, tryNumberComparer))
                 {
                     return true;
                 }
@@ -155,11 +155,11 @@ namespace Seagull.Integrations.Actions
 
             // The range's own bounds are tested back against the other condition too, which
             // catches a range that lies wholly inside the other one.
-            if (conditionNotInBetween is CaseActionConditionInBetween)
+            if (rangeCondition is CaseActionConditionInBetween)
             {
-                foreach (string operand in conditionNotInBetween.GetOperands())
+                foreach (string operand in rangeCondition.GetOperands())
                 {
-                    if (conditionInBetween.Evaluate(operand, tryNumberComparer))
+                    if (otherCondition.Evaluate(operand, tryNumberComparer))
                     {
                         return true;
                     }
@@ -241,9 +241,9 @@ namespace Seagull.Integrations.Actions
                 return false;
             }
 
-            var operators = GetOperands();
-            var conditionOperators = condition.GetOperands();
-            return operators.SequenceEqual(conditionOperators);
+            var operands = GetOperands();
+            var otherOperands = condition.GetOperands();
+            return operands.SequenceEqual(otherOperands);
         }
 
         public override int GetHashCode()

@@ -58,8 +58,7 @@ namespace Seagull.Integrations.Actions
 
         #region Enum
         /// <summary>
-        /// Member order gives the native values starting at 0. GetActiveSessions compares against 0
-        /// for WTSActive, so do not reorder.
+        /// Member order gives the native values starting at 0, so do not reorder.
         /// </summary>
         public enum WTS_CONNECTSTATE_CLASS
         {
@@ -551,7 +550,7 @@ namespace Seagull.Integrations.Actions
                     current += dataSize;
 
                     // Only active sessions are candidates for launching on a desktop.
-                    if (wtsSession.State == 0 /* WTSActive*/)
+                    if (wtsSession.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
                         sessions.Add(wtsSession.SessionID);
                     }

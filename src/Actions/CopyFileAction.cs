@@ -95,13 +95,13 @@ namespace Seagull.Integrations.Actions
             // failure while building the filter, opening the folder or listing files is reported
             // as one folder-access error carrying the inner message.
             List<string> srcFileNames;
-            string fileNameWildcardless;
+            string fileNamePattern;
             Regex filterRegex;
             RepositoryFolder searchFolder;
             try
             {
-                fileNameWildcardless = src.Path.GetFileName();
-                filterRegex = FileDetectionUtility.GetFilterRegex(fileNameWildcardless, FilterType.Wildcard);
+                fileNamePattern = src.Path.GetFileName();
+                filterRegex = FileDetectionUtility.GetFilterRegex(fileNamePattern, FilterType.Wildcard);
                 searchFolder = RepositoryFolder.FromPath(srcDirectory, src.FileSystem.Settings);
                 srcFileNames = FileDetectionUtility.GetFileList(searchFolder, filterRegex, false, null, CancelToken);
             }
@@ -116,7 +116,7 @@ namespace Seagull.Integrations.Actions
                 throw new InvalidIntegrationActionException(Resources.Msg_Action_NoFileMatchesSourceFileName, this.DisplayName, src.Path);
             }
 
-            string destRepoFile = dest.Path.GetDirectory();
+            string destDirectory = dest.Path.GetDirectory();
             var destResolvedName = dest.Path.GetFileName();
             // Maps each source file to its final destination path; a source whose destination is
             // itself is left out, so a file is never copied onto itself.
@@ -127,7 +127,7 @@ namespace Seagull.Integrations.Actions
                 // The destination name may hold wildcards that are filled in from each source
                 // name, so one destination pattern can give a different name per source.
                 var formattedName = FileHelper.ResolveDestFileWildcards(file.GetFileName(), destResolvedName);
-                var destPath = Path.Combine(destRepoFile, formattedName);
+                var destPath = Path.Combine(destDirectory, formattedName);
 
                 // When destination is duplicate and overwrite operation is Fail, throws an exception
                 if (p.OverwriteFileOperation == OverwriteFileOperation.Failed && sourceToDestDictionary.Values.Contains(destPath))
@@ -166,7 +166,7 @@ namespace Seagull.Integrations.Actions
                 actionContext.AcquiredTokenList.Add(filePathRenameRecord.NewFilePathToken);
                 // This path is used only in messages; a destination with no directory is shown as
                 // relative to the source directory.
-                string destFileFullPath = string.IsNullOrWhiteSpace(destRepoFile) ? Path.Combine(srcDirectory, dest.Path) : dest.Path;
+                string destFileFullPath = string.IsNullOrWhiteSpace(destDirectory) ? Path.Combine(srcDirectory, dest.Path) : dest.Path;
 
                 try
                 {

@@ -37,7 +37,7 @@ namespace Seagull.Integrations.Actions
         protected override ActionContext OnRun(ActionContext actionContext, IntegrationAction actionProperties)
         {
             DeleteFileAction properties = actionProperties as DeleteFileAction;
-            FileTarget resolvedFile = ((FileTarget) properties.File).ResolveFileSystem(actionContext.Variables);
+            FileTarget resolvedFile = properties.File.ResolveFileSystem(actionContext.Variables);
             // Substitutes twice so that a variable whose value names another variable is also
             // expanded.
             resolvedFile.Path = actionContext.Variables.SubstituteTwice(resolvedFile.Path);

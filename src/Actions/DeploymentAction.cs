@@ -251,12 +251,12 @@ namespace Seagull.Integrations.Actions
                 // IntegrationFile must be set. Its Name is replaced with the action's Name before
                 // serialization, so the deployed content carries that name.
                 IntegrationFile.Name = this.Name;
-                DeploySettings DeploySettings = new DeploySettings();
+                DeploySettings deploySettings = new DeploySettings();
 
-                DeploySettings.IsTest = IsTest;
-                DeploySettings.XMLContent = IntegrationFile.ToXML();
-                DeploySettings.SourcePath = this.SourcePath;
-                DeploySettings.Overwrite = Overwrite;
+                deploySettings.IsTest = IsTest;
+                deploySettings.XMLContent = IntegrationFile.ToXML();
+                deploySettings.SourcePath = this.SourcePath;
+                deploySettings.Overwrite = Overwrite;
 
                 string serverName = AddBracketsForIPV6Address(Server);
 
@@ -266,7 +266,7 @@ namespace Seagull.Integrations.Actions
                 // attempt.
                 actionContext.Variables.DeploymentTimeStamp = DateTime.Now;
 
-                deployedIntegrationFile = integrationService.DeployIntegrationFileFromContent(DeploySettings, out dm);
+                deployedIntegrationFile = integrationService.DeployIntegrationFileFromContent(deploySettings, out dm);
 
                 actionContext.Variables.DeployedIntegrationFile = deployedIntegrationFile;
             }

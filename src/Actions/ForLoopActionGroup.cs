@@ -162,11 +162,11 @@ namespace Seagull.Integrations.Actions
             }
             
             // Next, see if to continue with another iteration.
-            bool stop = ( IsIncrement ) ? ( indexValue <= Convert.ToDecimal( EndValue ) ) :
+            bool continueLoop = ( IsIncrement ) ? ( indexValue <= Convert.ToDecimal( EndValue ) ) :
                             ( indexValue >= Convert.ToDecimal( EndValue ) );
 
             // If we are about to iterate again, increment the variable value
-            if( stop )
+            if( continueLoop )
             {
                 // The value is stored only when another iteration will run. After the loop ends,
                 // the variable keeps the last value the children saw (10 in the example above),
@@ -176,8 +176,8 @@ namespace Seagull.Integrations.Actions
                 WriteMessage( actionContext, ActionMessageLevel.Info, string.Format( "Action '{0}' iteration variable {1} = {2}", DisplayName, LoopVariable, indexValue ) );
             }
 
-            // True runs another iteration and false ends the loop, despite the variable's name.
-            return stop;
+            // True runs another iteration and false ends the loop.
+            return continueLoop;
         }
 
         #endregion

@@ -434,7 +434,7 @@ namespace Seagull.Integrations.Actions
                 return;
             // Holds the name of the variable reported as loaded. It stays empty when the matching
             // variable name is blank, and that produces the warning below.
-            string contentPayload = string.Empty;
+            string loadedVariableName = string.Empty;
             if (fileContent is string)
             {
                 // ContentData decides how the text is stored under FileContentsVariableName.
@@ -456,23 +456,23 @@ namespace Seagull.Integrations.Actions
                     }
                     // This is set even when the text was empty and the bytes variable was set to
                     // null.
-                    contentPayload = action.FileContentsVariableName;
+                    loadedVariableName = action.FileContentsVariableName;
                 }
             }
             else if (!string.IsNullOrWhiteSpace(action.FileContentsBytesVariableName))
             {
                 // Binary content is stored only under the bytes variable. FileContentsVariableName
                 // is left unchanged.
-                contentPayload = action.FileContentsBytesVariableName;
+                loadedVariableName = action.FileContentsBytesVariableName;
                 actionContext.Variables[action.FileContentsBytesVariableName] = fileContent;
             }
 
-            if (!string.IsNullOrEmpty(contentPayload))
+            if (!string.IsNullOrEmpty(loadedVariableName))
             {
                 // Success is reported only when a named variable received the content.
                 WriteMessage(actionContext, ActionMessageLevel.Info,
                     Resources.Msg_LoadFileAction_LoadSucceeded,
-                    DisplayName, _path, contentPayload);
+                    DisplayName, _path, loadedVariableName);
             }
             else
             {

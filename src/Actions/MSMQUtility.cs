@@ -187,11 +187,8 @@ namespace Seagull.Integrations.Actions
 
         internal static MessageQueue OpenMessageQueue(string path, bool sharedModeDenyReceive = false)
         {
-            MessageQueue messageQueue;
             // The connection cache is off (the default), so every call opens a new queue handle.
-            messageQueue = new MessageQueue(path) { DenySharedReceive = sharedModeDenyReceive };
-
-            return messageQueue;
+            return new MessageQueue(path) { DenySharedReceive = sharedModeDenyReceive };
         }
 
         internal static bool IsWritable(string path)
@@ -280,7 +277,7 @@ namespace Seagull.Integrations.Actions
             }
         }
 
-        internal static bool SendAcknowledgingMessage(string path, bool transactional, string body, string lable, bool recoverable,
+        internal static bool SendAcknowledgingMessage(string path, bool transactional, string body, string label, bool recoverable,
         QueueMessageFormat queueMessageFormat, ActionTextEncoding actionTextEncoding,
         CancellationToken cancelToken, int millisecondsTimeout)
         {
@@ -289,7 +286,7 @@ namespace Seagull.Integrations.Actions
             //send a message to the target queue with required properties
             using (MessageQueue targetMessageQueue = OpenMessageQueue(path, false))
             {
-                using (Message message = new Message(body) { Recoverable = recoverable, Label = lable })
+                using (Message message = new Message(body) { Recoverable = recoverable, Label = label })
                 {
                     // Requests an acknowledgement when the message reaches the target queue. The
                     // acknowledgement goes to the admin queue, correlated by this message's Id.
@@ -325,13 +322,13 @@ namespace Seagull.Integrations.Actions
             }
         }
 
-        internal static void SendMessage(string path, bool transactional, string body, string lable, bool recoverable,
+        internal static void SendMessage(string path, bool transactional, string body, string label, bool recoverable,
         QueueMessageFormat queueMessageFormat, ActionTextEncoding actionTextEncoding)
         {
             //send a message to the target queue with required properties
             using (MessageQueue targetMessageQueue = OpenMessageQueue(path, false))
             {
-                using (Message message = new Message(body) { Recoverable = recoverable, Label = lable })
+                using (Message message = new Message(body) { Recoverable = recoverable, Label = label })
                 {
                     SendMessage(message, targetMessageQueue, transactional, queueMessageFormat, actionTextEncoding);
                 }

@@ -37,7 +37,7 @@ namespace Seagull.Integrations.Actions
                 // The extension keeps its leading dot and is compared ignoring case, so
                 // "report.PDF" matches ".Pdf". A path with no extension gives an empty string,
                 // which matches no branch.
-                string extension = System.IO.Path.GetExtension( (dataTarget.DataSystem as FileDataSystem).File.Path );
+                string extension = System.IO.Path.GetExtension( dataSystem.File.Path );
                 if( extension.Equals(".Pdf", StringComparison.InvariantCultureIgnoreCase) )
                 {
                     return new System.Net.Mime.ContentType( System.Net.Mime.MediaTypeNames.Application.Pdf );
@@ -46,7 +46,7 @@ namespace Seagull.Integrations.Actions
                 {
                     // RTF is sent as application/rtf when the file encoding is Binary, and as
                     // text/richtext for any other encoding.
-                    if((dataTarget.DataSystem as FileDataSystem).Encoding == ActionTextEncoding.Binary )
+                    if(dataSystem.Encoding == ActionTextEncoding.Binary )
                     {
                         return new System.Net.Mime.ContentType( System.Net.Mime.MediaTypeNames.Application.Rtf );
                     }

@@ -272,7 +272,7 @@ namespace Seagull.Integrations.Actions
             // InitializeProperties_PowerShellCommandAction.
             var outputVariableName = string.IsNullOrWhiteSpace(properties.CommandOutputVariable) ? "ShellCommandOutput" : properties.CommandOutputVariable;
             var errorVariableName  = string.IsNullOrWhiteSpace(properties.CommandErrorVariable)  ? "ShellCommandErrors" : properties.CommandErrorVariable;
-            var commnadExceptionVariable = string.IsNullOrWhiteSpace(properties.CommandExceptionVariable) ? "ShellCommandExceptions" : properties.CommandExceptionVariable;
+            var exceptionVariableName = string.IsNullOrWhiteSpace(properties.CommandExceptionVariable) ? "ShellCommandExceptions" : properties.CommandExceptionVariable;
 
             // Clears all three variables first so values from an earlier run never carry over. In
             // asynchronous mode output and errors stay empty.
@@ -280,8 +280,8 @@ namespace Seagull.Integrations.Actions
             actionContext.Response.Result.Properties[errorVariableName] = string.Empty;
             actionContext.Response.Result.Properties[outputVariableName] = string.Empty;
             actionContext.Variables[outputVariableName] = string.Empty;
-            actionContext.Response.Result.Properties[commnadExceptionVariable] = string.Empty;
-            actionContext.Variables[commnadExceptionVariable] = string.Empty;
+            actionContext.Response.Result.Properties[exceptionVariableName] = string.Empty;
+            actionContext.Variables[exceptionVariableName] = string.Empty;
             string commandText;
 
             try
@@ -306,8 +306,8 @@ namespace Seagull.Integrations.Actions
                     {
                         // This handler is attached in both modes, so the exception variable can be
                         // set after OnRun has already returned in asynchronous mode.
-                        actionContext.Response.Result.Properties[commnadExceptionVariable] = e.PipelineStateInfo.Reason.Message;
-                        actionContext.Variables[commnadExceptionVariable] = e.PipelineStateInfo.Reason.Message;
+                        actionContext.Response.Result.Properties[exceptionVariableName] = e.PipelineStateInfo.Reason.Message;
+                        actionContext.Variables[exceptionVariableName] = e.PipelineStateInfo.Reason.Message;
                     }
 
                     if (pipelineState == PipelineState.Stopped || pipelineState == PipelineState.Completed || pipelineState == PipelineState.Failed)
@@ -411,24 +411,24 @@ namespace Seagull.Integrations.Actions
         /// <returns></returns>
         public override List<VariableInfo> GetOutputVariableInfoList(bool unconditional)
         {
-            var variableInforList = base.GetOutputVariableInfoList(false); // Restoration settings have not been implemented yet
+            var variableInfoList = base.GetOutputVariableInfoList(false); // Restoration settings have not been implemented yet
             // Output and error variables are listed only for synchronous runs unless unconditional
             // is set.
             if (!Asynchronous || unconditional) // output varialbes only valid for synchorous mode
             {
                 if (!string.IsNullOrWhiteSpace(CommandOutputVariable))
-                    variableInforList.Add(new VariableInfo(CommandOutputVariable, typeof(string)));
+                    variableInfoList.Add(new VariableInfo(CommandOutputVariable, typeof(string)));
 
                 if (!string.IsNullOrWhiteSpace(CommandErrorVariable))
-                    variableInforList.Add(new VariableInfo(CommandErrorVariable, typeof(string)));
+                    variableInfoList.Add(new VariableInfo(CommandErrorVariable, typeof(string)));
             }
 
             // Listed in both modes because the state handler fills this variable even for
             // asynchronous runs.
             if (!string.IsNullOrWhiteSpace(CommandExceptionVariable))
-                variableInforList.Add(new VariableInfo(CommandExceptionVariable, typeof(string)));
+                variableInfoList.Add(new VariableInfo(CommandExceptionVariable, typeof(string)));
                 
-            return variableInforList;
+            return variableInfoList;
         }
         #endregion
     }

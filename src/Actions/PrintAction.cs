@@ -308,11 +308,10 @@ namespace Seagull.Integrations.Actions
 
             job.Run(CancelToken);
 
-            var results = actionContext;
             // Submitted is set first and is overwritten with the final status only when waiting
             // for completion.
-            SetResultStatus(results, PrintActionResult.Submitted);
-            results.Variables.PrintJobMessages = new List<PrintMessage>();
+            SetResultStatus(actionContext, PrintActionResult.Submitted);
+            actionContext.Variables.PrintJobMessages = new List<PrintMessage>();
 
             if (printProperties.WaitForCompletion)
             {
@@ -321,7 +320,7 @@ namespace Seagull.Integrations.Actions
                 int timeOut = (WaitForPrintJobToComplete && printProperties.PrintJobTimeout > 0) ? printProperties.PrintJobTimeout : -1;
                 if (!job.Wait(timeOut))
                 {
-                    SetResultStatus(results, PrintActionResult.Timeout);
+                    SetResultStatus(actionContext, PrintActionResult.Timeout);
                     // The job is canceled only when errors are not ignored. The exception is
                     // thrown either way.
                     if (!printProperties.IgnoreErrors)
@@ -341,11 +340,11 @@ namespace Seagull.Integrations.Actions
                     actionContext.Variables[PrintResponseVariable] = result.XmlResponse;
                     responseContext.Result.Properties[PrintResponseVariable] = result.XmlResponse;
                 }
-                SetResultStatus(results, GetPrintActionResultFromStatus(result.Status));
+                SetResultStatus(actionContext, GetPrintActionResultFromStatus(result.Status));
 
                 // Messages are handled before the status switch, so they are recorded even when
                 // the switch throws.
-                var errorMessage = ResultMessageHandling(results, result);
+                var errorMessage = ResultMessageHandling(actionContext, result);
                 switch (result.Status)
                 {
                     case Services.PrintScheduler.ActionStatus.Canceled:
@@ -554,7 +553,7 @@ namespace Seagull.Integrations.Actions
 
             // The Performance block is sent only when some setting differs from the defaults set
             // in InitializeProperties_PrintAction.
-            if (!AreDefaultPerformaceSettings())
+            if (!AreDefaultPerformanceSettings())
             {
                 setup.Add(new XElement("Performance",
                     new XElement("AllowFormatCaching", AllowFormatCaching.ToString().ToLower()),
@@ -759,7 +758,7 @@ namespace Seagull.Integrations.Actions
         /// Returns true only when every setting matches its default from
         /// InitializeProperties_PrintAction.
         /// </summary>
-        bool AreDefaultPerformaceSettings()
+        bool AreDefaultPerformanceSettings()
         {
             return ( AllowStaticGraphics && AllowStaticObjects && AllowVariableDataOptimization && AllowSerialization && !AllowGraphicsCaching && !AllowFormatCaching && !WarnWhenUsingTrueTypeFonts);
         }

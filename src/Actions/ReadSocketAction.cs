@@ -649,9 +649,9 @@ namespace Seagull.Integrations.Actions
 		/// </summary>
 		private static void ValidatePortRange(int port, string exceptionMessage, string displayName)
 		{
-			if (port < 0 || port > 65535)
+			if (port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
 			{
-				throw new InvalidIntegrationActionException(exceptionMessage, displayName, port, 0, 65535);
+				throw new InvalidIntegrationActionException(exceptionMessage, displayName, port, IPEndPoint.MinPort, IPEndPoint.MaxPort);
 			}
 		}
 		#endregion Validation

@@ -97,8 +97,6 @@ namespace Seagull.Integrations.Actions
                 FileSystem = source.FileSystem
             };
 
-            var fileName = destination.Path;
-
             // Check for overwrite destination
             var renameRecord = FileUtility.GetOverwriteDestinationFileName(destination, properties.OverwriteFileOperation, CancelToken, actionContext.FileRenameIndexCache);
             // The overwrite rule may choose a different name from the one requested, for example a

@@ -72,13 +72,13 @@ namespace Seagull.Integrations.Actions
         private bool _isConnectionFromStreamCache = true;
         private static System.IO.Ports.SerialPort GetInBoundSerialPortConnection(ActionContext actionContext)
         {
-            object outboundConnection = null;
+            object inboundConnection = null;
             // A missing entry or a non-serial value yields null, which the caller reports as an
             // invalid inbound connection.
-            actionContext.Connections.TryGetValue("Integration Connection", out outboundConnection);
-            if (outboundConnection is System.IO.Ports.SerialPort)
+            actionContext.Connections.TryGetValue("Integration Connection", out inboundConnection);
+            if (inboundConnection is System.IO.Ports.SerialPort)
             {
-                return (outboundConnection as System.IO.Ports.SerialPort);
+                return (inboundConnection as System.IO.Ports.SerialPort);
             }
 
             return null;

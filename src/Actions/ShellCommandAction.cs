@@ -176,15 +176,15 @@ namespace Seagull.Integrations.Actions
 
 			// Blank variable names fall back to the defaults, so results are still stored.
 			// GetOutputVariableInfoList does not list blank names.
-			string cmdValueKey = string.IsNullOrWhiteSpace(actionProps.CommandErrorVariable) == true ? "ShellCommandErrors" : actionProps.CommandErrorVariable;
+			string cmdErrorKey = string.IsNullOrWhiteSpace(actionProps.CommandErrorVariable) == true ? "ShellCommandErrors" : actionProps.CommandErrorVariable;
 			string cmdOutputKey = string.IsNullOrWhiteSpace(actionProps.CommandOutputVariable) == true ? "ShellCommandOutput" : actionProps.CommandOutputVariable;
 
 			// Initialize the error and output variables.
 
-			actionContext.Variables[cmdValueKey] = string.Empty;
+			actionContext.Variables[cmdErrorKey] = string.Empty;
 			// Clearing first makes the += appends below hold only this run's output, concatenated
 			// across every command line.
-			actionContext.Response.Result.Properties[cmdValueKey] = string.Empty;
+			actionContext.Response.Result.Properties[cmdErrorKey] = string.Empty;
 
 			actionContext.Variables[cmdOutputKey] = string.Empty;
 			actionContext.Response.Result.Properties[cmdOutputKey] = string.Empty;
@@ -258,8 +258,8 @@ namespace Seagull.Integrations.Actions
 
 							if (string.IsNullOrEmpty(errString) == false)
 							{
-								actionContext.Response.Result.Properties[cmdValueKey] += errString;
-								actionContext.Variables[cmdValueKey] += errString;
+								actionContext.Response.Result.Properties[cmdErrorKey] += errString;
+								actionContext.Variables[cmdErrorKey] += errString;
 							}
 
 							string outString = process.StdOutString;

@@ -288,8 +288,8 @@ namespace Seagull.Integrations.Actions
                     ValidateHostName(HostName, DisplayName);
 
                 // PortNumber 값이 적절치 않은 경우 에러를 발생시킨다.
-                if ((Port < 0) || (Port > 65535))
-                    throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidPortNumber, DisplayName, Port, 0, 65535);
+                if ((Port < IPEndPoint.MinPort) || (Port > IPEndPoint.MaxPort))
+                    throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidPortNumber, DisplayName, Port, IPEndPoint.MinPort, IPEndPoint.MaxPort);
             }
 
             // TCP 소켓 통신(SendTimeout 값이 유효한지 검증한다.
@@ -303,8 +303,8 @@ namespace Seagull.Integrations.Actions
 
             // Unlike Port, ClientPort is checked in inbound mode too. 0 is accepted, so the range
             // is 0 to 65535 inclusive.
-            if ((ClientPort < 0) || (ClientPort > 65535))
-                throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidClientPortNumber, DisplayName, ClientPort, 0, 65535);
+            if ((ClientPort < IPEndPoint.MinPort) || (ClientPort > IPEndPoint.MaxPort))
+                throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidClientPortNumber, DisplayName, ClientPort, IPEndPoint.MinPort, IPEndPoint.MaxPort);
         }
         #endregion
 
