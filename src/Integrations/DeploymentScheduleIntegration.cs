@@ -97,7 +97,7 @@ namespace Seagull.Integrations.Integrations
 
       // The actions receive the context from Clone(); the caller gets back the original
       // actionContext.
-      ExecuteActions(actionContext.Clone(), actionCopy as DeploymentScheduleIntegration);
+      ExecuteActions(actionContext.Clone(), properties);
 
       time = DateTime.Now;
       WriteMessage(actionContext, ActionMessageLevel.Info, "DeploymentScheduleIntegration Action Stopped.");

@@ -56,9 +56,9 @@ namespace Seagull.Integrations.Integrations
                 // Each parsed address must also match this pattern: a host of dotted labels or a
                 // bracketed numeric prefix, ending in 2 or more letters or 1 to 3 digits. One failure
                 // rejects the whole line.
-                var b=System.Text.RegularExpressions.Regex.IsMatch(address.Address, @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$");
+                var isValidAddress = System.Text.RegularExpressions.Regex.IsMatch(address.Address, @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$");
 
-                if (!b)
+                if (!isValidAddress)
                     throw new FormatException(string.Format(Seagull.Integrations.Properties.Resources.Msg_EmailTriggerIntegration_InvalidCharactersOfEmailAddress, address.Address));
             }
 

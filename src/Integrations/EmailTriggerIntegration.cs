@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using System.Text;
 using System.Threading;
@@ -211,8 +212,8 @@ namespace Seagull.Integrations.Integrations
             if (string.IsNullOrWhiteSpace(MailSetup.Pop3.EmailAddress))
                 throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_EmptyAddress_Pop3EmailAddress, DisplayName);
 
-            if (MailSetup.Pop3.IncomingPort < 0 || MailSetup.Pop3.IncomingPort > 65535)
-                throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_InvalidPop3Port, DisplayName, MailSetup.Pop3.IncomingPort, 0, 65535);
+            if (MailSetup.Pop3.IncomingPort < IPEndPoint.MinPort || MailSetup.Pop3.IncomingPort > IPEndPoint.MaxPort)
+                throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_InvalidPop3Port, DisplayName, MailSetup.Pop3.IncomingPort, IPEndPoint.MinPort, IPEndPoint.MaxPort);
 
             // Parsing is tried first so that a malformed address gets its own message before the
             // count check.
@@ -250,8 +251,8 @@ namespace Seagull.Integrations.Integrations
                         throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_MoreThanOneSMTPEmailAddressFrom, DisplayName);
                 }
 
-                if (MailSetup.Smtp.OutgoingPort < 0 || MailSetup.Smtp.OutgoingPort > 65535)
-                    throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_InvalidSmtpPort, DisplayName, MailSetup.Smtp.OutgoingPort, 0, 65535);
+                if (MailSetup.Smtp.OutgoingPort < IPEndPoint.MinPort || MailSetup.Smtp.OutgoingPort > IPEndPoint.MaxPort)
+                    throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_InvalidSmtpPort, DisplayName, MailSetup.Smtp.OutgoingPort, IPEndPoint.MinPort, IPEndPoint.MaxPort);
 
                 if (MailSetup.Smtp.RequireAuthentication)
                 {
@@ -429,7 +430,7 @@ namespace Seagull.Integrations.Integrations
 
         #region Private Methods
 
-        private void ValidateWritableRepositoryFolder(FolderTarget folderTarget, string displayName, CancellationToken cancelToke)
+        private void ValidateWritableRepositoryFolder(FolderTarget folderTarget, string displayName, CancellationToken cancelToken)
         {
             // Reading the property only to trigger validation of the path.
             try { var f = folderTarget.Folder; }
@@ -437,7 +438,7 @@ namespace Seagull.Integrations.Integrations
 
             try
             {
-                SaveFileUtility.ValidateWritable(folderTarget, cancelToke);
+                SaveFileUtility.ValidateWritable(folderTarget, cancelToken);
             }
             catch (OperationCanceledException) { throw; }
             catch (InvalidIntegrationActionException ex) { throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_UnwritableFolderTarget, displayName, folderTarget.Path, ex.Message); }
@@ -449,7 +450,7 @@ namespace Seagull.Integrations.Integrations
         /// file is checked for writability only in Replace mode, and the parent folder is always
         /// checked.
         /// </summary>
-        private void ValidateWritableRepositoryFile(FileTarget fileTarget, OverwriteFileOperation overwriteOperation, string displayName, CancellationToken cancelToke)
+        private void ValidateWritableRepositoryFile(FileTarget fileTarget, OverwriteFileOperation overwriteOperation, string displayName, CancellationToken cancelToken)
         {
             if (fileTarget.CancelToken == CancellationToken.None)
                 fileTarget.CancelToken = CancellationToken.None;
@@ -463,8 +464,8 @@ namespace Seagull.Integrations.Integrations
             try
             {
                 if (overwriteOperation == OverwriteFileOperation.Replace)
-                    if (fileTarget.Exists) SaveFileUtility.ValidateWritable(fileTarget, cancelToke);
-                SaveFileUtility.ValidateParentFolderWritable(fileTarget, cancelToke);
+                    if (fileTarget.Exists) SaveFileUtility.ValidateWritable(fileTarget, cancelToken);
+                SaveFileUtility.ValidateParentFolderWritable(fileTarget, cancelToken);
             }
             catch (OperationCanceledException) { throw; }
             catch (InvalidIntegrationActionException ex) { throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_UnwritableFileTarget, displayName, fileTarget.Path, ex.Message); }
@@ -504,8 +505,7 @@ namespace Seagull.Integrations.Integrations
         /// </summary>
         private void OnRunValidate(ActionContext actionContext, EmailTriggerIntegration properties, CancellationToken cancelToken)
         {
-            var p = properties;
-            p.Subject = actionContext.Variables.Substitute(properties.Subject);
+            properties.Subject = actionContext.Variables.Substitute(properties.Subject);
             if (string.IsNullOrEmpty(properties.Subject))
                 throw new InvalidIntegrationActionException(Resources.Msg_EmailTriggerIntegration_InvalidSubject, DisplayName);
 
@@ -895,7 +895,7 @@ namespace Seagull.Integrations.Integrations
                         // In Body mode, attachments are saved into the same folder as the body
                         // file, under their own file names.
                         string folder = Seagull.Repository.Path.GetDirectory(_secureProperties.BodyFile.Path);
-                        var fintf = new FolderTarget
+                        var bodyFileFolder = new FolderTarget
                         {
                             Path = folder,
                             FileSystem = _secureProperties.BodyFile.FileSystem,
@@ -903,7 +903,7 @@ namespace Seagull.Integrations.Integrations
                         };
                         foreach (MessagePart attachment in message.MimeMessage.FindAllAttachments())
                         {
-                            var file = GetFilePathAttachment(fintf, attachment.FileName, CancelToken);
+                            var file = GetFilePathAttachment(bodyFileFolder, attachment.FileName, CancelToken);
                             SaveDataToFile(attachment.Body, file, actionContext);
                         }
                     }

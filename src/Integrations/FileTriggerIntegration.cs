@@ -566,14 +566,14 @@ namespace Seagull.Integrations.Integrations
 
         private bool OnRunCheckFileCondition(FileTriggerIntegrationState state, FileTarget eventFileTarget, ScanFolderEventSource eventSource)
         {
-            double DetectedFileAgeDelayTimeouned = double.NaN;
+            double detectedFileAgeDelayTimeout = double.NaN;
 
             //如果文件创建时间不够久则认为文件不满足条件不能进行监测
-            if (!FileDetectionUtility.CheckFileCondition(state.Properties.DetectedFileMinimumSize, state.Properties.DetectedFileMaximumSize, state.Properties.DetectedFileAge, eventFileTarget, CancelToken, out DetectedFileAgeDelayTimeouned))
+            if (!FileDetectionUtility.CheckFileCondition(state.Properties.DetectedFileMinimumSize, state.Properties.DetectedFileMaximumSize, state.Properties.DetectedFileAge, eventFileTarget, CancelToken, out detectedFileAgeDelayTimeout))
             {
-                if (!double.IsNaN(DetectedFileAgeDelayTimeouned) && DetectedFileAgeDelayTimeouned > 0)
+                if (!double.IsNaN(detectedFileAgeDelayTimeout) && detectedFileAgeDelayTimeout > 0)
                 {
-                    eventSource.FireScanEventAfter(DetectedFileAgeDelayTimeouned);
+                    eventSource.FireScanEventAfter(detectedFileAgeDelayTimeout);
                 }
 
                 return false;
@@ -620,10 +620,10 @@ namespace Seagull.Integrations.Integrations
 
         private IntegrationActionStatus OnRunRunActionGroup(FileTriggerIntegrationState state, ActionContext actionContext, string eventData, Encoding encoding, FileTarget oldEventFileTarget, FileTarget newEventFileTarget)
         {
-            var interationState = IntegrationActionStatus.Created;
+            var actionsStatus = IntegrationActionStatus.Created;
             RunActions(actionContext);
-            interationState = this.Actions.Status;
-            switch (interationState)
+            actionsStatus = this.Actions.Status;
+            switch (actionsStatus)
             {
                 case IntegrationActionStatus.Canceled:
                     PerformFailureActionNone(actionContext, state, eventData, encoding, oldEventFileTarget, newEventFileTarget);
@@ -634,7 +634,7 @@ namespace Seagull.Integrations.Integrations
                     PerformFailureAction(actionContext, state, eventData, encoding, oldEventFileTarget, newEventFileTarget);
                     break;
             }
-            return interationState;
+            return actionsStatus;
         }
 
         #region Helper methods for OnRun

@@ -122,7 +122,7 @@ namespace Seagull.Integrations.Integrations
                 return firstDayInMonth.AddDays(full);
             }
 
-            int firstFull = (int)DaysOfTheWeek.Saturday.ToNumber() - (int)firstDayInMonth.DayOfWeek;
+            int firstFull = DaysOfTheWeek.Saturday.ToNumber() - (int)firstDayInMonth.DayOfWeek;
             // For weeks 2 and later, firstFull is the offset from the 1st to the day numbered
             // Saturday.ToNumber(). One more day starts week 2, and then whole weeks and the
             // weekday are added. With Saturday as 6 and a month starting on a Wednesday (3),
@@ -386,13 +386,13 @@ namespace Seagull.Integrations.Integrations
                                 {
                                     if (actionContext != null)
                                     {
-                                        var weekName = CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(((DaysOfTheWeek)(1 << d)).ToDayOfWeek());
+                                        var dayName = CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(((DaysOfTheWeek)(1 << d)).ToDayOfWeek());
                                         var monthName = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(m);
                                         this.WriteMessage(
                                             actionContext,
                                             ActionMessageLevel.Warning,
                                             Resources.Msg_ScheduledEventIntegration_SkipSchedule_WeeksOfTheMonth_WeekDay,
-                                            new object[] { w, weekName, monthName });
+                                            new object[] { w, dayName, monthName });
                                     }
 
                                     continue;
@@ -456,9 +456,9 @@ namespace Seagull.Integrations.Integrations
             {
                 for (var w = WeeksOfTheMonth.First.ToNumber(); w <= WeeksOfTheMonth.Sixth.ToNumber(); w++)
                 {
-                    foreach (var weekNumber in daysOfTheWeek.ToNumberList())
+                    foreach (var dayOfWeek in daysOfTheWeek.ToNumberList())
                     {
-                        var runningDate = CreateDateTime(d.Year, d.Month, w, weekNumber, startTime);
+                        var runningDate = CreateDateTime(d.Year, d.Month, w, dayOfWeek, startTime);
                         if (runningDate.HasValue && runningDate.Value > lastRun)
                         {
                             // beginSchedule is true only on the first calculation, so the first
@@ -694,7 +694,7 @@ namespace Seagull.Integrations.Integrations
                 while (true);
 
                 ThrowIfCanceled();
-                ExecuteActions(actionContext.Clone(), actionProperties as ScheduledEventIntegration);
+                ExecuteActions(actionContext.Clone(), properties);
                 // The next slot is worked out from the planned time, not from when the actions
                 // ended. If the actions outlast later slots, the next slot is already past, so the
                 // expired warning is written and it runs at once.

@@ -86,17 +86,16 @@ namespace Seagull.Integrations.Integrations
                 };
               }
 
-              AsyncFunctionDelegate del = (AsyncFunctionDelegate)asyncFunctionDelegate;
-              IAsyncResult asyncResult = del.BeginInvoke(null, null);
+              IAsyncResult asyncResult = asyncFunctionDelegate.BeginInvoke(null, null);
               WaitHandle.WaitAny(new WaitHandle[] { asyncResult.AsyncWaitHandle, cancelToken.Value.WaitHandle });
               if (cancelToken.Value.IsCancellationRequested && !asyncResult.IsCompleted)
               {
                 try { dbCommand.Cancel(); } catch { }
-                try { del.EndInvoke(asyncResult); } catch { }
+                try { asyncFunctionDelegate.EndInvoke(asyncResult); } catch { }
               }
               //exit this function if we get cancelled
               cancelToken.Value.ThrowIfCancellationRequested();
-              object asyncValue = del.EndInvoke(asyncResult);
+              object asyncValue = asyncFunctionDelegate.EndInvoke(asyncResult);
               // A null return means the connection did not open. -1 then stands for "not
               // executed", so no result message is written.
               result = asyncValue != null ? (int)asyncValue : -1;

@@ -281,12 +281,10 @@ namespace Seagull.Integrations.Integrations
         /// </summary>
         public bool UpdateSelectStatementAsync()
         {
-            bool ret = AsyncFunctionInvoke<bool>(() =>
+            return AsyncFunctionInvoke<bool>(() =>
             {
                 return UpdateSelectStatement();
             });
-
-            return ret;
         }
 
         /// <summary>
@@ -625,8 +623,8 @@ namespace Seagull.Integrations.Integrations
                                 // sent as varbinary instead.
                                 if (dbParameter is System.Data.SqlClient.SqlParameter && dbParameter.DbType == DbType.Object)
                                 {
-                                    var sqlComandParameter = dbParameter as System.Data.SqlClient.SqlParameter;
-                                    sqlComandParameter.SqlDbType = SqlDbType.VarBinary;
+                                    var sqlParameter = dbParameter as System.Data.SqlClient.SqlParameter;
+                                    sqlParameter.SqlDbType = SqlDbType.VarBinary;
                                 }
 
                                 dbParameter.Value = row[i];

@@ -111,8 +111,8 @@ namespace Seagull.Integrations.Integrations
 
         private void ValidateSettings()
         {
-            if (Port < 1 || Port > 65535)
-                throw new InvalidIntegrationActionException(Resources.Msg_SocketIntegration_InvalidPort, DisplayName, Port, 1, 65535);
+            if (Port < 1 || Port > IPEndPoint.MaxPort)
+                throw new InvalidIntegrationActionException(Resources.Msg_SocketIntegration_InvalidPort, DisplayName, Port, 1, IPEndPoint.MaxPort);
             if (MaxConnections < 1)
                 throw new InvalidIntegrationActionException(Resources.Msg_SocketIntegration_InvalidMaxConnections, DisplayName, MaxConnections);
             if (TriggerEvent == null)

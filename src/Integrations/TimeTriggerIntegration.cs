@@ -37,15 +37,15 @@ namespace Seagull.Integrations.Integrations
         #region Methods
         protected override ActionContext OnRun(ActionContext actionContext, IntegrationAction actionCopy)
         {
-            TimeTriggerIntegration actionCopyOfScheduleEventTrigger = actionCopy as TimeTriggerIntegration;
+            TimeTriggerIntegration properties = actionCopy as TimeTriggerIntegration;
 
             WriteMessage(actionContext, ActionMessageLevel.Info, "Starting TimeTriggerIntegration Action...");
 
-            for (int i = 1; i <= actionCopyOfScheduleEventTrigger.IntervalCount; ++i)
+            for (int i = 1; i <= properties.IntervalCount; ++i)
             {
                 this.ThrowIfCanceled();
 
-                Thread.Sleep(actionCopyOfScheduleEventTrigger.IntervalMilliseconds);
+                Thread.Sleep(properties.IntervalMilliseconds);
 
                 bool success = false;
 

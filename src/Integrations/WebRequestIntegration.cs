@@ -43,7 +43,7 @@ namespace Seagull.Integrations.Integrations
         /// Set only by RunReturningActionResponse. When true, the serialized response is also
         /// appended to the action summary as a Trace message.
         /// </summary>
-        bool _actionResponseAsActionSummaryMessage = false; //4.10.10 Task #583: NC: Support: BarTender should support (on the client) Web Request Integrations that produce an ActionSummary
+        bool _actionResponseAsActionSummaryMessage = false; // BarTender should support (on the client) Web Request Integrations that produce an ActionSummary
 
         #endregion
 
@@ -270,7 +270,7 @@ namespace Seagull.Integrations.Integrations
         #region Friend Methods
 
         /// <remarks>
-        /// FIX 10.3.9.3 TFS 950: PerfMon needs separate counters for WebRequestIntegration vs. IntegrationEventDispatcher
+        /// PerfMon needs separate counters for WebRequestIntegration vs. IntegrationEventDispatcher
         /// </remarks>
         internal protected override List<string> GetPerformanceCounterNames()
         {
@@ -793,7 +793,6 @@ namespace Seagull.Integrations.Integrations
 					}
 				);
 
-				//VERSION 10.2.0 TFS #703
 				if (actionSummary.Messages.Count == 0 && !string.IsNullOrWhiteSpace(actionResponse.LastErrorMessage))
 				{
 					actionSummary.Messages.Add(new ActionMessage() { Text = actionResponse.LastErrorMessage, Level = ActionMessageLevel.Error });
@@ -842,7 +841,7 @@ namespace Seagull.Integrations.Integrations
             }
         }
 
-        static string GetFullyQuantifiedDomainName()
+        static string GetFullyQualifiedDomainName()
         {
             try
             {
@@ -868,7 +867,7 @@ namespace Seagull.Integrations.Integrations
 
             HttpListenerRequest request = context.Request;
 
-			//VERSION 9.1.9 Task 369: Store Header info in Web Request Trigger
+			// Store Header info in Web Request Trigger
             if (!string.IsNullOrWhiteSpace(request.UserAgent))
             {
 				actionContext.Variables["UserAgent"] = request.UserAgent;
@@ -906,7 +905,7 @@ namespace Seagull.Integrations.Integrations
                 {
 					actionContext.Variables["UrlAbsoluteUri"] = url.AbsoluteUri;
                 }
-				actionContext.Variables["UrlPort"] = url.Port; //VERSION 9.1.9 Feedback 370: Do not force the value to be not emtpy/null.
+				actionContext.Variables["UrlPort"] = url.Port; // Do not force the value to be not emtpy/null.
                 if (!string.IsNullOrWhiteSpace(url.PathAndQuery))
                 {
 					actionContext.Variables["UrlPathAndQuery"] = url.PathAndQuery;
@@ -917,7 +916,7 @@ namespace Seagull.Integrations.Integrations
             if (endpoint != null && endpoint.Address != null)
             {
 				actionContext.Variables["ClientAddress"] = endpoint.Address.ToString();
-				actionContext.Variables["ClientPort"] = endpoint.Port; //VERSION 9.1.9 Feedback 370: Do not force the value to be not emtpy/null.
+				actionContext.Variables["ClientPort"] = endpoint.Port; // Do not force the value to be not emtpy/null.
             }
 
             if (context.User != null && context.User.Identity != null && !string.IsNullOrWhiteSpace(context.User.Identity.Name))
@@ -1001,7 +1000,6 @@ namespace Seagull.Integrations.Integrations
 						postDataTooLong = postData;
 					}
 
-					//VERSION 10.2.0 TFS #654
 					throw new Exception(string.Format(Resources.Msg_WebRequestIntegration_PostDataNotInCorrectFormat, postDataTooLong, contentData.ContentDataType.ToUserString(), ex.FlattenMessage()));
 				}
 
@@ -1171,9 +1169,9 @@ namespace Seagull.Integrations.Integrations
 
             // The path is valid only if it forms an absolute URI after being wrapped in the
             // /Integration/{name}/Execute/ prefix.
-            string llurl = string.Format("http://localhost{0}", GetUrlPathPrefix(path));
+            string url = string.Format("http://localhost{0}", GetUrlPathPrefix(path));
             Uri uri;
-            if (!Uri.TryCreate(llurl, UriKind.Absolute, out uri))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
             {
                 throw new InvalidIntegrationActionException(Resources.Msg_WebRequestIntegration_InvalidUrlPath, displayName, path);
             }
