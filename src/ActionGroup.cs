@@ -1095,9 +1095,7 @@ namespace Seagull.Integrations
             if (this.CancelToken.IsCancellationRequested)
                 return;
 
-            var aggregateException = exception as AggregateException;
-
-            if (!(aggregateException is AggregateException))
+            if (!(exception is AggregateException))
                 LogExceptions(actionContext, exception);
         }
         #endregion
@@ -1241,9 +1239,7 @@ namespace Seagull.Integrations
 
         protected internal override List<string> GetPerformanceCounterNames()
         {
-            var performanceCounterNames = base.GetPerformanceCounterNames();
-
-            return (performanceCounterNames);
+            return base.GetPerformanceCounterNames();
         }
 
         protected internal override void RemovePerformanceCounters()
@@ -1304,7 +1300,7 @@ namespace Seagull.Integrations
             // the current Status.
             if (actionContext == null)
             {
-                if (!((response as ActionResponse) is ActionResponse actionResponse))
+                if (!(response is ActionResponse actionResponse))
                 {
                     actionResponse = UpdateActionContextResponse(this,
                                                                  Variables,
@@ -1388,7 +1384,7 @@ namespace Seagull.Integrations
 
         protected internal override IActionResponse UpdateActionContextResponse(IntegrationAction action, VariableDictionary variables, IActionResponse response)
         {
-            if (!((response as ActionGroupResponse) is ActionGroupResponse actionGroupResponse))
+            if (!(response is ActionGroupResponse actionGroupResponse))
                 actionGroupResponse = new ActionGroupResponse();
 
             actionGroupResponse = base.UpdateActionContextResponse(action, variables, actionGroupResponse) as ActionGroupResponse;

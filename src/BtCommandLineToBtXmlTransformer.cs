@@ -53,7 +53,7 @@ namespace Seagull.Integrations
             if (String.IsNullOrWhiteSpace(commandLine))
                 throw new ArgumentException(Resources.Msg_CommandLineTransform_EmptyCommandLine, commandLine);
 
-            //See Mantis 18605 - adding code to indicate command line params do not have spaces between them
+            //Adding code to indicate command line params do not have spaces between them
             //and/or in the parameter names even.
             Regex invalidSpaces = new Regex(" = ");
 
@@ -237,7 +237,6 @@ namespace Seagull.Integrations
             BarTenderCommandLineOptions options = new BarTenderCommandLineOptions();
             options.CommandLine = commandLine;
 
-            //See Mantis #20301 39033 to help understand why we changed: (string str) to string[] strs
             string[] strs;
 
             foreach (Parameter parameter in GetParameters(commandLine))
@@ -685,8 +684,7 @@ namespace Seagull.Integrations
                 // being defined inside of the script itself and use a starting position of the
                 // first data record...
                 //
-                // Mantis Item 66864 - as part of package script VOIDING
-                // As part of that release, the D= was no longer used to define the location in a script for the data file.
+                // As part of package script VOIDING, the D= was no longer used to define the location in a script for the data file.
                 // this caused some issues:
                 //
                 // The code involved here defines a record range; the character count for the script always
@@ -708,7 +706,7 @@ namespace Seagull.Integrations
                 bool dName = (CommandLineIsFromIntegrationScript && isDataItForMe != false &&
                               (IntegrationScriptDataFileName == options.DatabaseConnection.DatabaseFile));
                 // yes it is actual record data? this means we found record data in the integration script (as define by the Integration Management API)
-                bool hasRecordData = HasItegrationScriptRecordData(IntegrationScriptDataFileContent);
+                bool hasRecordData = HasIntegrationScriptRecordData(IntegrationScriptDataFileContent);
 
                 // A range is written only when the script has data after %END% and /D refers to
                 // it: either a bare /D, or a /D name that equals IntegrationScriptDataFileName in
@@ -763,8 +761,8 @@ namespace Seagull.Integrations
 
                         case "OCCURRENCE":
                             writer.WriteStartElement("Occurrence");
-                            MediaHandlingOccurrence occurance = (MediaHandlingOccurrence)Enum.Parse(typeof(MediaHandlingOccurrence), option.Value, true);
-                            writer.WriteString(occurance.ToUserString());
+                            MediaHandlingOccurrence occurrence = (MediaHandlingOccurrence)Enum.Parse(typeof(MediaHandlingOccurrence), option.Value, true);
+                            writer.WriteString(occurrence.ToUserString());
                             writer.WriteEndElement();
                             break;
 
@@ -775,7 +773,7 @@ namespace Seagull.Integrations
                             writer.WriteEndElement();
                             break;
 
-                        // Mantis #36156 XMLScript Print Action doesn't process <TriageValue>DCTRIAGE1</TriageValue>
+                        // Lets XMLScript Print Action process <TriageValue>DCTRIAGE1</TriageValue>.
                         default:
                             // Any other option becomes an element of that name with the value as
                             // its text, such as TriageValue.
@@ -817,7 +815,7 @@ namespace Seagull.Integrations
             bool usesDFunc = (options.DatabaseConnection.UseDatabaseFile && !hasDatabaseFile);
             bool isDataItForMe = !String.IsNullOrWhiteSpace(IntegrationScriptDataFileName);
             bool dName = (CommandLineIsFromIntegrationScript && isDataItForMe != false && (IntegrationScriptDataFileName == options.DatabaseConnection.DatabaseFile));
-            bool hasRecordData = HasItegrationScriptRecordData(IntegrationScriptDataFileContent);
+            bool hasRecordData = HasIntegrationScriptRecordData(IntegrationScriptDataFileContent);
 
             bool isIntegrationScriptConversion = (hasIDoc || hasDatabaseFile || (CommandLineIsFromIntegrationScript && usesDFunc));
             if (isIntegrationScriptConversion)
@@ -993,7 +991,7 @@ namespace Seagull.Integrations
                     // configured encoding.
                     Byte[] bytes = sr.CurrentEncoding.GetBytes(data);
 
-                    // Mantis #37501 - data file The '.' character, hexadecimal value 0x00, cannot be included in a name. 
+                    // Data file error: The '.' character, hexadecimal value 0x00, cannot be included in a name.
 
                     Byte[] newContent = Encoding.Convert(sr.CurrentEncoding, writer.Settings.Encoding, bytes);
 
@@ -1037,7 +1035,7 @@ namespace Seagull.Integrations
                 databaseFile.Delete();
         }
 
-        private Boolean HasItegrationScriptRecordData(String integrationScriptDataFileContent)
+        private Boolean HasIntegrationScriptRecordData(String integrationScriptDataFileContent)
         {
             // Tests the property rather than the parameter. Every call passes the property, so
             // both agree.

@@ -212,13 +212,13 @@ namespace Seagull.Integrations
         {
             // One-level, string-only variables are taken out of the dictionary during
             // substitution. References to them are resolved afterwards by RemoveVariables.
-            DynamicConcurrentDictionary troops = _variableValueDictionary.RemoveOneLevelOnlyStringValuedVariables();
+            DynamicConcurrentDictionary nonLocalVars = _variableValueDictionary.RemoveOneLevelOnlyStringValuedVariables();
             try
             {
                 object tmp = _variableValueDictionary.SubstituteToObjectValue(text);
                 if (tmp is string)
                 {
-                    tmp = RemoveVariables(tmp as string, originalOperandValueText, troops);
+                    tmp = RemoveVariables(tmp as string, originalOperandValueText, nonLocalVars);
                 }
 
                 return tmp;
@@ -227,7 +227,7 @@ namespace Seagull.Integrations
             {
                 // The removed variables are merged back even when substitution or RemoveVariables
                 // throws.
-                _variableValueDictionary.MergeFrom(troops);
+                _variableValueDictionary.MergeFrom(nonLocalVars);
             }
         }
 

@@ -39,15 +39,13 @@ namespace Seagull.Integrations
 
         public DeploymentRetrySettings Clone()
         {
-            var deploymentRetrySetting = new DeploymentRetrySettings() 
+            return new DeploymentRetrySettings() 
             { 
                 RetryDeployment = RetryDeployment,
                 RetryWhenServiceStarts = RetryWhenServiceStarts,
                 DeploymentRetries = DeploymentRetries,
                 TimeBetweenRetries = TimeBetweenRetries
             };
-
-            return deploymentRetrySetting;
         }
     }
 }

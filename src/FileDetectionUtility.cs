@@ -56,8 +56,8 @@ namespace Seagull.Integrations
                                                    List<SortOrderItem> sortOrderItemList, IntegrationAction actionObject, System.Threading.CancellationToken cancelToken, string tokenFileName = null)
     {
       var integrationAction = actionObject as FileTriggerIntegration;
-      var actionObject1 = actionObject as WaitForFileAction;
-      if (integrationAction == null && actionObject1 == null) //Should never happen!
+      var waitForFileAction = actionObject as WaitForFileAction;
+      if (integrationAction == null && waitForFileAction == null) //Should never happen!
         return null;
       try
       {
@@ -72,7 +72,7 @@ namespace Seagull.Integrations
           integrationAction.WriteMessage(actionContext, ActionMessageLevel.Warning, Properties.Resources.Msg_FileTriggerIntegration_UnableToAccessScanFolder,
                                           actionObject.DisplayName, folder.FullName, exception.Message);
         else
-          actionObject1.WriteMessage(actionContext, ActionMessageLevel.Warning, Properties.Resources.Msg_WaitForFileAction_UnableToAccessScanFolder,
+          waitForFileAction.WriteMessage(actionContext, ActionMessageLevel.Warning, Properties.Resources.Msg_WaitForFileAction_UnableToAccessScanFolder,
                                       actionObject.DisplayName, folder.FullName, exception.Message);
 
         return null;
@@ -221,8 +221,8 @@ namespace Seagull.Integrations
     {
       var isTrigger = (actionObject as FileTriggerIntegration) != null;
       var integrationAction = actionObject as FileTriggerIntegration;
-      var actionObject1 = actionObject as WaitForFileAction;
-      if (!isTrigger && actionObject1 == null) //When called from the IMS
+      var waitForFileAction = actionObject as WaitForFileAction;
+      if (!isTrigger && waitForFileAction == null) //When called from the IMS
         return;
 
       if (Seagull.Framework.Collections.DynamicConcurrentDictionary.HasUnresolvedVariables(scanFolder.Path))
@@ -274,7 +274,7 @@ namespace Seagull.Integrations
             if (isTrigger)
               integrationAction.WriteMessage(actionContext, ActionMessageLevel.Info, Properties.Resources.Msg_FileTriggerIntegration_ScanFolderCreated, scanFolder.Path);
             else
-              actionObject1.WriteMessage(actionContext, ActionMessageLevel.Info, Properties.Resources.Msg_WaitForFileAction_ScanFolderCreated, scanFolder.Path);
+              waitForFileAction.WriteMessage(actionContext, ActionMessageLevel.Info, Properties.Resources.Msg_WaitForFileAction_ScanFolderCreated, scanFolder.Path);
           }
         }
         catch (PathTooLongException)

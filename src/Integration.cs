@@ -480,8 +480,7 @@ namespace Seagull.Integrations
 
     protected internal override List<string> GetPerformanceCounterNames()
     {
-      var list = base.GetPerformanceCounterNames();
-      return list;
+      return base.GetPerformanceCounterNames();
     }
 
     public override void ResetPerformanceCounters()
@@ -582,13 +581,12 @@ namespace Seagull.Integrations
 
       VariableDictionary actionContextVariables = Variables as VariableDictionary;
 
-      // Variables must be a VariableDictionary backed by a ConcurrentDictionary, or this line
-      // throws.
-      foreach (string variableName in ((ConcurrentDictionary<string, Object>)actionContextVariables.Dictionary).Keys)
+      // Variables must be a VariableDictionary, or this line throws.
+      foreach (string variableName in actionContextVariables.Dictionary.Keys)
       {
         // A variable holding null is listed with a null type.
-        Type variableType = (object)actionContextVariables[variableName] == null ? null : ((object)actionContextVariables[variableName]).GetType();
-        list.Add(new VariableInfo(variableName, variableType, (object)actionContextVariables[variableName]));
+        Type variableType = actionContextVariables[variableName] == null ? null : actionContextVariables[variableName].GetType();
+        list.Add(new VariableInfo(variableName, variableType, actionContextVariables[variableName]));
       }
 
       return list;

@@ -86,7 +86,7 @@ namespace Seagull.Integrations
 
         // Logging Related
 
-        private static readonly TaskSchedulerUnobservedTaskExceptionHandler _unobservicedTaskExceptionInstance = TaskSchedulerUnobservedTaskExceptionHandler.Instance;
+        private static readonly TaskSchedulerUnobservedTaskExceptionHandler _unobservedTaskExceptionInstance = TaskSchedulerUnobservedTaskExceptionHandler.Instance;
 
         private ActionMessageCollection _actionMessageCollection = new ActionMessageCollection();
         private Guid _instanceGUID = Guid.NewGuid();            // This id is used to identify actions in the entire tree
@@ -1995,18 +1995,18 @@ namespace Seagull.Integrations
 					? actionContext
 					: actionContext.Clone();
 
-				Action<string> pd = (lsm) =>
+				Action<string> copyLastErrorMessage = (lastErrorMessage) =>
 				{  //last error message
-					if (!string.IsNullOrWhiteSpace(lsm))
+					if (!string.IsNullOrWhiteSpace(lastErrorMessage))
 					{
-						rtnActionContext.Variables["LastErrorMessage"] = lsm;	
+						rtnActionContext.Variables["LastErrorMessage"] = lastErrorMessage;	
 					}
 				};
 
 				// For the length of this attempt, any non-blank LastErrorMessage set on this
 				// action is also written into the attempt's context variables. The finally block
 				// removes the handler so handlers do not build up across attempts.
-				_lastErrorMessagePropertyUpdated += pd;
+				_lastErrorMessagePropertyUpdated += copyLastErrorMessage;
 
 				try
 				{
@@ -2032,7 +2032,7 @@ namespace Seagull.Integrations
 				}
 				finally
 				{
-					_lastErrorMessagePropertyUpdated -= pd;
+					_lastErrorMessagePropertyUpdated -= copyLastErrorMessage;
 				}
 
 				break;

@@ -28,7 +28,7 @@ namespace Seagull.Integrations
 
         public IntegrationDeployment Clone()
         {
-            var scheduledIntegrationClone = new IntegrationDeployment()
+            return new IntegrationDeployment()
             {
                 GUID = Guid.NewGuid(),
                 Name = Name,
@@ -45,8 +45,6 @@ namespace Seagull.Integrations
                 DeploymentRetrySettings = DeploymentRetrySettings.Clone(),
                 Overwrite = Overwrite
             };
-
-            return scheduledIntegrationClone;
         }
     }
 }

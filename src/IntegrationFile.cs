@@ -90,7 +90,7 @@ namespace Seagull.Integrations
         public List<VariableInfo> GetCustomVariableInfoList()
         {
             var list = new List<VariableInfo>();
-            foreach (var pair in (ConcurrentDictionary<string, object>)Variables.Dictionary)
+            foreach (var pair in Variables.Dictionary)
                 list.Add(new VariableInfo(pair.Key, pair.Value == null ? null : pair.Value.GetType(), pair.Value));
             return list;
         }

@@ -28,7 +28,7 @@ namespace Seagull.Integrations
 
         public ScheduledIntegrationDeployment Clone()
         {
-            var scheduledIntegrationClone = new ScheduledIntegrationDeployment()
+            return new ScheduledIntegrationDeployment()
             {
                 GUID = Guid.NewGuid(),
                 Name = Name,
@@ -45,8 +45,6 @@ namespace Seagull.Integrations
                 DeploymentRetrySettings = DeploymentRetrySettings.Clone(),
                 Overwrite = Overwrite
             };
-
-            return scheduledIntegrationClone;
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Seagull.Integrations
                             WcfDomainCache.SetValue(variableName, value);                            
                             return;
                         case _sLocal:
-                            ((ConcurrentDictionary<string, object>)this.Dictionary)[variableName] = value;
+                            this.Dictionary[variableName] = value;
                             return;
                     }
                 }
@@ -84,7 +84,7 @@ namespace Seagull.Integrations
                 if (GetRunTimeVariableValue(variableName, out runTimeVarValue))
                     throw new InvalidOperationException(string.Format(Resources.Msg_VariableDictionary_VariableIsReadOnly, variableName));  
                 
-                ((ConcurrentDictionary<string, object>)this.Dictionary)[variableName] = value;
+                this.Dictionary[variableName] = value;
             }
         }
 
@@ -123,7 +123,7 @@ namespace Seagull.Integrations
                         case _sGlobal:
                             return WcfDomainCache.TryGetValue(variableName, out value);                            
                         case _sLocal:
-                            return ((ConcurrentDictionary<string, object>)this.Dictionary).TryGetValue(variableName, out value);
+                            return this.Dictionary.TryGetValue(variableName, out value);
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace Seagull.Integrations
                     return true;
                 }
 
-                if (((ConcurrentDictionary<string, object>)this.Dictionary).TryGetValue(variableName, out value))
+                if (this.Dictionary.TryGetValue(variableName, out value))
                     return true;
                 
                 if (WcfDomainCache.TryGetValue(variableName, out value))                

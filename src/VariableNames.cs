@@ -180,7 +180,7 @@ namespace Seagull.Integrations
 			if( string.IsNullOrEmpty( text ) )
 				return text;
 
-			MatchEvaluator evalutor = delegate( Match match ) //always use current name
+			MatchEvaluator evaluator = delegate( Match match ) //always use current name
 				{
 					if( !_LegacyCompatibleToNewNamesTable.ContainsKey( match.Groups[2].Value ) )
 						return match.Value;
@@ -190,13 +190,13 @@ namespace Seagull.Integrations
 
 			// This pass emits percent tags, which the next pass rescans but leaves unchanged.
 			Regex outRegExp = new Regex( "(<)([^<^>]+)(>)" );
-			string resultString = outRegExp.Replace( text, evalutor );
+			string resultString = outRegExp.Replace( text, evaluator );
 
 			// The lazy match pairs percent signs left to right, so a stray one shifts the pairing.
 			// In "5% of %Trigger Contents%" the pair "% of %" is taken and the legacy name is
 			// missed.
 			Regex inRegExp = new Regex( "(%)(.*?)(%)" );
-			resultString = inRegExp.Replace( resultString, evalutor );
+			resultString = inRegExp.Replace( resultString, evaluator );
 
 			return resultString;
 		}
