@@ -27,7 +27,7 @@ namespace Seagull.Integrations.Tests
 
         public MailTests()
         {
-            foreach (var message in Mailbox(true)) { }
+            Mailbox(true);
         }
 
         static MailSetup Setup(string password = null)

@@ -151,8 +151,7 @@ namespace Seagull.Integrations.Tests
             File.WriteAllText(Path.Combine(_dir, "other.btw"), "other");
             string line = "/AF=label /F=other.btw /P /C=2 /S=3 /PRN=\"Zebra ZT\" /PRNMDL=ZT410,USB001 /PRINTJOBNAME=Ship /TRAY=Upper /R=4 /FP /CLOSE "
                 + "/MediaHandling=Action=FormFeed;Occurrence=AfterNumberOfLabels;NumberLabels=5 /IDOC=doc.idoc /UID=u /PWD=p /?Lot=42";
-            var options = default(BarTenderCommandLineOptions);
-            var script = XElement.Parse(new BtCommandLineToBtXmlTransformer().Transform(line, Seagull.Repository.RepositoryFolder.FromPath(_dir, null), out options));
+            var script = XElement.Parse(new BtCommandLineToBtXmlTransformer().Transform(line, Seagull.Repository.RepositoryFolder.FromPath(_dir, null), out _));
 
             var print = script.Elements("Command").First().Element("Print");
             Assert.Equal("Ship", (string)print.Attribute("JobName"));

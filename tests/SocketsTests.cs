@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Seagull.Framework.Serialization;
 using Seagull.Integrations.Actions;
 using Seagull.Integrations.Integrations;
 using Xunit;
@@ -132,8 +131,8 @@ namespace Seagull.Integrations.Tests
         private static (ReadSocketAction action, ActionContext ctx, string received) ReadSocket(StreamDataEvent trigger, string response, Action<Socket> send)
         {
             var action = new ReadSocketAction { HostIPAddress = "127.0.0.1", Port = FreePort(), TriggerEvent = trigger, ReadTimeout = 3000 };
-            action.WelcomeMessage = (SerializableString)"welcome";
-            action.ResponseMessage = (SerializableString)response;
+            action.WelcomeMessage = "welcome";
+            action.ResponseMessage = response;
             var ctx = new ActionContext();
             action.Run(ctx, false);
             var peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -226,7 +225,7 @@ namespace Seagull.Integrations.Tests
         [Fact]
         public void SocketTrigger_TwoMessagesInOnePacket_EachRunsTheActions_WhichAnswerOnTheConnection()
         {
-            var trigger = new SocketIntegration { Port = FreePort(), TriggerEvent = new CharacterSequenceStreamDataEvent(";"), ResponseMessage = (SerializableString)"done %EventData%|" };
+            var trigger = new SocketIntegration { Port = FreePort(), TriggerEvent = new CharacterSequenceStreamDataEvent(";"), ResponseMessage = "done %EventData%|" };
             trigger.Actions.Add(new SendSocketAction { SendToInboundConnection = true, Source = new DataTarget { Value = "%EventData%%SocketClientIPAddress%:%SocketPort%|" } });
             trigger.Actions.Add(new ReadSocketAction { ReadFromInboundConnection = true, TriggerEvent = new CharacterSequenceStreamDataEvent("."), ReadTimeout = 5000, DataContentVariable = "Next" });
             trigger.Actions.Add(new SendSocketAction { SendToInboundConnection = true, Source = new DataTarget { Value = "%Next%|" } });

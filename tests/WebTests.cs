@@ -78,7 +78,7 @@ namespace Seagull.Integrations.Tests
                 }
                 if (response == null)
                 {
-                    context.Response.StatusCode = authenticated ? 404 : 401;
+                    context.Response.StatusCode = (int)(authenticated ? HttpStatusCode.NotFound : HttpStatusCode.Unauthorized);
                 }
                 else
                 {

@@ -210,8 +210,7 @@ namespace Seagull.Data.Core.DataAccess
             {
                 connection.Dispose();
                 var mySqlException = ex as MySqlException;
-                // 1146: no such table; 1054: unknown column.
-                errorCode = mySqlException != null && (mySqlException.Number == 1146 || mySqlException.Number == 1054)
+                errorCode = mySqlException != null && (mySqlException.ErrorCode == MySqlErrorCode.NoSuchTable || mySqlException.ErrorCode == MySqlErrorCode.BadFieldError)
                     ? DatabaseErrorCode.MissingTableOrField : DatabaseErrorCode.QueryError;
                 errorMessage = ex.Message;
                 return null;

@@ -30,7 +30,7 @@ namespace Seagull.BtSystem.Support.Mail
     {
         public static DeliveryNotificationOptions ToDeliveryNotificationOptions(this MailDeliveryNotificationOptions options)
         {
-            return (DeliveryNotificationOptions)(int)options;
+            return (DeliveryNotificationOptions)options;
         }
     }
 }
