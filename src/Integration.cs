@@ -480,8 +480,7 @@ namespace Seagull.Integrations
 
     protected internal override List<string> GetPerformanceCounterNames()
     {
-      var list = base.GetPerformanceCounterNames();
-      return list;
+      return base.GetPerformanceCounterNames();
     }
 
     public override void ResetPerformanceCounters()
@@ -582,13 +581,12 @@ namespace Seagull.Integrations
 
       VariableDictionary actionContextVariables = Variables as VariableDictionary;
 
-      // Variables must be a VariableDictionary backed by a ConcurrentDictionary, or this line
-      // throws.
-      foreach (string variableName in ((ConcurrentDictionary<string, Object>)actionContextVariables.Dictionary).Keys)
+      // Variables must be a VariableDictionary, or this line throws.
+      foreach (string variableName in actionContextVariables.Dictionary.Keys)
       {
         // A variable holding null is listed with a null type.
-        Type variableType = (object)actionContextVariables[variableName] == null ? null : ((object)actionContextVariables[variableName]).GetType();
-        list.Add(new VariableInfo(variableName, variableType, (object)actionContextVariables[variableName]));
+        Type variableType = actionContextVariables[variableName] == null ? null : actionContextVariables[variableName].GetType();
+        list.Add(new VariableInfo(variableName, variableType, actionContextVariables[variableName]));
       }
 
       return list;
@@ -607,6 +605,7 @@ namespace Seagull.Integrations
       // An empty _eventGUID means no event GUID has been preset, so a new one is used without
       // being stored.
       Guid eventGUID = _eventGUID == Guid.Empty ? Guid.NewGuid() : _eventGUID;
+      _eventGUID = Guid.Empty;
       string eventGUIDString = eventGUID.ToString();
       SetLogField("IntegrationEventGUID", () => eventGUIDString);
       Actions.SetLogField("IntegrationEventGUID", () => eventGUIDString);

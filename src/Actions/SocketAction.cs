@@ -198,6 +198,7 @@ namespace Seagull.Integrations.Actions
 
             // 실행한다.
             Socket socket = null;
+            var succeeded = false;
             try
             {
                 // 실행 전
@@ -218,6 +219,7 @@ namespace Seagull.Integrations.Actions
 
                 // 실행
                 OnRunSocketOperations(socket, outputEndPointString, actionContext, suppliedActionProperties);
+                succeeded = true;
             }
             catch (Exception ex)
             {
@@ -234,13 +236,13 @@ namespace Seagull.Integrations.Actions
             {
                 // 실행 후
                 var useKeepAlive = suppliedActionProperties.KeepAlive || suppliedActionProperties.UseInboundConnection();
-                // UDP sockets, keep-alive sockets and inbound sockets stay open. Only outbound
-                // ones go back to the pool, because the inbound socket is owned by the
-                // "Integration Connection" entry.
-                if ((suppliedActionProperties.Protocol == SocketProtocol.Udp) || useKeepAlive)
+                // UDP sockets and keep-alive sockets stay open after a successful run, and inbound
+                // sockets always do. Only outbound ones go back to the pool, because the inbound
+                // socket is owned by the "Integration Connection" entry.
+                if (((suppliedActionProperties.Protocol == SocketProtocol.Udp) || useKeepAlive)
+                    && (succeeded || suppliedActionProperties.UseInboundConnection()))
                 {
-                    // socket can still be null here if acquiring it threw, and that null is what
-                    // gets stored.
+                    // An outbound socket that reaches here was acquired and used without error.
                     if (!suppliedActionProperties.UseInboundConnection())
                     // (*1) 가져온 커넥션 소켓을 풀(Pool)에 돌려놓는다.
                         actionContext.Connections.SetSocketConnection(hostName, suppliedActionProperties.Port, suppliedActionProperties.Protocol, socket);
@@ -286,8 +288,8 @@ namespace Seagull.Integrations.Actions
                     ValidateHostName(HostName, DisplayName);
 
                 // PortNumber 값이 적절치 않은 경우 에러를 발생시킨다.
-                if ((Port < 0) || (Port > 65535))
-                    throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidPortNumber, DisplayName, Port, 0, 65535);
+                if ((Port < IPEndPoint.MinPort) || (Port > IPEndPoint.MaxPort))
+                    throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidPortNumber, DisplayName, Port, IPEndPoint.MinPort, IPEndPoint.MaxPort);
             }
 
             // TCP 소켓 통신(SendTimeout 값이 유효한지 검증한다.
@@ -301,8 +303,8 @@ namespace Seagull.Integrations.Actions
 
             // Unlike Port, ClientPort is checked in inbound mode too. 0 is accepted, so the range
             // is 0 to 65535 inclusive.
-            if ((ClientPort < 0) || (ClientPort > 65535))
-                throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidClientPortNumber, DisplayName, ClientPort, 0, 65535);
+            if ((ClientPort < IPEndPoint.MinPort) || (ClientPort > IPEndPoint.MaxPort))
+                throw new InvalidIntegrationActionException(Resources.Msg_SocketAction_InvalidClientPortNumber, DisplayName, ClientPort, IPEndPoint.MinPort, IPEndPoint.MaxPort);
         }
         #endregion
 
