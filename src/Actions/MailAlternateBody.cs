@@ -59,12 +59,11 @@ namespace Seagull.Integrations.Actions
 
         internal AlternateView ToAlternateView()
         {
-            var systemContentType = new System.Net.Mime.ContentType(ContentType.ToSystemContentType(Source).ToString());
+            // The charset is set before creation, so the text is encoded with the charset that
+            // ContentEncoding declares.
+            var systemContentType = ContentType.ToSystemContentType(Source);
             systemContentType.CharSet = ContentEncoding.ToSystemTextEncoding().WebName;
             var alternateView = AlternateView.CreateAlternateViewFromString(Source.Value, systemContentType);
-            // The charset is replaced after creation, so the declared charset always follows
-            // ContentEncoding.
-            alternateView.ContentType.CharSet = ContentEncoding.ToSystemTextEncoding().WebName;
             alternateView.TransferEncoding = TransferEncoding;
             // Empty or whitespace leaves BaseUri unset. Any other value must be an absolute URI,
             // or the Uri constructor throws UriFormatException.
