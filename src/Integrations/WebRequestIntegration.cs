@@ -959,10 +959,7 @@ namespace Seagull.Integrations.Integrations
 					string[] parameterValues = parameters.GetValues(key);
 
 					// Keys can have multiple values; NC 11 uses this to pass a list of files that were exported.
-					for (int i = 0; i < parameterValues.Length; i++) 
-					{
-						queryStringVariables[key] = string.Join(",", parameterValues, 0, i + 1);
-					}
+					queryStringVariables[key] = string.Join(",", parameterValues);
 				}
 
 				return queryStringVariables;
