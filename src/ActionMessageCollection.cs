@@ -82,17 +82,14 @@ namespace Seagull.Integrations
                 string result;
                 lock (this._syncList)
                 {
-                    // GroupBy orders groups by each level's first appearance. The result is the
-                    // last message of whichever level first appeared latest, whatever that level
-                    // is. For example, Info a, Error b, Info c gives b.
-                    IEnumerable<ActionMessage> lastMessageEachLevel =
-                        this._messageList.GroupBy(p => p.Level)
-                                         .Select(g => g.Last());
+                    // Only Error messages count. For example, Info a, Error b, Info c gives b.
+                    IEnumerable<ActionMessage> errorMessages =
+                        this._messageList.Where(p => p.Level == ActionMessageLevel.Error);
 
                     ActionMessage lastErrorMessage;
-                    // An empty list yields no groups, so the text is empty.
-                    if (lastMessageEachLevel != null && lastMessageEachLevel.Count() > 0
-                     && (lastErrorMessage = lastMessageEachLevel.Last()) != null)
+                    // A list with no error message gives an empty text.
+                    if (errorMessages != null && errorMessages.Count() > 0
+                     && (lastErrorMessage = errorMessages.Last()) != null)
                     {
                         result = lastErrorMessage.Text;
                     }

@@ -168,6 +168,11 @@ namespace Seagull.Integrations.Tests
             Assert.Equal(IntegrationActionStatus.RanToCompletion, response.ActionStatus);
             Assert.Equal(copy.Response.ToXml(), response.ToXml());
             Assert.Contains(response.Messages, m => m.Level == ActionMessageLevel.Warning);
+
+            var messages = new ActionMessageCollection();
+            messages.Add(new ActionMessage { Level = ActionMessageLevel.Error, Text = "failed" });
+            messages.Add(new ActionMessage { Level = ActionMessageLevel.Info, Text = "done" });
+            Assert.Equal("failed", messages.LastErrorMessage);
         }
 
         [Fact]
